@@ -1,0 +1,6 @@
+namespace IxveVia
+{
+    internal static partial class ClubOverview
+    {
+    }
+}
