@@ -169,6 +169,46 @@ static class Bind
     public static string Plain(string text) =>
         text == null ? null : Tags.Replace(text, "").Trim();
 
+    /// <summary>
+    /// Whether one of the named fields or properties of the object (public or not, in the order
+    /// given) holds a non-empty string.
+    /// </summary>
+    public static bool StringFirst(object o, params string[] names)
+    {
+        if (o == null) return false;
+        const System.Reflection.BindingFlags all = System.Reflection.BindingFlags.Instance
+            | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+        var t = o.GetType();
+        foreach (var n in names)
+        {
+            var v = t.GetField(n, all)?.GetValue(o) ?? t.GetProperty(n, all)?.GetValue(o);
+            if (v is string s && s.Length > 0) return true;
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// The FM element behind a fact of a popup grid: the value right after the first caption
+    /// (class margin-bottom-4) the test accepts; it gets the value and (caption, its plain text).
+    /// </summary>
+    public static VisualElement Reality(VisualElement grid, string name,
+        Func<VisualElement, (VisualElement el, string label), bool> test)
+    {
+        VisualElement value = null;
+        Tree.Find(grid, e =>
+        {
+            var p = e.hierarchy.parent;
+            int i = p?.hierarchy.IndexOf(e) ?? -1;
+            if (!e.ClassListContains("margin-bottom-4") || i < 0 || i + 1 >= p.hierarchy.childCount) return false;
+            var next = p.hierarchy[i + 1];
+            if (!test(next, (e, Plain(Tree.Text(e)) ?? ""))) return false;
+            value = next;
+            return true;
+        });
+        if (value == null && Plugin.Verbose) Plugin.Logger.LogInfo($"Popup fact {name}: no FM element behind it.");
+        return value;
+    }
+
     /// <summary>Angezeigter Text eines Textelements ohne Tags.</summary>
     public static string Value(VisualElement e) =>
         Plain(e?.TryCast<TextElement>()?.text) ?? "";

@@ -86,6 +86,59 @@ internal static partial class Templates
         }
     }
 
+    // The description with every nested template resolved, at any depth: a template FM left
+    // unresolved is looked up by its alias among the loaded descriptions, then through FM's loader.
+    // dofs counts the templates still missing, nested ones included. FM's own asset is never
+    // changed: one that lacks nothing is used as it is (Untouched); otherwise a copy gets the found
+    // templates, kept in Own once whole and in Partial while some are missing, to be filled further
+    // on a later call.
+    static VisualTreeAsset Whole(VisualTreeAsset src, out int dofs, int depth, HashSet<string> visited)
+    {
+        dofs = 0;
+        var name = src.name ?? "";
+        if (Untouched.Contains(name)) return src;
+        if (Own.TryGetValue(name, out var own)) return own;
+        // A template that holds itself, or a chain deeper than 16, ends here.
+        visited ??= new HashSet<string>();
+        if (depth > 16 || !visited.Add(name)) return src;
+        var asset = Partial.TryGetValue(name, out var part) ? part.Asset : src;
+        var found = new List<(string, VisualTreeAsset)>();
+        var missing = new List<string>();
+        var uses = asset.templateAssets;
+        for (var i = 0; uses != null && i < uses.Count; i++)
+        {
+            var alias = uses[i].templateAlias;
+            if (string.IsNullOrEmpty(alias) || found.Any(x => x.Item1 == alias) || missing.Contains(alias)) continue;
+            var t = asset.ResolveTemplate(alias);
+            var got = t ?? Loaded(alias) ?? Load(alias);
+            if (got == null) { dofs++; missing.Add(alias); continue; }
+            var w = Whole(got, out var d, depth + 1, visited);
+            dofs += d;
+            if (w != t) found.Add((alias, w));
+        }
+        visited.Remove(name);
+        if (found.Count == 0 && dofs == 0 && asset == src) { Untouched.Add(name); return src; }
+        if (found.Count > 0 && asset == src)
+        {
+            asset = UnityEngine.Object.Instantiate(src);
+            asset.name = name;
+            asset.hideFlags = HideFlags.HideAndDontSave;
+        }
+        foreach (var (alias, w) in found) asset.RegisterTemplate(alias, w);
+        var now = Time.unscaledTime;
+        // Miss keeps the time of the first miss, for the log.
+        if (dofs == 0) { Own[name] = asset; Partial.Remove(name); }
+        else Partial[name] = (asset, part.Asset != null ? part.Miss : now);
+        var state = dofs == 0 ? $"{found.Count} nested template(s) added" : $"missing {string.Join(", ", missing)}";
+        if (depth == 0 && (!ResolveLogged.TryGetValue(name, out var was) || was != state))
+        {
+            ResolveLogged[name] = state;
+            Plugin.Logger.LogInfo(dofs == 0 ? $"FM template {name}: whole ({state})."
+                : $"FM template {name}: {dofs} nested template(s) not loaded yet ({state}) – for {now - Partial[name].Miss:0} s.");
+        }
+        return asset;
+    }
+
     static VisualTreeAsset Find(string name)
     {
         if (Cache.TryGetValue(name, out var hit) && hit != null) return hit;
@@ -272,6 +325,122 @@ internal static partial class BindList
             Watches[k] = f;
         }
         return f.LatestValue;
+    }
+
+    // Watches the feed's path under the key: every change FM reports lands in Latest and counts in
+    // Calls (the feed's and the session's).
+    static void Subscribe(Bindings b, Bindings.Key key, BindingRemapper remap, Feed f)
+    {
+        var path = Span(f.ListPath);
+        f.Callback = DelegateSupport.ConvertDelegate<Bindings.ValueChangedCallback>(
+            (System.Action<Bindings.Key, TypedValue>)((on, v) => Changed(b, f, on, v)));
+        try { f.BoundKey = b.Subscribe(ref key, ref path, f.Callback); }
+        catch (System.Exception e) { LogOnce($"Lists: {f.ListPath} not watched under #{remap.name}: {e.Message}"); f.Callback = null; return; }
+        f.BoundAt = Time.unscaledTime;
+    }
+
+    static void Changed(Bindings b, Feed f, Bindings.Key on, TypedValue v)
+    {
+        // A callback that comes after the feed was released is ignored.
+        if (f.Callback == null) return;
+        f.BoundOn = (nint)(long)on.m_key;
+        f.LatestValue = v;
+        f.Latest = v == null || v.IsNull ? null : v.Get() as Il2CppSystem.Object;
+        f.Calls++;
+        Calls++;
+        f.ChangedAt = Time.unscaledTime;
+        MilestoneContext.Check(b, f);
+    }
+
+    // Stops watching, without touching what was set for the list.
+    static void Unbind(Feed f)
+    {
+        if (f.Callback == null) return;
+        try { _bindings?.Unsubscribe(f.Callback); }
+        catch (System.Exception e) { LogOnce($"Lists: {f.ListPath} not unwatched: {e.Message}"); }
+        f.Callback = null;
+        f.BoundOn = 0;
+        f.Latest = null;
+        f.LatestValue = null;
+    }
+
+    // The feed is done with: unwatched, what was set for it removed, and back to its first state
+    // (its host stays, so the caller decides about that).
+    public static void Release(Feed f)
+    {
+        if (f == null) return;
+        Unbind(f);
+        MilestoneContext.Release(_bindings, f);
+        f.Count = -1;
+        f.Trusted = false;
+        f.Signature = int.MinValue;
+        f.VarsOn = 0;
+        f.Who = "";
+        f.Rebind = false;
+        f.Next = 0f;
+    }
+
+    // Keeps the feed's list bound in the host's list box and its rows in carriers Prefix+i, each
+    // with a probe per property (Prefix+i.Prop), which Values reads. A new host or a new who binds
+    // the list afresh, so no row of the one before is read.
+    public static void Pump(VisualElement host, Feed f, string who)
+    {
+        if (host == null || f == null) return;
+        var now = Time.unscaledTime;
+        if (now < f.Next) return;
+        // Rows are looked at ten times a second at most.
+        f.Next = now + 0.1f;
+        var box = Tree.ByName(host, Name)?.TryCast<BindingRemapper>();
+        if (box == null || box.panel == null) return;
+        if (f.Host != box.Pointer) { Release(f); f.Host = box.Pointer; f.HostAt = now; }
+        if ((who ?? "") != f.Who) { Release(f); f.Who = who ?? ""; f.WhoAt = now; }
+        // MilestoneContext set a value for the list: bound again so FM reads it.
+        if (f.Rebind) { Unbind(f); f.Rebind = false; }
+        var b = Graph(host);
+        if (b == null) return;
+        if (f.Callback == null)
+        {
+            Bindings.Key key;
+            try { key = box.Key; if (!key.IsValid()) return; }
+            catch (System.Exception) { return; }
+            // The list's context (amounts, table type, flags) goes on the box before the list is
+            // bound.
+            if (f.VarsOn != box.Pointer)
+            {
+                f.VarsOn = box.Pointer;
+                try
+                {
+                    foreach (var (c, v) in f.Vars) { var s = Span(c); b.Set(ref key, ref s, TypedValue.Create(v), Bindings.NodeFlags.ZERO, Bindings.SetFlags.forceLocal); }
+                    foreach (var (c, v) in f.Flags) { var s = Span(c); b.Set(ref key, ref s, TypedValue.Create(v), Bindings.NodeFlags.ZERO, Bindings.SetFlags.forceLocal); }
+                }
+                catch (System.Exception e) { LogOnce($"Lists: context of {f.ListPath} not set: {e.Message}"); }
+            }
+            Subscribe(b, key, box, f);
+            if (f.Callback == null) return;
+        }
+        var n = ItemsOf(f.Latest, f.ListPath)?.Count ?? -1;
+        // Count changed: the rows are not in yet.
+        if (n != f.Count) { f.Count = n; f.Trusted = false; f.ChangedAt = now; }
+        if (n < 0) return;
+        var sig = System.HashCode.Combine(f.Calls, n);
+        if (sig == f.Signature && f.Trusted) return;
+        var ok = true;
+        for (var i = 0; i < n; i++)
+        {
+            var row = Tree.ByName(box, f.Prefix + i);
+            if (row == null)
+            {
+                row = new VisualElement { name = f.Prefix + i, pickingMode = PickingMode.Ignore };
+                foreach (var p in f.Props) row.Add(Bind.Probe(f.Prefix + i + "." + p));
+                box.Add(row);
+            }
+            ok &= SetItem(host, box, f.Prefix + i, f, i);
+            Bind.Now(row);
+        }
+        f.Signature = sig;
+        f.Trusted = ok;
+        f.ChangedAt = now;
+        if (Plugin.Verbose) LogOnce($"Lists: {f.ListPath} for {f.Who}: {n} rows, {f.Calls} callbacks, {now - f.WhoAt:0.0} s after the switch.");
     }
 
     // By index into FM's own list, or null.

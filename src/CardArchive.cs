@@ -491,7 +491,7 @@ internal static class CardArchive
         var career = maybe!;
         var marks = PageMemory.MilestonesOf(keys)?.ToList() ?? [];
         var pref = PageMemory.CardPrefOf(keys)?.Position is { Length: > 0 } pp ? pp : position;
-        var face = id > 0 ? GraphicsIndex.Face(id.ToString(CultureInfo.InvariantCulture)) : null;
+        Texture face = id > 0 ? GraphicsIndex.Face(id.ToString(CultureInfo.InvariantCulture)) : null;
         face ??= FaceCache.Find(id > 0 ? id.ToString(CultureInfo.InvariantCulture) : null, name);
         // Fingerprint: position, career rows, milestones, face, club and card rules – unchanged means nothing to do.
         var sig = $"{pref}|{career.Rows.Count}|{string.Join("/", career.Rows.Take(2).Select(r => string.Join(",", r.Cells)))}|{marks.Count}|{face != null}|{Career.UnderKey}|{CardRules.Signature()}";

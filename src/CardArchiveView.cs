@@ -214,7 +214,7 @@ internal static class CardArchiveView
                 if (card.panel != null && CellOf.TryGetValue(card.Pointer, out var p))
                 {
                     // Only writes that return a path are counted.
-                    if (CardExport.Write(card, CardArchive.CardFolderOf(CardArchive.Current?.Save), p.Name, archive: true) != null) _written++;
+                    if (CardExport.Write(card, CardArchive.CardFolderOf(CardArchive.Current?.Save), p.Name, replace: true) != null) _written++;
                     if (ToWrite.Count == 0)
                     {
                         _note = Loc.T($"{_written} Kartendateien geschrieben.", $"{_written} card files written.");
@@ -599,7 +599,7 @@ internal static class CardArchiveView
         {
             // The file is written from the big card shown in the detail. With no card built,
             // nothing is written and the failure note is shown.
-            var path = big == null ? null : CardExport.Write(big, CardArchive.CardFolderOf(f.Save), p.Name, archive: true);
+            var path = big == null ? null : CardExport.Write(big, CardArchive.CardFolderOf(f.Save), p.Name, replace: true);
             _note = path != null ? Loc.T("Gespeichert: ", "Saved: ") + Path.GetFileName(path) : Loc.T("Nicht gespeichert, siehe Protokoll.", "Not saved, see the log.");
             DrawLeft();
         }));

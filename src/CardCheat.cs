@@ -23,7 +23,7 @@ internal static class CardCheat
         => pref is { Cheat: true } && (CardLicense.Paid || CardSeal.CheatSealed(pref));
 
     /// <summary>A shared entry "h:rare=2" - key, its grade (1-4, none = silver 3).</summary>
-    public static (string, int) Parse(string entry)
+    public static (string key, int tier) Parse(string entry)
     {
         int i = entry?.LastIndexOf('=') ?? -1;
         // "x=9" gives ("x", 4). "x", "=2" and "x=a" come back whole with grade 3, and null gives
@@ -43,6 +43,24 @@ internal static class CardCheat
             SharedKey(c.Key) + "=" + c.Tier).ToList();
         pref.CheatFoils ??= (data?.Foils ?? new()).ToList();
         pref.CheatBadges ??= new();
+    }
+
+    /// <summary>Puts the edit mode's tier, coins and foils onto the card's data - only while edit
+    /// mode is on and allowed (see <see cref="On"/>).</summary>
+    public static void Apply(CardData data, PageMemory.CardPref pref)
+    {
+        if (data == null || !On(pref)) return;
+        var coins = (pref.CheatCoins ?? new()).Select(Parse).Where(c => c.key.Length > 0).ToList();
+        // A coin that was earned keeps its own look at the chosen grade; any other is drawn from
+        // the skin's coin list.
+        data.Coins = coins.Select(c => data.AllCoins.FirstOrDefault(e => SharedKey(e.Key) == c.key) is { } e
+            ? new CardCoin { Key = c.key, Tier = c.tier, Icon = e.Icon, Name = e.Name, Label = e.Label, Detail = e.Detail,
+                             Cup = e.Cup, CompId = e.CompId, Plaque = e.Plaque, N = e.N, Value = e.Value }
+            : new CardCoin { Key = c.key, Tier = c.tier, Icon = CardStyles.Coins.FirstOrDefault(d => d.Key == c.key)?.Icon ?? "star",
+                             Name = CardStyles.Word(c.key, Plugin.German) ?? c.key, Label = CardStyles.Word(c.key, Plugin.German) ?? c.key }).ToList();
+        // A chosen tier (1-4) wins, else the highest coin's, as the seal counts it.
+        data.Tier = pref.CheatTier is >= 1 and <= 4 ? pref.CheatTier.Value : coins.Count > 0 ? Math.Clamp(coins.Max(c => c.tier), 1, 4) : data.Tier;
+        if (pref.CheatFoils != null) data.Foils = pref.CheatFoils.ToList();
     }
 
     /// <summary>True when a card shows more than was earned.</summary>

@@ -36,12 +36,13 @@ internal static partial class CardEditor
             }
             side.Add(top);
 
-            var to = Row("jm-ed__fav-to");
+            var to = new ChipRow { to = Row("jm-ed__fav-to") };
+            var chips = new LookChips { look = look };
             // The Player target is left out while _start is set; Team and All are always offered.
-            if (!_start) FavTarget(Loc.T("Spieler", "Player"), "player", Loc.T("Nur diese Karte", "Only this card"), look, to);
-            FavTarget(Loc.T("Team", "Team"), "team", Loc.T("Alle Spieler, die jetzt bei deinem Verein sind", "Every player at your club now"), look, to);
-            FavTarget(Loc.T("Alle", "All"), "all", Loc.T("Jede Karte", "Every card"), look, to);
-            side.Add(to);
+            if (!_start) chips.AddChip(Loc.T("Spieler", "Player"), "player", Loc.T("Nur diese Karte", "Only this card"), ref to);
+            chips.AddChip(Loc.T("Team", "Team"), "team", Loc.T("Alle Spieler, die jetzt bei deinem Verein sind", "Every player at your club now"), ref to);
+            chips.AddChip(Loc.T("Alle", "All"), "all", Loc.T("Jede Karte", "Every card"), ref to);
+            side.Add(to.to);
             card.Add(side);
             grid.Add(card);
         }
@@ -53,6 +54,9 @@ internal static partial class CardEditor
     private static VisualElement DesignThumb(CardDesigns.Design look)
     {
         var box = El("jm-ed__fav-pv");
+        var host = new LayerHost { box = box };
+        VisualElement Img(Texture2D tex, float l, float t, float r, float b, Color? tint = null, Color? back = null)
+            => AddLayer(tex, l, t, r, b, tint, back, ref host);
         // The tone comes from the favourite's own paper; without one it follows the plugin
         // setting, where any value other than "sand" gives "slate".
         var tone = look.Paper != null ? CardStyles.ToneOf(look.Paper) : Plugin.CardTone.Value == "sand" ? "sand" : "slate";
@@ -258,15 +262,16 @@ internal static partial class CardEditor
         var (panel, box) = Panel(Loc.T("Namensband", "Name band"), Loc.T("eigener Stil und eigene Farbe – der Rahmen bleibt",
                                                                          "a style and colour of its own – the frame stays"));
         var styles = Row("jm-ed__opts");
-        var metalShown = chosen.BandMetal;
+        // the style previews wear the chosen band colour
+        var pick = new BandPick { metalShown = chosen.BandMetal, chosen = chosen };
         // The card's style serves as the band's default only if it is also a band style; otherwise
         // "classic".
         var fallback = CardStyles.BandStyles.Any(o => o.Id == chosen.Style) ? chosen.Style : "classic";
-        styles.Add(BandTile(Tex(CardParts.Strip("band-s", fallback)), Loc.T("wie der Rahmen", "like the frame"), chosen.Band == null, false, () => EditLook(p => p.Band = null), chosen));
+        styles.Add(BandTile(Tex(pick.BandIcon(fallback)), Loc.T("wie der Rahmen", "like the frame"), chosen.Band == null, false, () => EditLook(p => p.Band = null), chosen));
         foreach (var o in CardStyles.BandStyles)
         {
             var id = o.Id;
-            styles.Add(Star(BandTile(Tex(CardParts.Strip("band-s", id)), o.Name, chosen.Band == id, o.Paid && !paid, () => EditLook(p => p.Band = id), chosen), "band", id, paid));
+            styles.Add(Star(BandTile(Tex(pick.BandIcon(id)), o.Name, chosen.Band == id, o.Paid && !paid, () => EditLook(p => p.Band = id), chosen), "band", id, paid));
         }
         box.Add(styles);
 

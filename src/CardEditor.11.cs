@@ -35,7 +35,7 @@ internal static partial class CardEditor
     /// Item 1 is the badge key that IsShownAward checks and item 2 names an icon from IconGroups.
     /// The German and English labels follow.
     /// </summary>
-    private static readonly (string, string, string, string)[] AwardKinds = {
+    private static readonly (string k, string icon, string de, string en)[] AwardKinds = {
         ("a:scorer", "boot", "Torschützenkönig", "Top scorer"),
         ("a:assists", "bootpass", "Vorlagenkönig", "Top assister"),
         ("a:ballon", "world", "Weltfußballer", "Ballon d'Or"),

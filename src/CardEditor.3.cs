@@ -46,6 +46,7 @@ namespace IxveVia
             // trophy coins and the others only swap with their own kind
             bool Together(int from, int to) => from >= chosen.Count || to >= chosen.Count || chosen[from].StartsWith("t:", StringComparison.Ordinal) == chosen[to].StartsWith("t:", StringComparison.Ordinal);
             var slots = Row("jm-ed__slots");
+            var order = new BadgeOrder { chosen = chosen };
             for (int i = 0; i < limit; i++)
             {
                 if (i >= chosen.Count)
@@ -61,18 +62,18 @@ namespace IxveVia
                 var word = Text(c.Label.ToUpperInvariant(), "jm-ed__slot-word");
                 // marked while the editor is set on this coin
                 if (_editKey == c.Key) word.AddToClassList("jm-ed__slot-word--on");
-                var wordKey = c.Key;
+                // the slot's clicks: the word's editor and the moves to the neighbors
+                var act = new SlotActions { key = c.Key, at = i, slot = new SlotMatch { i = i, order = order } };
                 // changing the text needs the full version
-                if (CardLicense.Paid) { word.tooltip = Loc.T("Text ändern", "Change the text"); Hover.OnClick(word, () => EditWord(wordKey, true)); }
+                if (CardLicense.Paid) { word.tooltip = Loc.T("Text ändern", "Change the text"); Hover.OnClick(word, act.ToggleEdit); }
                 slot.Add(word);
                 var moves = Row("jm-ed__move");
                 // moving only ever exchanges two neighbors
-                int pos = i;
                 if (i > 0 && Together(i, i - 1))
                 {
                     var l = Text("‹", "jm-ed__arrow");
                     l.tooltip = Loc.T("nach links", "to the left");
-                    Hover.OnClick(l, () => { Swap(pos, pos - 1); Redraw(); });
+                    Hover.OnClick(l, () => { act.MoveUp(); Redraw(); });
                     moves.Add(l);
                 }
                 moves.Add(Grow());
@@ -80,7 +81,7 @@ namespace IxveVia
                 {
                     var r = Text("›", "jm-ed__arrow");
                     r.tooltip = Loc.T("nach rechts", "to the right");
-                    Hover.OnClick(r, () => { Swap(pos, pos + 1); Redraw(); });
+                    Hover.OnClick(r, () => { act.MoveDown(); Redraw(); });
                     moves.Add(r);
                 }
                 slot.Add(moves);
@@ -99,8 +100,8 @@ namespace IxveVia
             var badgeHand = CardLimits.Badges.Manual.Value;
             // In manual mode a badge must also be picked. Switched-off badges are never wanted.
             bool Wanted(string kind) => !off.Contains(kind) && (!badgeHand || pref?.BadgesPicked?.Contains(kind) == true);
-            var onCard = CardLimits.Apply(CardLimits.Badges, form.Where(b => !off.Contains(b.kind)),
-                b => b.kind, pref?.BadgesPicked, false, null).Select(b => b.kind).ToList();
+            var onCard = CardLimits.Apply(CardLimits.Badges, form.Where(b => !off.Contains(b.Kind)),
+                b => b.Kind, pref?.BadgesPicked, false, null).Select(b => b.Kind).ToList();
             var picture = Panel(Loc.T("Am Bild", "Beside the photo"),
                 Loc.T($"höchstens {badgeLimit} · Klick an/aus", $"up to {badgeLimit} · click on/off"));
             var cpanel = picture.panel; var cbody = picture.body;
@@ -316,7 +317,7 @@ namespace IxveVia
 
         // the readable name of a form badge
         private static string FormName(string kind) =>
-            CardStyles.FormBadges.FirstOrDefault(x => x.kind == kind) is var b && b.kind is not null ? Loc.T(b.de, b.en) : kind;
+            CardStyles.FormBadges.FirstOrDefault(x => x.Id == kind) is var b && b.Id is not null ? Loc.T(b.De, b.En) : kind;
 
         // paper and pattern of the card, as far as they are free
         private static void FreeLook(PageMemory.CardPref pref, string tone, VisualElement left)

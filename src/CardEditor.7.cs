@@ -133,7 +133,7 @@ namespace IxveVia
                 // _ruleTier is expected in the range 1 to 4. It selects which tier the symbol grid
                 // below edits.
                 if (t == _ruleTier) cell.AddToClassList("jm-ed__tiers-sym--on");
-                cell.Add(CoinView(CardRules.Icon(_ruleKey, t, standardIcon), t, size: 0, numbered: true, map: "card"));
+                cell.Add(CoinView(CardRules.Icon(_ruleKey, t, standardIcon), t, plaque: 0, big: true, rimId: "card"));
                 cell.tooltip = Loc.T("Symbol dieser Stufe wählen (unten)", "Pick this tier's symbol (below)");
                 Hover.OnClick(cell, () => { _ruleTier = tt; Redraw(); });
                 syms.Add(cell);
@@ -306,7 +306,7 @@ namespace IxveVia
             var k = Row("jm-ed__kind");
             // The selected kind is highlighted in the list.
             if (key == _ruleKey) k.AddToClassList("jm-ed__kind--on");
-            k.Add(CoinView(icon, 3, numbered: false, map: "card"));
+            k.Add(CoinView(icon, 3, plaque: 0, big: false, rimId: "card"));
             k.Add(Text(name, "jm-ed__kind-name"));
             k.Add(Text(steps, "jm-ed__kind-steps"));
             var ex = Career.Explain(key, Plugin.German);

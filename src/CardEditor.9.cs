@@ -42,7 +42,7 @@ namespace IxveVia
             // Read before Edit, because after DropHandPicks this card never has hand picks and the
             // note would always say it already followed the rules.
             bool had = PageMemory.HasHandPicks(PageMemory.CardPrefOf(_keys));
-            Edit(PageMemory.DropHandPicks, immediately: true);
+            Edit(PageMemory.DropHandPicks, redraw: true);
             _note = had
                 ? Loc.T("Regeln angewendet: Münzen, Abzeichen und Foils wieder nach den Regeln. Design, Position und Texte bleiben.",
                         "Rules applied: coins, badges and foils follow the rules again. Design, position and texts stay.")
@@ -81,7 +81,7 @@ namespace IxveVia
             // the rules would earn it. CheatFoils is emptied only when the card already has a
             // list, so cards without one get none.
             Edit(p => { p.FoilsOff = CardParts.FoilKinds.ToList(); p.FoilsPicked = null; p.FoilsOn = new List<string>();
-                        if (p.CheatFoils != null) p.CheatFoils = new List<string>(); }, immediately: true);
+                        if (p.CheatFoils != null) p.CheatFoils = new List<string>(); }, redraw: true);
             _note = Loc.T("Diese Karte zeigt keine Foils mehr.", "This card shows no foils any more.");
             Plugin.Logger.LogInfo("Card editor: all foils taken off this card.");
             Redraw();
@@ -133,7 +133,7 @@ namespace IxveVia
                 var keepRow = Row("jm-ed__chips");
                 var keepChip = Chip((keep ? "✓ " : "") + Loc.T("Bei „Alle Karten“ auslassen", "Skip on “Every card”"), keep, () =>
                 {
-                    Edit(p => p.RulesKept = !keep, immediately: true);
+                    Edit(p => p.RulesKept = !keep, redraw: true);
                     _note = !keep
                         ? Loc.T("Markiert: „Regeln anwenden – Alle Karten“ lässt diese Karte aus.",
                                 "Marked: “Apply the rules – Every card” skips this card.")
@@ -324,7 +324,7 @@ namespace IxveVia
             box.style.width = w; box.style.height = h;
             box.style.backgroundColor = new Color(Half, 0.15f, 0.13f);
             box.style.borderTopWidth = box.style.borderBottomWidth = box.style.borderLeftWidth = box.style.borderRightWidth = 2;
-            box.style.borderTopColor = box.style.borderBottomColor = box.style.borderLeftColor = box.style.borderRightColor = sword.c1;
+            box.style.borderTopColor = box.style.borderBottomColor = box.style.borderLeftColor = box.style.borderRightColor = sword.Face;
             bool round = photo == "round" || photo == "arch";   // der Torbogen ist nur oben rund
             // An arch gets a top radius of w/2 = 19 and a bottom radius of 3. A round photo gets
             // 20 on all corners.
@@ -336,7 +336,7 @@ namespace IxveVia
                 // Ring and medal replace the 2 px border with a thicker one in the third metal
                 // colour.
                 box.style.borderTopWidth = box.style.borderBottomWidth = box.style.borderLeftWidth = box.style.borderRightWidth = 5;
-                box.style.borderTopColor = box.style.borderBottomColor = box.style.borderLeftColor = box.style.borderRightColor = sword.c3;
+                box.style.borderTopColor = box.style.borderBottomColor = box.style.borderLeftColor = box.style.borderRightColor = sword.Extra;
             }
             if (deco == "medal")
             {
@@ -349,7 +349,7 @@ namespace IxveVia
                 mark.style.borderTopLeftRadius = mark.style.borderTopRightRadius = mark.style.borderBottomLeftRadius = mark.style.borderBottomRightRadius = 7;
                 mark.style.backgroundColor = new Color(0.95f, 0.92f, 0.86f);
                 mark.style.borderTopWidth = mark.style.borderBottomWidth = mark.style.borderLeftWidth = mark.style.borderRightWidth = 1.5f;
-                mark.style.borderTopColor = mark.style.borderBottomColor = mark.style.borderLeftColor = mark.style.borderRightColor = sword.c1;
+                mark.style.borderTopColor = mark.style.borderBottomColor = mark.style.borderLeftColor = mark.style.borderRightColor = sword.Face;
                 box.Add(mark);
             }
             pv.Add(box);

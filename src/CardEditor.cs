@@ -40,7 +40,7 @@ internal static partial class CardEditor
     private static bool _showHidden;
     private static int _hiddenOnPage;
     private static string _inkTarget;
-    private static HashSet<string> _folded = new();
+    private static HashSet<string> _folded;
     private const string TitleRule = "t:*";
 
     /// <summary>The club whose card list the editor is shown for: the archive's club while opened from the

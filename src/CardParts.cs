@@ -24,6 +24,9 @@ internal static class CardParts
     /// The live list of foil ids.
     public static string[] FoilKinds => CardStyles.FoilIds;
 
+    /// A foil cropped to the bottom band rather than drawn over the whole card.
+    public static bool IsPartial(string foil) => !CardFoils.IsWhole(foil);
+
     /// The foils a card shows: the forced ones always, the rest from the picks (or the cheat's)
     /// cut to the foils' limit.
     public static List<string> ShownFoils(IEnumerable<string> foils, PageMemory.CardPref? pref)

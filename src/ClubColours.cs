@@ -26,7 +26,7 @@ internal static class ClubColours
     static bool _paperBarLogged;
 
     static readonly string[] Names = ["Nation", "Club", "PlayerGradient", "PlayerNationGradient",
-        "CompGradient", "ClubGradient", "NationGradient", "ContinentGradien", "NationalTeamGradient",
+        "CompGradient", "ClubGradient", "NationGradient", "ContinentGradient", "NationalTeamGradient",
         "PlayerReportHeaderGradient", "ClubReportHeaderGradient", "NonPlayerReportHeaderGradient"];
     // The match screens' own backgrounds stay untouched: they show the match as it is played.
     static readonly HashSet<string> MatchScreens = new(){"OverviewPrototype", "TeamLineupPanel",
@@ -43,6 +43,44 @@ internal static class ClubColours
     }
     public static bool InMatch { get; private set; }
     public static bool InOverview { get; private set; }
+
+    // The slow pass, also with the plugin switched off. A match gets FM's backgrounds back and
+    // keeps them until it is over; outside a match the named bars and headers go anthracite with
+    // the club colour as a line at the bottom, and every other large club gradient is muted.
+    public static void Tick()
+    {
+        bool was = InMatch;
+        MatchPanels();
+        if (InMatch) { GiveBack(); return; }
+        if (was) { TakeBackPaper(); Restored = false; }
+        var seen = new HashSet<nint>();
+        foreach (var root in Panels.Roots()) { Bars(root, seen); Damp(root, seen); }
+    }
+
+    // The gradients named in Names. The client's pair and the accent taken from it are recorded
+    // before the anthracite goes on; one already in our colours is left alone.
+    static void Bars(VisualElement root, HashSet<nint> seen)
+    {
+        var list = root.Query(null, "sigradient").Build().ToList();
+        for (int i = 0; i < list.Count; i++)
+        {
+            var g = list[i].TryCast<SIGradient>();
+            if (g == null || Array.IndexOf(Names, g.name) < 0 || !seen.Add(g.Pointer)) continue;
+            Color s = g.m_startColour, e = g.m_endColour;
+            bool head = g.name.EndsWith("ReportHeaderGradient", StringComparison.Ordinal);
+            Color toS = head ? HeaderStart : BarStart, toE = head ? HeaderEnd : BarEnd;
+            if ((s.a < 0.02f && e.a < 0.02f) || (Same(s, toS) && Same(e, toE))) continue;
+            Pairs[g.Pointer] = (Opaque(s), Opaque(e));
+            var accent = Accent[g.Pointer] = AccentFrom(s, e);
+            g.ApplyColours(toS, toE);
+            g.style.borderBottomWidth = 3;
+            g.style.borderBottomColor = accent;
+            Handled.Add(g.Pointer);
+            Contrast(BarOf(g), 0, false);
+            if (DampLogged.Add(g.name))
+                Plugin.Logger.LogInfo($"Club colour: SIGradient #{g.name} (in #{ParentName(g)}) #{ColorUtility.ToHtmlStringRGBA(s)}/#{ColorUtility.ToHtmlStringRGBA(e)} → anthracite, line #{ColorUtility.ToHtmlStringRGB(accent)}.");
+        }
+    }
 
     static void MatchPanels()
     {
@@ -189,7 +227,7 @@ internal static class ClubColours
 
     static void GiveBack()
     {
-        // Runs at most once; Restored is set only here.
+        // Runs once a match; Tick clears Restored when the match is over.
         if (Restored) return;
         Restored = true;
         int back = 0;

@@ -13,7 +13,7 @@ using UnityEngine.UIElements;
 namespace IxveVia;
 
 // hero 'Club Overview': a trimmed reimagining of the club screen.
-internal static class ClubOverview
+internal static partial class ClubOverview
 {
     // own state. hidden primaries stash their old display
     static readonly Dictionary<nint, (VisualElement e, StyleFloat old)> Hidden = new();
@@ -359,8 +359,8 @@ internal static class ClubOverview
         public bool Pinned; public Translate Ours;
 
     }
-    static readonly List<(VisualElement, StyleLength)> Grown = new();   // desired inline sizes
-    static readonly List<(VisualElement, StyleTranslate, StyleScale, StyleTransformOrigin, float)> Pending = new();
+    static readonly List<(VisualElement List, StyleLength Old)> Grown = new();   // desired inline sizes
+    static readonly List<(VisualElement Target, StyleTranslate Old, StyleScale OldScale, StyleTransformOrigin OldOrigin, float At)> Pending = new();
 
     sealed class Way { public string? Name; public VisualElement? Host; public Career.ListSet Lists = default!; public bool Outer; }
     // --- the career-list quicklook -----------------------------------------
@@ -370,7 +370,7 @@ internal static class ClubOverview
 
     static readonly Dictionary<string, (int, List<string>)> QuickLooks = new();
     static readonly Dictionary<string, CareerJob> CareerJobs = new();
-    static readonly Dictionary<string, (string, int, List<string>, int)> FullLooks = new();
+    static readonly Dictionary<string, (string Sig, int Tier, List<string> Foils, int Apps)> FullLooks = new();
     static readonly HashSet<string> CareerFailed = new();
     static readonly Dictionary<string, string> ArchiveSigs = new();
     // staff jobs in display order, English and German names

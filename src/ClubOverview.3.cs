@@ -415,7 +415,7 @@ namespace IxveVia
         {
             // Without an id there is no lookup at all, not even the card parts' art.
             if (t.Id <= 0) return null;
-            return GraphicsIndex.Picture($"comp/{t.Id}/trophy", $"comp/trophy/{(t.Trophy > 0 ? t.Trophy : StandIn(t))}", "comp/trophy/0")
+            return GraphicsIndex.Picture(new[] { $"comp/{t.Id}/trophy", $"comp/trophy/{(t.Trophy > 0 ? t.Trophy : StandIn(t))}", "comp/trophy/0" })
                 ?? CardParts.Trophy(t.Id, null, CardParts.LookFor("original"));
         }
 

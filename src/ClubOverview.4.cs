@@ -357,7 +357,7 @@ internal static partial class ClubOverview
         var x = 14;
         foreach (var (which, label) in new[] { ("home", de ? "Heim" : "Home"), ("away", de ? "Auswärts" : "Away"), ("third", de ? "Drittes" : "Third") })
         {
-            var tex = GraphicsIndex.Picture("kit/" + d.Id + "/" + which);
+            var tex = GraphicsIndex.Picture(new[] { "kit/" + d.Id + "/" + which });
             if (tex == null) continue;
             var pic = El(c, x, 40, 70, 70); pic.style.backgroundImage = new StyleBackground(tex); Mode(pic, ScaleMode.ScaleToFit);
             T(c, label, x, 112, 12, Mu, "r", 70, TextAnchor.UpperCenter);

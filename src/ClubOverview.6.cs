@@ -125,7 +125,7 @@ namespace IxveVia
                 {
                     if (pick[si] != null) continue;
                     // Players without an appearance are never picked.
-                    var best = squad.Where(p => !used.Contains(p.Index) && p.Apps > 0 && Fit(p.Pos, F4231[si].key) >= need)
+                    var best = squad.Where(p => !used.Contains(p.Index) && p.Apps > 0 && Fit(p.Pos, F4231[si].pos) >= need)
                                     .OrderByDescending(p => p.Apps).ThenByDescending(p => p.Rating).FirstOrDefault();
                     // Marking by Index keeps a player from filling two slots.
                     if (best != null) { pick[si] = best; used.Add(best.Index); }
@@ -306,7 +306,7 @@ namespace IxveVia
 
         // the popups FM attached to the cells, each with the name beside it; the result
         // is kept for 1.5 seconds
-        static List<(VisualElement e, string t)> FmSpots()
+        static List<(VisualElement Spot, string Name)> FmSpots()
         {
             // Within 1.5 seconds the last result is handed back unchanged.
             if (_fmSpots != null && Time.unscaledTime - _fmSpotsAt < 1.5f) return _fmSpots;

@@ -318,6 +318,30 @@ internal static partial class ClubOverview
 
     private static void AddSpot(VisualElement card, string name, int id, int idx, Func<TypedValue> person)
     {
+        // Without a squad row or a person there is nothing for FM to show.
+        if (card == null || _layer == null || (idx < 0 && person == null)) return;
+        // The spot is FM's scope for the row or person; PreviewTick keeps it on the card.
+        var spot = Bind.Remap("jmnone", "game");
+        spot.name = "jm-co-spot";
+        spot.style.position = Position.Absolute;
+        _layer.Add(spot);
+        Bind.Now(spot);
+        Previews.Add(new PreviewSpot { Card = card, Spot = spot, Name = name ?? "", Id = id, Index = idx, Person = person, Since = Time.unscaledTime });
+    }
+
+    // FM's bound cell is scaled from its top left onto the spot and all but hidden, so FM's own
+    // hover over it lies on the card while the card shows. Waits until both are laid out.
+    private static void Lay(PreviewSpot v)
+    {
+        var la = v.Tpl?.layout ?? default;
+        var sl = v.Spot.layout;
+        if (v.Tpl?.panel == null || float.IsNaN(la.width) || la.width < 1f || la.height < 1f
+            || float.IsNaN(sl.width) || sl.width < 1f || sl.height < 1f) return;
+        v.Tpl.style.transformOrigin = new StyleTransformOrigin(new TransformOrigin(new Length(0f), new Length(0f), 0f));
+        v.Tpl.style.scale = new StyleScale(new Scale(new Vector3(sl.width / la.width, sl.height / la.height, 1f)));
+        v.Tpl.style.opacity = 0.01f;
+        v.Laid = true;
+        Once("laid", "Club page: FM's cell laid over the card (first: " + v.Name + ").");
     }
 
     private static void PreviewBind(PreviewSpot v)

@@ -37,7 +37,7 @@ namespace IxveVia
 				// Three cards per row. Card 4 sits at column 1, row 1, which is x 143, y 160.
 				int col = n % 3, row = n / 3;
 				VisualElement bar;
-				var card = CardShell(grid, col * 143, 2 + row * 158, 0.6f, tier, new List<string>(), out bar, content: true);
+				var card = CardShell(grid, col * 143, 2 + row * 158, 0.6f, tier, new List<string>(), out bar, quiet: true);
 
 				var well = new VisualElement { pickingMode = PickingMode.Ignore };
 				well.style.height = 156; well.style.alignItems = Align.Center;
@@ -202,10 +202,10 @@ namespace IxveVia
 		private static bool StaffFmSpot(string name)
 		{
 			if (_staffTable?.panel == null) return false;
-			var spots = FmSpots().Where(x => x.Row.panel != null && Inside(x.Row, _staffTable)).ToList();
-			if (spots.Count > 0) Once("stafftablespots", $"Club page: FM staff table has {spots.Count} popup spots ({string.Join(", ", spots.Take(6).Select(x => x.Label))}).");
+			var spots = FmSpots().Where(x => x.Spot.panel != null && Inside(x.Spot, _staffTable)).ToList();
+			if (spots.Count > 0) Once("stafftablespots", $"Club page: FM staff table has {spots.Count} popup spots ({string.Join(", ", spots.Take(6).Select(x => x.Name))}).");
 			else if (UnityEngine.Time.unscaledTime - _staffTableAt > 4 && Logged.Add("stafftablenospots")) { Plugin.Logger.LogInfo($"Club page: FM staff table without popup spots after 4 s ({StaffBlockRows(_staffTable)} rows, {_staffTable.layout.width:0}×{_staffTable.layout.height:0}) – staff with own popup."); try { TreeDump.WriteSubtree(_staffTable, "stafftable"); } catch (Exception) { } }
-			return spots.Any(x => SameName(name, x.Label));
+			return spots.Any(x => SameName(name, x.Name));
 		}
 
 		/// <summary>Probes for one row's facts, created and bound once.</summary>
@@ -266,7 +266,8 @@ namespace IxveVia
 			StaffRows.Clear(); StaffClose(); StaffInfos.Clear();
 		}
 
-		private static void StaffPopups()
+		/// <summary>Every frame from the ticker, beside the player popup: the popup of the staff row under the pointer.</summary>
+		internal static void StaffPopups()
 		{
 			if (_layer == null || _canvas == null) return;
 			StaffTableTick();

@@ -26,67 +26,22 @@ namespace IxveVia
         private static VisualElement _layer;
         private static VisualElement _canvas;
         private static VisualElement _host;
-        /// <summary>
-        /// Maps native pointer to element and its opacity before hiding, for RemoveAll to restore.
-        /// </summary>
-        private static readonly Dictionary<nint, (VisualElement, StyleFloat)> Hidden = new Dictionary<nint, (VisualElement, StyleFloat)>();
         private static float _next;
-        private static string _key;
-        private static string _club;
-        /// <summary>
-        /// Keys already logged. Once and error logging add to it and never remove.
-        /// </summary>
-        private static readonly HashSet<string> Logged = new HashSet<string>();
-        private static readonly Dictionary<string, VisualElement> Probes = new Dictionary<string, VisualElement>();
-        private static readonly Dictionary<string, VisualElement> ListProbes = new Dictionary<string, VisualElement>();
-        private static readonly Dictionary<string, (int, float)> Retries = new Dictionary<string, (int, float)>();
-        private static readonly string[] Single;
-        private static readonly BindList.Feed Honours;
-        private static readonly BindList.Feed Squad;
-        private static readonly BindList.Feed Staff;
-        private static readonly BindList.Feed Fixtures;
-        private static readonly BindList.Feed Table;
-        private static readonly BindList.Feed TransIn;
-        private static readonly BindList.Feed TransOut;
-        private static readonly BindList.Feed[] Feeds;
         private static VisualElement _head;
         private static float _nextCheck;
         private static int _checkLogs;
         private static int _deadLogs;
         private static VisualElement _safe;
-        private static readonly Color Gold;
-        private static readonly Color Tx;
-        private static readonly Color Mu;
-        private static readonly Color Dim;
-        private static readonly Color BoxBg;
-        private static readonly Color Solid;
-        private static readonly Color HeadBg;
-        private static readonly Color Cream;
-        private static readonly Color Box2;
-        private static readonly Color Win;
-        private static readonly Color Even;
-        private static readonly Color Loss;
-        private static readonly string[] FirstTeam;
-        private static readonly string[] Schedule;
         private static VisualElement _rowCell;
-        private static readonly System.Text.RegularExpressions.Regex NationsComp;
-        private static readonly System.Text.RegularExpressions.Regex CupComp;
         private static bool _editing;
         private static VisualElement _edWin;
-        private static readonly Dictionary<string, Texture2D> Grads = new Dictionary<string, Texture2D>();
-        private static readonly string[] GamePaths;
         private static bool _mine;
-        private static readonly (string, float, float)[] F4231;
-        private static readonly Dictionary<int, float> ElevenSince = new Dictionary<int, float>();
-        private static readonly List<PreviewSpot> Previews = new List<PreviewSpot>();
         private const string PersonCell = "PersonNameCell14px";
         private const bool FmPopupCells = false;
         private const bool PressResultCell = false;
-        private static readonly List<(VisualElement, string, int)> Elevens = new List<(VisualElement, string, int)>();
         private static List<(VisualElement, string)> _fmSpots;
         private static float _fmSpotsAt;
         private static Open _open;
-        private static readonly HashSet<int> FaceTried = new HashSet<int>();
         private static int _faceLogs;
         private static int _popLogs;
         private static float _lastOverAt;
@@ -94,44 +49,25 @@ namespace IxveVia
         private static bool _popupOff;
         private static VisualElement _restCard;
         private static float _restSince;
-        private const float RestBeforeOpen = 0.18f;
-        private static readonly List<(VisualElement, StyleLength)> Grown = new List<(VisualElement, StyleLength)>();
         private const float GrowTo = 2400f;
         private static int _pinLogs;
         private const float SpotBackAfter = 0.8f;
-        private static readonly List<(VisualElement, StyleTranslate, StyleScale, StyleTransformOrigin, float)> Pending = new List<(VisualElement, StyleTranslate, StyleScale, StyleTransformOrigin, float)>();
-        private static readonly Dictionary<string, (int, List<string>)> QuickLooks = new Dictionary<string, (int, List<string>)>();
-        private static readonly Dictionary<string, CareerJob> CareerJobs = new Dictionary<string, CareerJob>();
-        private static readonly Dictionary<string, (string, int, List<string>, int)> FullLooks = new Dictionary<string, (string, int, List<string>, int)>();
-        private static readonly HashSet<string> CareerFailed = new HashSet<string>();
         private const int MaxJobs = 3;
         private static string _stoneJob;
         private static int _jobTag;
         private static float _archiveAt;
-        private static readonly Dictionary<string, string> ArchiveSigs = new Dictionary<string, string>();
-        private static readonly string[][] JobOrder;
-        private static readonly List<StaffRow> StaffRows = new List<StaffRow>();
-        private static readonly Dictionary<int, StaffInfo> StaffInfos = new Dictionary<int, StaffInfo>();
         private static StaffRow _staffOn;
-        private static string _staffKey;
         private static float _staffNextLoad;
         private static VisualElement _staffPop;
         private static VisualElement _staffHead;
         private static BindingRemapperBox _staffBox;
-        private static readonly (int, string, string, string[])[] StaffAttrs;
-        private static readonly string[] StaffGroupDe;
-        private static readonly string[] StaffGroupEn;
-        private static readonly string[] StaffDiag;
         private static int _staffDiagLogs;
         private const string StaffBlockTpl = "NonPlayerAttributesBlock_Tooltip";
         private const float StaffBoxW = 900f;
         private static bool? _staffBlockOff;
         private static bool _logHooked;
-        private static float _staffBlockAt;
-        private static readonly (string, string, string)[] StaffFacts;
         private const string StaffTableTpl = "StaffAllMembersTableBlock";
         private static VisualElement _staffTable;
-        private static float _staffTableAt;
         private static bool? _staffTableOff;
 
         public static IEnumerable<VisualElement> HoverRoots
@@ -190,6 +126,75 @@ namespace IxveVia
             // An error is logged once per distinct message. Frame runs again on its next tick.
             try { Draw(root, area, block); }
             catch (Exception e) { if (Logged.Add("err" + e.Message)) Plugin.Logger.LogWarning("Club page: " + e); }
+        }
+
+        private static void Draw(VisualElement root, VisualElement area, VisualElement block)
+        {
+            // A new frame (or one FM built anew) gets a fresh layer and host; the old ones go first.
+            if (_layer == null || _layer.panel == null || !Same(_layer.hierarchy.parent, root))
+            {
+                RemoveAll();
+                // The host holds the probes and the list box inside FM's frame, so they bind to the
+                // club FM shows. It maps "club" to "Club", so the lists' and the probes' paths meet.
+                _host = Bind.Remap("club", "Club", Bind.Club);
+                _host.name = HostName;
+                _host.style.position = Position.Absolute;
+                _host.style.width = 0f; _host.style.height = 0f;
+                foreach (var p in Single) _host.Add(Probes[p] = Bind.Probe(p));
+                _host.Add(BindList.Build(false));
+                root.hierarchy.Add(_host);
+                Bind.Now(_host);
+                // The layer covers the frame; its first child is the canvas, drawn at DW×DH and
+                // scaled below.
+                _layer = new VisualElement { name = LayerName, pickingMode = PickingMode.Ignore };
+                _layer.style.position = Position.Absolute;
+                _layer.style.left = 0; _layer.style.top = 0; _layer.style.right = 0; _layer.style.bottom = 0;
+                _canvas = El(_layer, 0, 0, DW, DH);
+                _canvas.style.transformOrigin = new StyleTransformOrigin(new TransformOrigin(new Length(0f), new Length(0f), 0f));
+                root.hierarchy.Add(_layer);
+                Once("layer", "Club page: own page laid over FM's club screen.");
+            }
+            _safe = area;
+            // FM's head: the part of the frame beside the safe area that carries the club's gradient.
+            for (int i = 0; _head == null && i < root.hierarchy.childCount; i++)
+            {
+                var k = root.hierarchy[i];
+                if (!Same(k, area) && !Same(k, _layer) && !Same(k, _host) && ClubColours.GradientUnder(k) != null) _head = k;
+            }
+            var lay = root.layout;
+            float s = Math.Min(lay.width / DW, lay.height / DH);
+            if (s > 0f && Math.Abs(_canvas.style.scale.value.value.x - s) > 0.001f)
+                _canvas.style.scale = new StyleScale(new Scale(new Vector3(s, s, 1f)));
+
+            // A new club binds its lists afresh.
+            _club = V("Club.UniqueId");
+            foreach (var f in Feeds) BindList.Pump(_host, f, _club);
+            var d = Read();
+            if (d != null)
+            {
+                var key = d.Key();
+                if (key != _key)
+                {
+                    // The key is taken before building, so a build that throws waits for new data.
+                    _key = key;
+                    Build(d);
+                    ClubRenderCheck.AfterDraw(_layer);
+                    Once("drawn" + d.Id, $"Club page {d.Name}: drawn – {d.Squad.Count} players, {d.Staff.Count} staff, {d.Fixtures.Count} fixtures, {d.Table.Count} table rows, {d.Titles.Count} titles.");
+                }
+                // The archive keeps your own squad only.
+                if (_mine) ArchiveSquad(d);
+            }
+            // FM's page goes only once ours stands.
+            if (_canvas.childCount > 0)
+            {
+                Hide(block);
+                if (_head != null && _head.style.visibility.value != Visibility.Hidden) _head.style.visibility = Visibility.Hidden;
+            }
+            CheckPictures();
+            PreviewTick();
+            CareerTick();
+            PendingBack(false);
+            ClubRenderCheck.Tick(_layer);
         }
 
         public static void RemoveAll()

@@ -17,7 +17,7 @@ internal sealed class CardData {
     public bool Keeper;
     public Texture Crest;
     public string LoyalClub = "";
-    public List<(string Name,int Apps,bool Gone)> Clubs = [];
+    public List<(string Name,int Id,bool Mine)> Clubs = [];
     /// <summary>
     /// SortedDictionary keeps keys in ascending order, so year rows come out in key order without a
     /// separate sort.

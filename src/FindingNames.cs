@@ -8,6 +8,7 @@ using SI.Core;
 using SI.UI;
 using UnityEngine;
 using UnityEngine.UIElements;
+using Image = UnityEngine.UIElements.Image;
 
 namespace IxveVia;
 

@@ -249,6 +249,55 @@ internal static class FitnessMail
             Plugin.Logger.LogInfo($"Fitness test mail: layer needs {(int)_need} px – FM's block min-height {(int)set} (tile {(int)th}).");
     }
 
+    // The pass from the message hub: finds the returning-players post of the open message, lays
+    // the layer over it with FM's table faded out, rebuilds the cards when the rows or notes
+    // change, grows FM's block to fit and keeps the name targets registered with MailPopups.
+    public static void Frame()
+    {
+        var tile = TrainingMail.Tiles().Find(Is);
+        if (tile == null)
+        {
+            if (_layer != null) RemoveAll();
+            return;
+        }
+
+        if (_tile == null || _tile.Pointer != tile.Pointer || _layer == null || _layer.panel == null)
+        {
+            RemoveAll();
+            _tile = tile;
+            _post = Tree.ByClass(tile, "medical-recently-returned-post-state");
+            _table = Tree.ByName(tile, "table");
+            _layer = new VisualElement { name = LayerName, pickingMode = PickingMode.Ignore };
+            _layer.style.position = Position.Absolute;
+            _layer.style.left = 0f;
+            _layer.style.top = 0f;
+            _layer.style.right = 0f;
+            _post.Add(_layer);
+            // FM's table keeps its layout, so its rows can still be read, but is not seen.
+            _hidden = _table;
+            _table.style.opacity = 0f;
+        }
+
+        GrowTable(_table);
+        var rows = ReadRows(_table);
+        // The post's own texts outside the table: the first is the subtitle, the next four the
+        // titles and bodies of the notes at the foot.
+        var notes = Texts(_post).Where(t => !Under(t, _table) && t.resolvedStyle.display != DisplayStyle.None)
+            .Select(Txt).Where(t => t.Length > 0).ToList();
+        string N(int i) => i < notes.Count ? notes[i] : "";
+        var w = _post.layout.width;
+        if (float.IsNaN(w) || w < 100f) return;
+        var key = (int)w + "|" + string.Join(";", rows.Select(r => r.Name + r.Verdict + r.Test + r.Sharp + r.Cond + r.Mins)) + "|" + string.Join(";", notes);
+        if (key != _key)
+        {
+            _key = key;
+            Build(w, rows, N(0), N(1), N(2), N(3), N(4));
+        }
+
+        Grow(tile, _post);
+        foreach (var tg in Targets) if (!MailPopups.Targets.Contains(tg)) MailPopups.Targets.Add(tg);
+    }
+
     private static void Build(float w, List<Row> rows, string subtitle, string t1, string b1, string t2, string b2)
     {
         // Rebuilding drops the old cards and takes their link targets back out of

@@ -112,8 +112,13 @@ internal static partial class FmNav
     /// <summary>The screen on which the link was invoked.</summary>
     private static string _invokedFrom;
 
+    /// <summary>Opens a match through its link; without one, or when FM does not react, through
+    /// its row (by opponent and score).</summary>
+    public static void OpenLink(string what, VisualElement link, string opp, string score) =>
+        OpenLink(what, link, () => OpenMatchRow(what, opp, score));
+
     /// <summary>Invokes FM's own page entry through its link.</summary>
-    public static void OpenLink(string what, VisualElement link, Action fallback,
+    public static void OpenLink(string what, VisualElement link, Action fallback = null,
         string[] thenTab = null, string[] thenItems = null)
     {
         // A link that is missing or not in a panel goes straight to the fallback, and no job is
@@ -483,6 +488,33 @@ internal static partial class FmNav
     public static bool OpenRow(string what, params string[] words)
     {
         return OpenRowWhere(what, null, words);
+    }
+
+    /// <summary>Clicks the first shown FM table row (not one of ours) whose texts hold every word
+    /// and pass the test: on its score when it shows one (a result opens its match), else on the
+    /// text with the first word. RowCheck then waits for FM to react.</summary>
+    public static bool OpenRowWhere(string what, Func<IEnumerable<string>, bool> rowTest, params string[] words)
+    {
+        foreach (var doc in Panels.Roots())
+            foreach (var row in doc.Query(null, "streamed-table__row").Build().ToList())
+            {
+                if (!Shown.Visible(row) || Ours(row)) continue;
+                var texts = Tree.Texts(row).Select(t => (Bind.Plain(t) ?? "").Trim()).ToList();
+                if (!words.All(w => texts.Any(t => t.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0))
+                    || (rowTest != null && !rowTest(texts))) continue;
+                bool Holds(VisualElement x, Func<string, bool> p) =>
+                    x.TryCast<TextElement>() != null && Shown.Visible(x) && p((Bind.Plain(Tree.Text(x)) ?? "").Trim());
+                var on = Tree.Find(row, x => Holds(x, IsScore))
+                    ?? (words.Length > 0 ? Tree.Find(row, x => Holds(x, t => t.IndexOf(words[0], StringComparison.OrdinalIgnoreCase) >= 0)) : null)
+                    ?? row;
+                var before = MouseBack.ScreenKey();
+                ClickAt(on, TextPoint(on, false));
+                _rowCheck = (what, on, before, Time.unscaledTime, 0);
+                if (RowsLogged.Add(what + "|" + string.Join("|", texts)))
+                    Plugin.Logger.LogInfo($"Navigation {what}: FM's row '{string.Join(" · ", texts.Where(t => t.Length > 0))}' clicked on '{Bind.Plain(Tree.Text(on))}'.");
+                return true;
+            }
+        return false;
     }
 
     /// <summary>Opens the match row by its score (either way round) and

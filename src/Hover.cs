@@ -242,6 +242,90 @@ internal static class Hover
         return true;
     }
 
+    /// <summary>
+    /// Once a frame with the roots of our own controls: a left press runs <see cref="Click"/>, and
+    /// the tooltip of the element the pointer rests on is shown beside it, unless FM covers it.
+    /// </summary>
+    public static void Frame(IEnumerable<VisualElement> roots)
+    {
+        Roots.Clear();
+        foreach (var r in roots) if (r != null && r.panel != null) Roots.Add(r);
+        if (MouseInput.LeftPressed()) Click();
+        var now = Time.unscaledTime;
+        // The tree walk runs twenty times a second, not every frame.
+        if (now < _nextScan) return;
+        _nextScan = now + 0.05f;
+        VisualElement over = null;
+        var p = default(Vector2);
+        foreach (var r in Roots)
+            if (MouseInput.InPanel(r, out p) && (over = Deepest(r, p, 0)) != null) break;
+        if (over == null || Covered(over, p))
+        {
+            if (_shown) _lastShown = now;
+            _over = null;
+            HideTip();
+            return;
+        }
+        if (_over == null || _over.Pointer != over.Pointer) { _over = over; _overSince = now; }
+        // A rest of 0.4 s brings the tooltip up; while one shows, or within a second after, 0.05 s.
+        if (now - _overSince < (_shown || now - _lastShown < 1f ? 0.05f : 0.4f)) return;
+        ShowTip(over, p);
+    }
+
+    /// <summary>Shows the element's tooltip in FM's font, on top of its panel, placed once per element and text.</summary>
+    private static void ShowTip(VisualElement e, Vector2 p)
+    {
+        var root = e.panel.visualTree;
+        if (_tip == null)
+        {
+            _tip = new Label { name = "jm-tip", pickingMode = PickingMode.Ignore };
+            _tip.AddToClassList("jm-tip");
+            var s = _tip.style;
+            s.position = Position.Absolute;
+            s.maxWidth = 420f;
+            s.whiteSpace = WhiteSpace.Normal;
+            s.fontSize = 14f;
+            s.color = new Color(0.92f, 0.9f, 0.85f, 1f);
+            s.backgroundColor = new Color(0.11f, 0.102f, 0.094f, 0.96f);
+            s.paddingLeft = s.paddingRight = 8f;
+            s.paddingTop = s.paddingBottom = 5f;
+            s.borderTopLeftRadius = s.borderTopRightRadius = s.borderBottomLeftRadius = s.borderBottomRightRadius = 4f;
+        }
+        if (_tip.panel != e.panel)
+        {
+            root.Add(_tip);
+            _placedFor = null;
+            _fontFrom = 0;
+        }
+        // The font is taken from the first of FM's texts in the panel, once per panel and label.
+        if (_fontFrom != root.Pointer)
+        {
+            _fontFrom = root.Pointer;
+            var fm = Tree.Find(root, x => x.TryCast<TextElement>() != null && !(x.name ?? "").StartsWith("jm-", StringComparison.Ordinal));
+            if (fm != null)
+            {
+                _tip.style.unityFontDefinition = fm.resolvedStyle.unityFontDefinition;
+                _tip.style.unityFont = fm.resolvedStyle.unityFont;
+            }
+        }
+        _tip.text = e.tooltip;
+        _tip.style.display = DisplayStyle.Flex;
+        _tip.BringToFront();
+        _shown = true;
+        var key = e.Pointer + "|" + e.tooltip;
+        if (_placedFor == key) return;
+        _placedFor = key;
+        // Below right of the pointer; flipped above it, or moved left, where the panel ends.
+        var size = _tip.MeasureTextSize(e.tooltip, 404f, VisualElement.MeasureMode.AtMost, 0f, VisualElement.MeasureMode.Undefined) + new Vector2(16f, 10f);
+        var w = root.worldBound;
+        var x = p.x + 14f;
+        var y = p.y + 20f;
+        if (x + size.x > w.xMax) x = Math.Max(w.x, w.xMax - size.x - 4f);
+        if (y + size.y > w.yMax) y = Math.Max(w.y, p.y - size.y - 8f);
+        _tip.style.left = x;
+        _tip.style.top = y;
+    }
+
     /// <summary>Takes the tooltip down.</summary>
     private static void HideTip()
     {

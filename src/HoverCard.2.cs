@@ -59,7 +59,7 @@ internal static partial class HoverCard
         host.style.position = Position.Absolute;
         host.style.width = 0; host.style.height = 0; host.style.overflow = Overflow.Hidden;
         host.style.visibility = Visibility.Hidden;
-        host.Add(BindList.Build(show: true));
+        host.Add(BindList.Build(career: true));
         parent.Add(host);
         Bind.Now(host);
         _job = new ListJob { Host = host, Lists = new Career.ListSet("player", "") { Honours = false }, Who = who,
@@ -161,7 +161,7 @@ internal static partial class HoverCard
             host.style.position = Position.Absolute;
             host.style.width = 0; host.style.height = 0; host.style.overflow = Overflow.Hidden;
             host.style.visibility = Visibility.Hidden;
-            host.Add(BindList.Build(show: false));
+            host.Add(BindList.Build(career: false));
             parent.Add(host);
             Bind.Now(host);
             _traits = new TraitJob { Host = host, Who = who, Started = Time.unscaledTime,

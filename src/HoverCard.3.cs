@@ -72,7 +72,7 @@ namespace IxveVia
             var keys = PageMemory.KeysOf(d.Name);
             var key = keys.LastOrDefault() ?? d.Name;
             var field = Probes(grid, key);
-            var pv = ProbeValues(field);
+            var pv = _probed = ProbeValues(field);
             // Facepack face (or FM's own photo), behind the card on the left.
             var uid = Regex.Replace(Cir("person.UniqueId"), "\\D", "");
             GraphicsIndex.StartBuilding();
@@ -124,7 +124,7 @@ namespace IxveVia
             // replaced, so the hole is not left tied to a dropped popup.
             if (Popups.TryGetValue(grid.Pointer, out var old) && ReferenceEquals(_holeIn, old))
                 CloseHole();
-            var popup = new Popup { Grid = grid, Box = box };
+            var popup = _drawing = new Popup { Grid = grid, Box = box };
             Popups[grid.Pointer] = popup;
             box.Clear();
             var g = Plugin.German;
@@ -464,6 +464,40 @@ namespace IxveVia
             // The summary is logged once per combination of player, card source, marks and linked
             // dots, and only while the shared set holds fewer than 60 entries.
             if (Logged.Add("ok" + d.Name + PlayerCard.CardFrom + note + posLinked) && Logged.Count < 60) Plugin.Logger.LogInfo($"Player popup redrawn – {summary}.");
+        }
+
+        // One fact (caption over value) in the facts column, linked to FM's element; an empty value adds nothing.
+        private static void Fact(string caption, string value, string what, Func<VisualElement> fm)
+        {
+            if (string.IsNullOrEmpty(value)) return;
+            var fact = Col("jm-hp__fact");
+            fact.Add(Lbl(caption, "jm-hp__fact-k"));
+            fact.Add(Lbl(value, "jm-hp__fact-v"));
+            facts.Add(fact);
+            Match(fact, what, fm);
+        }
+
+        // One part of the sub line under the name (crest or flag before the text), linked to FM's element; an
+        // empty text adds nothing.
+        private static void SubWith(string text, string what, Func<VisualElement> fm, VisualElement icon)
+        {
+            if (string.IsNullOrEmpty(text)) return;
+            var part = Row("jm-hp__sub-part");
+            if (icon != null) part.Add(icon);
+            part.Add(Lbl(text, "jm-hp__sub-t"));
+            sub.Add(part);
+            Match(part, what, fm);
+        }
+
+        // FM's text in the scope whose binding path ends so – looked up on each call, as FM rebuilds its texts.
+        private static Func<VisualElement> FmTips(VisualElement scope, string pathEnd) =>
+            () => ElByPath(Texts(scope), pathEnd).Item1;
+
+        // Links a part of the card being drawn to FM's element behind it, whose tooltip the hole shows there.
+        // Without an FM element there is nothing to link.
+        private static void Match(VisualElement ours, string what, Func<VisualElement> fm)
+        {
+            if (fm != null) _drawing.Links.Add(new Link { Ours = ours, Fm = fm, What = what });
         }
     }
 }

@@ -211,6 +211,9 @@ internal static partial class HoverCard
                 Plugin.Logger.LogInfo($"Popup: FM's tooltip ({tip != null}) or hotspot ({hot != null}) missing in the plugin's template.");
     }
 
+    // The element FM's tooltip hangs on in a template: the control whose hover opens FM's popup.
+    static VisualElement HotIn(VisualElement tpl) => TipIn(tpl)?.hierarchy.parent;
+
     // A plugin popup still empty after a while: its hotspot is hidden so FM's popup closes
     // and opens again.
     static void Kick(VisualElement grid, float waited)
@@ -356,6 +359,27 @@ internal static partial class HoverCard
     static void HideFloating(Pre p)
     {
         Veil();
+    }
+
+    // FM's floating layer out of sight: transparent, hidden and shrunk, its own values kept once for Unveil.
+    // A flat veil keeps the layer's own scale, so FM's window can still be measured.
+    static void Veil()
+    {
+        VisualElement root = FloatingBox();
+        if (root == null) return;
+        // A new layer gives the old one back before its own values are kept.
+        if (!_veiled || _veilRoot?.Pointer != root.Pointer)
+        {
+            Unveil();
+            _veilFade = root.style.opacity;
+            _veilVis = root.style.visibility;
+            _veilScale = root.style.scale;
+            _veilRoot = root;
+            _veiled = true;
+        }
+        root.style.opacity = 0f;
+        root.style.visibility = Visibility.Hidden;
+        root.style.scale = _veilFlat ? _veilScale : new StyleScale(new Scale(new Vector3(0.001f, 0.001f, 1f)));
     }
 
     // The veil lifted: the popup's own style values come back, unset ones as unset.

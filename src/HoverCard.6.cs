@@ -152,6 +152,20 @@ internal static partial class HoverCard
         return null;
     }
 
+    /// <summary>The other grid in the same parent – FM's normal and fantasy-draft grids sit side by side.</summary>
+    private static VisualElement? Sibling(VisualElement e)
+    {
+        var up = e.hierarchy.parent;
+        for (var i = 0; up is not null && i < up.hierarchy.childCount; i++)
+        {
+            var s = up.hierarchy[i];
+            if (s.Pointer != e.Pointer && Tree.TypeName(s).IndexOf("GridLayoutElement", StringComparison.Ordinal) >= 0)
+                return s;
+        }
+
+        return null;
+    }
+
     /// <summary>Takes out FM's fantasy-draft grid when it shows next to the normal grid.</summary>
     private static void NoFantasy(VisualElement grid)
     {
@@ -184,7 +198,7 @@ internal static partial class HoverCard
     }
 
     /// <summary>Gives the hidden fantasy-draft grids back to FM (all, or those whose partner grid is no longer tracked).</summary>
-    private static void GiveFantasyBack(bool all)
+    private static void GiveFantasyBack(bool all = false)
     {
         // Backwards because entries are removed while looping.
         for (var i = NoFantasyGrids.Count - 1; i >= 0; i--)
@@ -246,6 +260,9 @@ internal static partial class HoverCard
             return;
         }
 
+        // One of the plugin's own popups that FM leaves empty is closed and opened again (see Own).
+        Kick(grid, now - since);
+
         // A finished card in the way: out, the loading box takes its place.
         if (box is not null && !box.ClassListContains("jm-hp--loading"))
         {
@@ -272,6 +289,34 @@ internal static partial class HoverCard
         }
 
         Size(box, grid);
+    }
+
+    /// <summary>
+    /// FM's own parts beside the grid that stick out of our box are faded with the grid (Unfade gives them back
+    /// with it); looked at twice a second per grid.
+    /// </summary>
+    private static void LeftOvers(VisualElement grid, VisualElement box)
+    {
+        var now = Time.unscaledTime;
+        if (LeftOverAt.TryGetValue(grid.Pointer, out var at) && now < at) return;
+        LeftOverAt[grid.Pointer] = now + 0.5f;
+        var screen = grid.hierarchy.parent;
+        var r = box.worldBound;
+        if (screen is null || float.IsNaN(r.width) || r.width < 1f) return;
+        if (!FadedParts.TryGetValue(grid.Pointer, out var parts)) FadedParts[grid.Pointer] = parts = new List<VisualElement>();
+        for (var i = 0; i < screen.hierarchy.childCount; i++)
+        {
+            var e = screen.hierarchy[i];
+            // The grid, our own elements and parts already faded are passed over.
+            if (e.Pointer == grid.Pointer || (e.name ?? "").StartsWith("jm-", StringComparison.Ordinal) || parts.Any(p => p.Pointer == e.Pointer)) continue;
+            var w = e.worldBound;
+            // Hidden parts and parts within the box (to a pixel) stick out nowhere.
+            if (!Shown.Visible(e) || (w.xMin >= r.xMin - 1f && w.yMin >= r.yMin - 1f && w.xMax <= r.xMax + 1f && w.yMax <= r.yMax + 1f)) continue;
+            Fade(e);
+            parts.Add(e);
+            if (Logged.Add("leftover" + e.name) && Logged.Count < 80)
+                Plugin.Logger.LogInfo($"Popup: FM's #{e.name} ({Tree.TypeName(e)}) stuck out of the card – faded with FM's grid.");
+        }
     }
 
     /// <summary>Lays the box exactly over the grid (only touches values that moved by more than half a pixel).</summary>
@@ -417,6 +462,37 @@ internal static partial class HoverCard
         var sx = _holeTile!.layout.width > 0f ? _holeTile.worldBound.width / _holeTile.layout.width : 1f;
         if (sx <= 0.01f) sx = 1f;
         Shift(_holeTile!, dx / sx, dy / sx);
+    }
+
+    /// <summary>
+    /// Keeps an open hole under the mouse. Its first pass lets the mouse through our box to FM's element (CloseHole
+    /// turns picking back on) and counts FM's floating layer; then FM's element follows the mouse. FM's tooltip
+    /// coming up (the layer gains a child) is logged once per part; an element that stays off the mouse for 10
+    /// passes in a row is left where it is.
+    /// </summary>
+    private static void Keep(Vector2 mouse)
+    {
+        if (_holeStep == 1)
+        {
+            if (_holeIn?.Box is { } box) box.pickingMode = PickingMode.Ignore;
+            _floatingBefore = Floating(_holeFm!)?.hierarchy.childCount ?? -1;
+            _holeStep = 2;
+        }
+
+        if (_holeStep != 2) return;
+        _holeTries = _holeFm!.worldBound.Contains(mouse) ? 0 : _holeTries + 1;
+        if (_holeTries > 10)
+        {
+            _holeStep = 3;
+            if (HoleLogged.Add("off" + _hole!.What))
+                Plugin.Logger.LogInfo("Popup: FM's element for '" + _hole.What + "' does not come under the mouse – left where it is.");
+            return;
+        }
+
+        Align(mouse);
+        var layer = Floating(_holeFm);
+        if (_floatingBefore >= 0 && layer is not null && layer.hierarchy.childCount > _floatingBefore && HoleLogged.Add("tip" + _hole!.What))
+            Plugin.Logger.LogInfo($"Popup: FM's tooltip for '{_hole.What}' under the card after {Time.unscaledTime - _holeSince:0.0} s.");
     }
 
     /// <summary>Moves a tile by a panel offset (translate – additive on whatever FM has on it).</summary>
@@ -600,7 +676,7 @@ internal static partial class HoverCard
     private static readonly List<VisualElement> NoFantasyGrids = new List<VisualElement>();
     private static readonly Dictionary<nint, float> LoadingSince = new Dictionary<nint, float>();
     private static readonly Dictionary<nint, float> NameAt = new Dictionary<nint, float>();
-    private static readonly List<(Tooltip, VisualElement)> OwnTips = new List<(Tooltip, VisualElement)>();
+    private static readonly List<(Tooltip tip, VisualElement hotspot)> OwnTips = new List<(Tooltip, VisualElement)>();
     private static readonly Dictionary<nint, int> Kicks = new Dictionary<nint, int>();
     private static readonly HashSet<nint> EverShown = new HashSet<nint>();
     private static readonly Dictionary<nint, float> LeftOverAt = new Dictionary<nint, float>();

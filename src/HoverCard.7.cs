@@ -36,28 +36,6 @@ namespace IxveVia
                                + "#" + string.Join(";", Roles.Select(r => r.Name + r.Fit)) + Plugin.German;
         }
 
-        sealed class ListJob
-        {
-            public VisualElement Host;
-            public Career.ListSet Lists;
-            public string Who, Position;
-            public List<string> Keys;
-            /// <summary>
-            /// Starts at -1, below any real count.
-            /// </summary>
-            public int StoneCount = -1;
-            public float Started, StonesAt;
-            public bool Seasons;
-        }
-
-        sealed class TraitJob
-        {
-            public VisualElement Host;
-            public BindList.Feed Feed;
-            public string Who;
-            public float Started;
-        }
-
         sealed class Pre
         {
             public SI.Bindable.Tooltip.TooltipManipulator M;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using BepInEx.Logging;
-using SI.Bindable.Tooltip;
+using static SI.Bindable.Tooltip;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -34,11 +34,11 @@ namespace IxveVia
         static (VisualElement host, VisualElement card, float t, bool fresh)? _kick;
         static int KickLogged;
 
-        static (VisualElement card, float t, float h)? _hold;
+        static (VisualElement ui, float after, float until)? _hold;
         static int HoldLogged;
 
         static Pre? _pre;
-        static (TooltipManipulator manipulator, VisualElement target, float t, Pre p)? _reopen;
+        static (TooltipManipulator m, VisualElement tpl, float at, Pre veil)? _reopen;
         static int PreLogged;
         static int _hurryLogs;
         static bool _hurryOff;
@@ -49,12 +49,12 @@ namespace IxveVia
         static StyleScale _veilScale;
         static bool _veiled;
         static bool _veilFlat;
-        static (VisualElement root, float since, string got)? _rootCheck;
+        static (VisualElement root, float at, string who)? _rootCheck;
         static int RootLogged;
 
         static Settle? _settle;
         static int SettleLogged;
-        static (VisualElement card, Translate at, StyleTranslate style, float t)? _giveBack;
+        static (VisualElement body, Translate ours, StyleTranslate old, float at)? _giveBack;
         static int AvoidLogged;
         static int LoadLogged;
 
@@ -65,6 +65,12 @@ namespace IxveVia
         static int _holeStep;
         static int _holeTries;
         static float _holeSince;
+
+        // The popup being drawn, its probe values and its facts and sub-line rows (see Draw).
+        static Popup _drawing;
+        static Dictionary<string, string> _probed = new Dictionary<string, string>();
+        static VisualElement facts;
+        static VisualElement sub;
 
         public static void Frame()
         {
@@ -483,6 +489,13 @@ namespace IxveVia
                 if (value.Length > 0) result[Bind.PathOf(box.hierarchy[i]) ?? ""] = value;
             }
             return result;
+        }
+
+        /// <summary>The first of the paths the drawn popup's probes hold a value for, as FM sent it; "" without one.</summary>
+        static string Cir(params string[] paths)
+        {
+            foreach (var p in paths) if (_probed.TryGetValue(p, out var v)) return v;
+            return "";
         }
     }
 }

@@ -355,6 +355,7 @@ internal static class InjuryMail
 
     public static void Frame()
     {
+        Attach();
         // Once _fixtures is set, even to an empty list, the feed is not pumped again until
         // RemoveAll clears it.
         if (_host == null || _host.panel == null || _feed == null || _fixtures != null) return;
@@ -401,6 +402,117 @@ internal static class InjuryMail
             // not retried. Each distinct message is logged once.
             _fixtures = new List<Fx>();
         }
+    }
+
+    // Finds the injury tile of the open message and keeps the sheet over it: the host with the
+    // probes and FM's match list is made once per tile, FM's summary is faded out, the sheet is
+    // rebuilt when what it shows changes, and FM's block is held tall enough for it.
+    private static void Attach()
+    {
+        VisualElement tile = null;
+        foreach (var t in TrainingMail.Tiles()) if (Is(t)) { tile = t; break; }
+        if (tile == null)
+        {
+            if (_layer != null) RemoveAll();
+            return;
+        }
+        var summary = Tree.ByName(tile, "frames-fitness-summary");
+        if (_tile == null || _tile.Pointer != tile.Pointer || _layer == null || _layer.panel == null)
+        {
+            RemoveAll();
+            _tile = tile;
+            _block = summary.hierarchy.parent ?? tile;
+            Host(_block);
+            _feed = new BindList.Feed { ListPath = "jmteam.FixtureList", Prefix = "jmfx", Props = FxProps };
+            _fxStarted = UnityEngine.Time.unscaledTime;
+            _layer = new VisualElement { name = LayerName, pickingMode = PickingMode.Ignore };
+            _layer.style.position = Position.Absolute;
+            _layer.style.left = 0f;
+            _layer.style.top = 0f;
+            _layer.style.right = 0f;
+            tile.Add(_layer);
+            // FM's summary stays laid out, for its figure and readings, but is not seen.
+            _hidden = summary;
+            summary.style.opacity = 0f;
+        }
+        var s = ReadSheet(tile, summary);
+        _fxFor = s.Name;
+        float w = tile.layout.width;
+        if (float.IsNaN(w) || w < 200f) return;
+        string key = string.Join("|", (int)w, s.Name, s.Id, s.Pos, s.Today, s.Injury, s.Duration, s.Treatment, s.Received, s.Cause, s.Recurring,
+            string.Join(",", s.SpotsNow), string.Join(",", s.SpotsRec), s.Fig.Count, (int)s.FigW,
+            string.Join(",", s.Readings.Select(r => r.r.Word + r.r.N + "/" + r.r.Of)), _fixtures?.Count ?? -1, Loc.German);
+        if (key != _key)
+        {
+            _key = key;
+            Build(w, s);
+        }
+        // The sheet's measured height, once laid out, is what FM's block must hold.
+        var fh = _form?.layout.height ?? float.NaN;
+        if (!float.IsNaN(fh) && fh > 0f) { _formH = fh; _need = Top + _formH + 20f; }
+        Grow(tile, _block);
+        foreach (var t in Targets) if (!MailPopups.Targets.Contains(t)) MailPopups.Targets.Add(t);
+    }
+
+    // What the tile says about the case. FM's wording is told apart by what it says: the time
+    // out holds a number and a unit, the treatment, the cause and a recurring injury their own
+    // words, and how it happened the date and the match ("on 12/3/2024 vs. X in Y"); the first
+    // remaining line is the injury.
+    private static Sheet ReadSheet(VisualElement tile, VisualElement summary)
+    {
+        var s = new Sheet();
+        (s.NameLink, s.Link, s.Name) = PlayerLink(tile);
+        s.Id = ProbeValue("player.UniqueId");
+        s.Pos = ProbeValue("player.BestPositionShortString");
+        var today = ProbeValue("game.CurrentGameDateString");
+        s.Today = (PageMemory.ParseDate(today) ?? Career.FmDate(today) ?? DateTime.Today).Date;
+        var lines = new List<string>();
+        foreach (var e in Tree.ByName(summary, "VisibleInjury").Query().Build().ToList())
+        {
+            var t = Txt(e);
+            if (e.TryCast<TextElement>() != null && t.Length > 0 && Shown(e, summary) && !lines.Contains(t)) lines.Add(t);
+        }
+        foreach (var t in lines)
+        {
+            var lower = t.ToLowerInvariant();
+            if (s.Duration.Length == 0 && System.Text.RegularExpressions.Regex.IsMatch(lower, @"\d+\s*(day|tag|week|woche|month|monat)")) s.Duration = t;
+            else if (s.Received.Length == 0 && System.Text.RegularExpressions.Regex.IsMatch(lower, @"\d{1,2}/\d{1,2}/\d{4}")) s.Received = t;
+            else if (s.Treatment.Length == 0 && (lower.Contains("treat") || lower.Contains("behandl"))) s.Treatment = t;
+            else if (s.Recurring.Length == 0 && (lower.Contains("recurr") || lower.Contains("wiederkehr"))) s.Recurring = t;
+            else if (s.Cause.Length == 0 && (lower.Contains("cause") || lower.Contains("ursache"))) s.Cause = t;
+            else if (s.Injury.Length == 0) s.Injury = t;
+        }
+        var hurt = System.Text.RegularExpressions.Regex.Match(s.Received, @"\d{1,2}/\d{1,2}/\d{4}");
+        var day = hurt.Success ? PageMemory.ParseDate(hurt.Value) ?? Career.FmDate(hurt.Value) : null;
+        if (day != null) { s.Hurt = day.Value.Date; s.HurtKnown = true; }
+        s.InMatch = System.Text.RegularExpressions.Regex.IsMatch(s.Received, @"\svs\.?\s", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        // FM's figure: the box holding the silhouette, with every picture in it as a part; a part
+        // under something named or classed "recurr" is a recurring injury.
+        var fig = Tree.Find(summary, x => Tree.Classes(x).Any(c => c.Contains("silhouett")))?.hierarchy.parent;
+        if (fig != null)
+        {
+            var fb = fig.worldBound;
+            s.FigW = fb.width;
+            s.FigH = fb.height;
+            foreach (var e in fig.Query().Build().ToList())
+            {
+                var cls = Tree.Classes(e).FirstOrDefault(c => c.StartsWith("special-icons-injury-", System.StringComparison.Ordinal)) ?? "";
+                var bg = e.resolvedStyle.backgroundImage;
+                if (cls.Length == 0 || cls.Contains("default") || !Shown(e, summary)) continue;
+                bool rec = false;
+                for (var a = e; a != null && a.Pointer != fig.Pointer; a = a.hierarchy.parent)
+                    rec |= (a.name ?? "").ToLowerInvariant().Contains("recurr") || Tree.Classes(a).Any(c => c.Contains("recurr"));
+                int kind = cls.Contains("silhouett") ? 0 : rec ? 2 : 1;
+                if (kind == 1) s.SpotsNow.Add(cls);
+                if (kind == 2) s.SpotsRec.Add(cls);
+                var b = e.worldBound;
+                if (float.IsNaN(b.width) || fb.width < 1f || fb.height < 1f || bg.texture == null && bg.sprite == null && bg.vectorImage == null) continue;
+                s.Fig.Add(new FigPart { X = (b.x - fb.x) / fb.width, Y = (b.y - fb.y) / fb.height, W = b.width / fb.width, H = b.height / fb.height, Bg = bg, Kind = kind, Cls = cls });
+            }
+        }
+        s.Readings = ReadReadings(tile);
+        Window(s);
+        return s;
     }
 
     // The team is the name most often on either side; the opponent and the venue follow from

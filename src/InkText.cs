@@ -510,6 +510,35 @@ namespace IxveVia
             try { if (m.Fm != null && m.Fm.style.opacity.value == 0) m.Fm.style.opacity = m.OldOpacity; } catch (Exception) { }
         }
 
+        // every frame: copies follow their text; a text gone from its panel takes its copy with it, or
+        // hands it on to the text that replaced it; the hover on links runs on what is left
+        public static void Tick()
+        {
+            if (All.Count == 0) return;
+            _ticks++;
+            // the dead are looked for at 4 Hz, the living synced every frame
+            bool sweep = Time.unscaledTime >= _next;
+            if (sweep) _next = Time.unscaledTime + 0.25f;
+            foreach (KeyValuePair<IntPtr, M> kv in new List<KeyValuePair<IntPtr, M>>(All))
+            {
+                M m = kv.Value;
+                if (m.Fm?.panel != null && m.L?.panel != null)
+                {
+                    try { Sync(m); }
+                    catch (Exception e) { if (Logged.Add("sync" + e.Message) && Logged.Count < 120) Plugin.Logger.LogWarning($"Ink ({m.Owner}): #{m.Fm.name} not synced – {e.Message}"); }
+                    continue;
+                }
+                if (!sweep) continue;
+                // Looked for before the drop, while our copy still sits where theirs was.
+                TextElement next = Successor(m);
+                Drop(m);
+                All.Remove(kv.Key);
+                if (next != null) Keep(next, m.Colour, m.Owner);
+            }
+            HoverLinks();
+            if (_ticks == 1 || sweep && _ticks % 400 == 0) Plugin.Logger.LogInfo($"Ink: {All.Count} copies kept in step with FM's texts.");
+        }
+
         // drops every copy this owner made
         public static void Remove(string owner)
         {

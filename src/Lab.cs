@@ -19,6 +19,28 @@ namespace IxveVia
         static VisualElement _box;      // holds the experiments that are not hung higher up
         static VisualElement _parent;   // where _box sits – on every rebuild
         static int _reported;
+
+        /// <summary>
+        /// From the start screen's column, every tick: builds lab.txt beside the menu – again when the file
+        /// (looked at every 2 s) or the menu changed – feeds the values the experiments wait for, and reports
+        /// 1 s and 5 s after the build, the lists of the OPEN ones in between.
+        /// </summary>
+        public static void Tick(VisualElement parent)
+        {
+            float now = Time.unscaledTime;
+            if (now >= _nextCheck)
+            {
+                _nextCheck = now + 2f;
+                var stamp = System.IO.File.Exists(File) ? System.IO.File.GetLastWriteTimeUtc(File) : default;
+                if (stamp != _stamp || (_box != null && (_box.panel == null || !ReferenceEquals(parent, _parent)))) { _stamp = stamp; Build(parent); }
+            }
+            if (_box == null) return;
+            foreach (var r in Runs) r.Tick(r.Root, m => Plugin.Logger.LogInfo($"Lab {r.Line}: {m}"));
+            float age = now - _builtAt;
+            if (_reported == 0 && age > 1f) { _reported++; Report("1 s"); OpenLists(); }
+            else if (_reported == 1 && age > 2f) { _reported++; ReportLists(); }
+            else if (_reported == 2 && age > 5f) { _reported++; Report("5 s"); }
+        }
     
         static void Clear()
         {

@@ -213,6 +213,81 @@ internal static partial class MailFreeze
         catch (Exception e) { _broken = true; Plugin.Logger.LogWarning($"Mail picture: screen not captured ({e.Message}) – mails build as before."); }
     }
 
+    /// <summary>
+    /// Lays the still over the mail's root, if it shows this very screen and a click asked for the turn:
+    /// the whole screen's picture, shifted so the root's part of it sits on the root.
+    /// </summary>
+    private static void Show(VisualElement root)
+    {
+        if (!Armed || _broken || _shot == null || _cover != null || _shotRoot != root.Pointer) return;
+        var panel = root.panel?.visualTree;
+        Rect now = root.worldBound;
+        // A root that moved or changed size since the shot would show the wrong picture.
+        if (panel == null || float.IsNaN(now.width) || Mathf.Abs(now.x - _shotRect.x) > 1f || Mathf.Abs(now.y - _shotRect.y) > 1f
+            || Mathf.Abs(now.width - _shotRect.width) > 1f) return;
+        _cover = new VisualElement { name = "jm-mail-still", pickingMode = PickingMode.Ignore };
+        _cover.style.position = Position.Absolute;
+        _cover.style.left = 0;
+        _cover.style.top = 0;
+        _cover.style.width = now.width;
+        _cover.style.height = now.height;
+        _cover.style.overflow = Overflow.Hidden;
+        var still = new VisualElement { pickingMode = PickingMode.Ignore };
+        still.style.position = Position.Absolute;
+        still.style.left = panel.worldBound.x - now.x;
+        still.style.top = panel.worldBound.y - now.y;
+        still.style.width = panel.worldBound.width;
+        still.style.height = panel.worldBound.height;
+        still.style.backgroundImage = new StyleBackground(Background.FromRenderTexture(_shot));
+        // Where the graphics turn captures upside down, the element turns the picture upright.
+        if (SystemInfo.graphicsUVStartsAtTop) still.style.scale = new Scale(new Vector2(1f, -1f));
+        _cover.Add(still);
+        root.Add(_cover);
+        _coverSince = Time.unscaledTime;
+        _coverFrom = root.Pointer;
+        _fadeSince = 0f;
+        _stable = 0;
+        if (_logs++ < 40) Plugin.Logger.LogInfo($"Mail picture: still over the mail ({Time.unscaledTime - _shotAt:0.0} s old) while FM turns the page.");
+    }
+
+    /// <summary>
+    /// Every frame while a mail is open: hooks FM's page turns, notes input on the mail, shoots a still of
+    /// the settled mail now and then, and lets a still go – held until the new page stands still or
+    /// MaxHold has passed, then faded out over Fade.
+    /// </summary>
+    public static void Frame(VisualElement tool, VisualElement root)
+    {
+        if (!Enabled || root == null) return;
+        if (tool != null && tool.Pointer != _hookedTool)
+        {
+            _hookedTool = tool.Pointer;
+            Hook(tool);
+        }
+        float now = Time.unscaledTime;
+        if (AnyKey() || MouseInput.LeftPressed() && MouseOver(root)) _inputAt = now;
+        // The page counts as standing still once its size and number of children hold for 3 frames.
+        float h = root.layout.height;
+        int count = root.hierarchy.childCount;
+        _stable = Mathf.Abs(h - _lastH) < 0.5f && count == _lastCount ? _stable + 1 : 0;
+        _lastH = h;
+        _lastCount = count;
+        if (_cover != null)
+        {
+            if (_cover.panel == null || _coverFrom != root.Pointer) { Remove(); return; }
+            bool settled = _stable >= 3 && MessagePaper.StandsFinished && now - _coverSince > 0.05f;
+            if (_fadeSince == 0f && (settled || now - _coverSince > MaxHold)) _fadeSince = now;
+            if (_fadeSince > 0f)
+            {
+                float a = 1f - (now - _fadeSince) / Fade;
+                if (a <= 0f) Remove();
+                else _cover.style.opacity = a;
+            }
+            return;
+        }
+        // A fresh still of the settled mail, at most every Every seconds.
+        if (!_broken && now >= _nextShot && now - _shotAt >= Every && _stable >= 3 && MessagePaper.StandsFinished) Shoot(root);
+    }
+
     private static RenderTexture Make(int w, int h, string name)
     {
         // DontUnloadUnusedAsset keeps the texture through Resources.UnloadUnusedAssets on scene

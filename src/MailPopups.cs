@@ -1366,6 +1366,42 @@ internal static partial class MailPopups
         _pending = s;
     }
 
+    /// <summary>
+    /// FM's own name cell for the spot's person, built into its box: the cell's tooltip is FM's popup
+    /// (staff get FM's person cell, players the portrait cell), its target the hot part of the box.
+    /// </summary>
+    private static void Popup(Spot s)
+    {
+        string cell = s.Staff ? "PersonNameCell14px" : "PlayerPortraitNameCell-no-border";
+        // FM's template not loaded yet: the next hover or preload asks again.
+        if (!Templates.Complete(cell)) { Once("tplwait" + cell, "Mail names: FM's cell " + cell + " not fully loaded yet – popup when FM knows it."); return; }
+        var tpl = Templates.Instantiate(cell);
+        if (tpl is null) { Once("notpl" + cell, "Mail names: FM's template " + cell + " missing – no popup."); return; }
+        // FM's person cell reads "person", the portrait cell "binding": a remap hands the person cell
+        // the link's object too.
+        VisualElement holder = s.Staff ? Bind.Remap("person", "binding", 1145176065u) : tpl;
+        if (s.Staff) holder.Add(tpl);
+        foreach (var e in new[] { holder, tpl })
+        {
+            e.style.position = Position.Absolute;
+            e.style.left = 0;
+            e.style.top = 0;
+            e.style.width = Length.Percent(100);
+            e.style.height = Length.Percent(100);
+        }
+        s.Box.Add(holder);
+        s.NameProbe = Bind.Probe("binding.Name");
+        s.Box.Add(s.NameProbe);
+        Bind.Now(holder);
+        Bind.Now(s.NameProbe);
+        s.Name = Bind.Plain(Bind.Value(s.NameProbe)) ?? "";
+        s.Tpl = tpl;
+        // The element FM's tooltip hangs on takes the hover while the spot is active.
+        s.Hot = HoverCard.TipIn(tpl)?.hierarchy.parent;
+        if (s.Hot is not null) s.Hot.pickingMode = PickingMode.Position;
+        Once("popup" + s.Key, $"Mail names: FM's {(s.Staff ? "staff" : "player")} popup built for {s.Name} (link {s.Link} in #{s.Text.name}{(s.Hot is null ? ", NO tooltip in FM's cell" : "")}).");
+    }
+
     private static float MouseDistance(VisualElement e)
     {
         try

@@ -1,4 +1,5 @@
 using Il2CppInterop.Runtime;
+using UnityEngine.UIElements;
 
 namespace IxveVia;
 

@@ -1391,6 +1391,8 @@ namespace IxveVia {
             SlipMail.RemoveAll();
             NotePaper.RemoveAll();
             MailPopups.RemoveAll();
+            FindingNames.RemoveAll();
+            MailsOn.Clear();
             try { _sheet?.RemoveFromHierarchy(); } catch (Exception) { }
             try { _bodySheet?.RemoveFromHierarchy(); } catch (Exception) { }
             foreach (var c in Clips.Values) {
@@ -1496,6 +1498,356 @@ namespace IxveVia {
             _bodySize = "";
             _head = "";
             _size = "";
+        }
+        /// <summary>
+        /// Every frame: finds FM's message pane (twice a second), lays the letter or the board under it,
+        /// runs each mail's own pass and every frame's steps, and swaps finished sheets in.
+        /// </summary>
+        public static void Frame() {
+            float now = Time.unscaledTime;
+            // A pane that left its panel takes everything with it at once.
+            if (_root != null && Root == null) RemoveAll();
+            if (now >= _nextFind) {
+                _nextFind = now + 0.5f;
+                var pane = Find();
+                if (pane == null) {
+                    if (_root != null) RemoveAll();
+                    return;
+                }
+                if (_root == null || pane.Pointer != _root.Pointer) {
+                    RemoveAll();
+                    _root = pane;
+                    _openedAt = now;
+                    _passes = 0;
+                    _nextPass = _nextQuick = 0f;
+                    _root.AddToClassList("jm-msg");
+                    Plugin.Logger.LogInfo($"Message letter: FM's message pane #{pane.name} {(int)pane.worldBound.width}×{(int)pane.worldBound.height} found.");
+                }
+            }
+            if (Root == null) return;
+            PumpSheets();
+            if (now >= _nextQuick) {
+                _nextQuick = now + 0.1f;
+                _tiles = Tiles();
+                // The board lies under the message as soon as one of its tiles is a board mail.
+                bool board = _tiles.Exists(t => Safe(() => OnBoard(t) || Clipboard(t)));
+                if (board) Board(_tiles);
+                else Letter();
+            }
+            if (now >= _nextPass) Pass(now);
+            if (_spread != null) {
+                int plaques = 0;
+                var blocks = _spread.Stage == 1 ? UQueryExtensions.Query(_root, (string)null, (string)null).Build().ToList() : null;
+                SpreadStep(blocks, _spread.Cards, 4.0, ref plaques);
+            }
+            // Every frame: the mails that follow FM's layout, the notes' paper, the names and the still.
+            Run("freeze", () => MailFreeze.Frame(_tool, _root));
+            Run("scouting", ScoutingMail.Frame);
+            Run("training", TrainingMail.Frame);
+            Run("injury", InjuryMail.Frame);
+            Run("slips", SlipMail.Follow);
+            Run("notes", NotePaper.Frame);
+            Run("names", MailPopups.Frame);
+        }
+        private static List<VisualElement> _tiles = new List<VisualElement>();
+        private static readonly HashSet<string> MailsOn = new HashSet<string>();
+        /// <summary>
+        /// FM's tiles of the open message (class si-tile), shown and laid out; a tile inside another
+        /// counts as part of it.
+        /// </summary>
+        private static List<VisualElement> Tiles() {
+            var tiles = new List<VisualElement>();
+            var all = UQueryExtensions.Query(_root, (string)null, "si-tile").Build().ToList();
+            for (int i = 0; i < all.Count; i++) {
+                var t = all[i];
+                Rect b = t.worldBound;
+                if (float.IsNaN(b.width) || b.width < 120f || b.height < 40f || t.resolvedStyle.display == DisplayStyle.None) continue;
+                bool inner = false;
+                for (var a = t.hierarchy.parent; a != null && !inner && a.Pointer != _root.Pointer; a = a.hierarchy.parent)
+                    inner = a.ClassListContains("si-tile");
+                if (!inner) tiles.Add(t);
+            }
+            return tiles;
+        }
+        /// <summary>
+        /// One full pass: each mail drawn by its own builder, the surface pass started anew every two
+        /// seconds, FM's texts on the paper inked; slow passes are logged with their steps.
+        /// </summary>
+        private static void Pass(float now) {
+            // The first three passes come quickly, so the window settles soon after opening.
+            _nextPass = now + (_passes < 3 ? 0.15f : 0.5f);
+            _passes++;
+            _steps.Clear();
+            _stepWatch.Restart();
+            var total = Stopwatch.StartNew();
+            _trainingMail = Safe(() => TrainingMail.IsTrainingMail(_root));
+            Mail("scouting", ScoutingMail.Is, ScoutingMail.Draw, ScoutingMail.RemoveAll);
+            Mail("team report", TeamReportMail.Is, TeamReportMail.Draw, TeamReportMail.RemoveAll);
+            // The other mails find their own tile in the pane, on the same pass.
+            Run("focus", FocusMail.Frame);
+            Run("fitness", FitnessMail.Frame);
+            Run("player of the week", PotwMail.Frame);
+            Run("team of the week", TotwMail.Frame);
+            Run("slips", SlipMail.Frame);
+            Step("mails");
+            Run("findings", () => FindingNames.Frame(_root));
+            Step("findings");
+            if (_spread == null && now - _spreadDone > 2f) {
+                var parts = _board.Item2 != null ? new List<VisualElement>(_tiles) : new List<VisualElement>();
+                parts.Add(_root);
+                _spread = new Spread { Cards = parts };
+            }
+            InkPass(now);
+            Step("ink");
+            if (total.ElapsedMilliseconds >= 30 && _slowLogs++ < 10)
+                Plugin.Logger.LogInfo($"Message letter: slow pass {total.ElapsedMilliseconds} ms – {string.Join(", ", _steps.Select(x => x.Name + " " + x.Ms + " ms"))}.");
+        }
+        /// <summary>
+        /// One mail's builder on the first tile that is that mail (or the whole pane); a mail no
+        /// longer shown is taken down once.
+        /// </summary>
+        private static void Mail(string name, Func<VisualElement, bool> isMail, Action<VisualElement> draw, Action remove) {
+            try {
+                var tile = _tiles.FirstOrDefault(isMail) ?? (isMail(_root) ? _root : null);
+                if (tile != null) {
+                    if (MailsOn.Add(name)) Plugin.Logger.LogInfo($"Message letter: a {name} mail in #{tile.name}.");
+                    draw(tile);
+                } else if (MailsOn.Remove(name)) remove();
+            } catch (Exception ex) {
+                if (Logged.Add(name + ex.Message)) Plugin.Logger.LogWarning($"Message letter: {name} mail – {ex}");
+            }
+        }
+        private static void Run(string name, Action step) {
+            try { step(); } catch (Exception ex) {
+                if (Logged.Add(name + ex.Message)) Plugin.Logger.LogWarning($"Message letter: {name} – {ex}");
+            }
+        }
+        private static bool Safe(Func<bool> test) {
+            try { return test(); } catch (Exception) { return false; }
+        }
+        /// <summary>
+        /// The letter: one sheet of paper under FM's message, a rule under its title, and the pane's
+        /// content kept a margin inside the paper.
+        /// </summary>
+        private static void Letter() {
+            Rect l = _root.layout;
+            if (float.IsNaN(l.width) || l.width < 100f || l.height < 100f) return;
+            float w = Mathf.Round(l.width - 2f * (Margin - 12f)), h = Mathf.Round(l.height - SheetTop - 8f);
+            string size = (int)w + "x" + (int)h;
+            if (_sheet == null || _sheet.panel == null || size != _size) {
+                try { _sheet?.RemoveFromHierarchy(); } catch (Exception) { }
+                _size = size;
+                _head = "";
+                _letterTex = Sheet((int)w, (int)h, false, false, false);
+                _sheet = new VisualElement { name = "jm-msg-sheet", pickingMode = PickingMode.Ignore };
+                Place(_sheet, Margin - 12f, SheetTop, w, h);
+                _sheet.Add(ShadowOf(_letterTex.Shadow, w, h, false, false, 0.8f));
+                _paper = new VisualElement { name = "jm-msg-paper", pickingMode = PickingMode.Ignore };
+                Place(_paper, 0f, 0f, w, h);
+                Picture(_paper, _letterTex.Paper);
+                _sheet.Add(_paper);
+                _rule = new VisualElement { name = "jm-msg-rule", pickingMode = PickingMode.Ignore };
+                _rule.style.backgroundColor = Rule;
+                _sheet.Add(_rule);
+                _root.hierarchy.Insert(0, _sheet);
+                if (Logged.Add("letter" + size))
+                    Plugin.Logger.LogInfo($"Message letter: paper {size} under FM's message.");
+            }
+            // The rule sits under FM's title, or Head down the sheet without one.
+            var title = Tree.ByName(_root, "MessageTitle");
+            Rect tb = title != null ? title.worldBound : default;
+            float y = title != null && !float.IsNaN(tb.height) && tb.height > 0f ? Mathf.Round(tb.yMax - _sheet.worldBound.y + 8f) : Head;
+            if (float.IsNaN(y) || y < 8f || y > h - 8f) y = Head;
+            string head = y + "|" + w;
+            if (head != _head) {
+                _head = head;
+                Place(_rule, Margin - 12f, y, w - 2f * (Margin - 12f), 1f);
+            }
+            var m = Get(_root);
+            if (!m.Pad) {
+                m.OldPadTop = _root.style.paddingTop;
+                m.OldPadL = _root.style.paddingLeft;
+                m.OldPadR = _root.style.paddingRight;
+                m.Pad = true;
+            }
+            if (_root.style.paddingTop.value.value != Margin) _root.style.paddingTop = Margin;
+            if (_root.style.paddingLeft.value.value != Margin) _root.style.paddingLeft = Margin;
+            if (_root.style.paddingRight.value.value != Margin) _root.style.paddingRight = Margin;
+        }
+        /// <summary>
+        /// The board: the pane as cardboard, each tile a card on it – paper with a clip, a green pitch,
+        /// or a clipboard – each remade only when its size or kind changes.
+        /// </summary>
+        private static void Board(List<VisualElement> tiles) {
+            Rect l = _root.layout;
+            if (float.IsNaN(l.width) || l.width < 100f || l.height < 100f) return;
+            string key = (int)l.width + "x" + (int)l.height;
+            if (_board.Item2 == null || _board.Item2.panel == null || _board.Item3 != key) {
+                try { _board.Item2?.RemoveFromHierarchy(); } catch (Exception) { }
+                try { _sheet?.RemoveFromHierarchy(); } catch (Exception) { }
+                _sheet = null;
+                _size = "";
+                var tex = Sheet((int)l.width, (int)l.height, true, false, false);
+                var board = new VisualElement { name = "jm-msg-board", pickingMode = PickingMode.Ignore };
+                Place(board, 0f, 0f, l.width, l.height);
+                Picture(board, tex.Paper);
+                _root.hierarchy.Insert(0, board);
+                _board = (_root, board, key);
+                if (Logged.Add("board" + key))
+                    Plugin.Logger.LogInfo($"Message letter: cardboard {key} under FM's message ({tiles.Count} tiles).");
+            }
+            foreach (var tile in tiles) {
+                Rect t = tile.layout;
+                if (float.IsNaN(t.width) || t.width < 60f || t.height < 40f) continue;
+                bool green = GreenTile(tile), clip = !green && Safe(() => Clipboard(tile));
+                string kind = (int)t.width + "x" + (int)t.height + (green ? "g" : clip ? "c" : "p");
+                if (Cards.TryGetValue(tile.Pointer, out var had) && had.E != null && had.E.panel != null && had.Key == kind) continue;
+                try { had.E?.RemoveFromHierarchy(); } catch (Exception) { }
+                if (Clips.TryGetValue(tile.Pointer, out var oldClip)) try { oldClip.E?.RemoveFromHierarchy(); } catch (Exception) { }
+                Clips.Remove(tile.Pointer);
+                var card = new VisualElement { name = "jm-msg-card", pickingMode = PickingMode.Ignore };
+                Place(card, 0f, 0f, t.width, t.height);
+                if (green) {
+                    Greens.Add(tile.Pointer);
+                    card.style.backgroundColor = PitchPaper;
+                    Rect pitch = PitchRect(tile);
+                    if (pitch.width >= 120f) ChalkPitch(card, pitch);
+                } else if (clip) {
+                    card.style.backgroundColor = Kraft;
+                    card.style.borderTopLeftRadius = card.style.borderTopRightRadius =
+                        card.style.borderBottomLeftRadius = card.style.borderBottomRightRadius = 10f;
+                    ClipboardSheet(card, t.width, t.height);
+                } else {
+                    var tex = Sheet((int)t.width, (int)t.height, false, false, false);
+                    card.Add(ShadowOf(tex.Shadow, t.width, t.height, false, false, 0.7f));
+                    var paper = new VisualElement { pickingMode = PickingMode.Ignore };
+                    Place(paper, 0f, 0f, t.width, t.height);
+                    Picture(paper, tex.Paper);
+                    card.Add(paper);
+                    // A wire clip holds each paper card to the board, near its top left corner.
+                    var wire = new VisualElement { name = "jm-msg-clip", pickingMode = PickingMode.Ignore };
+                    Place(wire, ClipInset(t.width) + 10f, -20f, 20f, 52f);
+                    Picture(wire, ClipTexture());
+                    wire.style.rotate = new StyleRotate(new Rotate(new Angle(-8f)));
+                    tile.Add(wire);
+                    Clips[tile.Pointer] = (wire, kind);
+                }
+                tile.hierarchy.Insert(0, card);
+                Cards[tile.Pointer] = (card, kind);
+            }
+        }
+        /// <summary>
+        /// FM's texts on our paper become ink: texts with links or light colour tags get an ink copy
+        /// (InkText, owner "msg"), other light texts are coloured in place; texts on a dark backdrop
+        /// of FM's and on the green pitch cards stay as FM draws them. Every two seconds all texts
+        /// are judged again, in between only new ones.
+        /// </summary>
+        private static void InkPass(float now) {
+            bool full = now >= _nextFullInk;
+            if (full) {
+                _nextFullInk = now + 2f;
+                InkSeen.Clear();
+            }
+            var all = UQueryExtensions.Query(_root, (string)null, (string)null).Build().ToList();
+            var list = new List<VisualElement>();
+            for (int i = 0; i < all.Count; i++) list.Add(all[i]);
+            if (full || !Darks.TryGetValue(_root.Pointer, out var dark)) {
+                dark = (Backdrops(list, _root), now);
+                Darks[_root.Pointer] = dark;
+            }
+            var papered = new HashSet<IntPtr> { _root.Pointer };
+            var memo = new Dictionary<IntPtr, bool>();
+            foreach (var g in Greens) memo[g] = false;
+            int inked = 0;
+            foreach (var e in list) {
+                var t = e.TryCast<TextElement>();
+                if (t == null || !InkSeen.Add(t.Pointer) || OwnFast(t) || InkText.Has(t) || string.IsNullOrEmpty(t.text)) continue;
+                if (!OnPaper(t, papered, _root, memo) || OnBackdrop(t, dark.List) != null) continue;
+                var m = Get(t);
+                Unclip(t, m);
+                Color c = t.resolvedStyle.color;
+                if (t.text.IndexOf("<link", StringComparison.OrdinalIgnoreCase) >= 0 || InkText.HasWhite(t.text)) {
+                    InkText.Keep(t, Lum(c) > 0.6f ? Ink : c, "msg");
+                    inked++;
+                } else if (Lum(c) > 0.6f) {
+                    if (!m.Color) {
+                        m.OldColor = t.style.color;
+                        m.Color = true;
+                    }
+                    // Pale grey texts are FM's secondary lines, and stay a lighter ink.
+                    m.InkColour = Sat(c) < 0.08f && Lum(c) < 0.8f ? Ink3 : Ink;
+                    t.style.color = m.InkColour;
+                    inked++;
+                }
+            }
+            if (inked > 0 && CardInked.Add(_root.Pointer))
+                Plugin.Logger.LogInfo($"Message letter: {inked} of FM's texts in ink ({dark.List.Count} dark backdrops of FM's left as they are).");
+        }
+        /// <summary>
+        /// A pitch of FM's in a tile: a tactics panel, or an element named or classed as a pitch, at
+        /// least 120×120. The answer is kept per element.
+        /// </summary>
+        private static bool Pitch(VisualElement e, VisualElement tile) {
+            if (Pitches.TryGetValue(e.Pointer, out bool known)) return known;
+            Rect b = e.worldBound;
+            bool pitch = b.width >= 120f && b.height >= 120f && e.Pointer != tile.Pointer &&
+                (Tree.TypeName(e) == "FMTacticsPanel" || (e.name ?? "").ToLowerInvariant().Contains("pitch") ||
+                 Tree.Classes(e).Exists(c => c.Contains("pitch")));
+            Pitches[e.Pointer] = pitch;
+            return pitch;
+        }
+        /// <summary>
+        /// FM's light icons (its icon classes, drawn for the dark theme) are tinted to ink; the first
+        /// tint is recorded so GiveBack can put it back.
+        /// </summary>
+        private static void Icon(VisualElement e, VisualElement tile) {
+            var r = e.resolvedStyle;
+            if (r.backgroundImage.texture == null && r.backgroundImage.sprite == null && r.backgroundImage.vectorImage == null) return;
+            if (!Tree.Classes(e).Exists(c => c.StartsWith("ui-concepts-", StringComparison.Ordinal) || c.StartsWith("game-concepts-", StringComparison.Ordinal) ||
+                    c.StartsWith("scaling-icons-", StringComparison.Ordinal))) return;
+            if (Lum(r.unityBackgroundImageTintColor) <= 0.6f) return;
+            var m = Get(e);
+            if (m.Tint) return;
+            m.OldTint = e.style.unityBackgroundImageTintColor;
+            m.Tint = true;
+            e.style.unityBackgroundImageTintColor = IconInk;
+        }
+        private static bool HasText(VisualElement e) {
+            return Tree.Find(e, x => !string.IsNullOrWhiteSpace(Bind.Plain(Tree.Text(x)))) != null;
+        }
+        /// <summary>
+        /// The board between the cards: FM's fills and lines outside every card are cleared, so the
+        /// cardboard shows. Without a board nothing is done.
+        /// </summary>
+        private static int BoardSurfaces(Il2CppSystem.Collections.Generic.List<VisualElement> blocks, List<VisualElement> cards) {
+            if (_board.Item2 == null || blocks == null) return 0;
+            Rect board = _root.worldBound;
+            var tiles = new HashSet<IntPtr>();
+            foreach (var c in cards)
+                if (c.Pointer != _root.Pointer) tiles.Add(c.Pointer);
+            int changed = 0;
+            for (int i = 0; i < blocks.Count; i++) {
+                var e = blocks[i];
+                if (e.Pointer == _root.Pointer || e.panel == null || Own(e, _root)) continue;
+                bool inCard = false;
+                for (var a = e; a != null && !inCard && a.Pointer != _root.Pointer; a = a.hierarchy.parent)
+                    inCard = tiles.Contains(a.Pointer);
+                if (!inCard) changed += Flat(e, board);
+            }
+            return changed;
+        }
+        /// <summary>
+        /// Whether an element is ours: named "jm-…" itself, or inside such an element below part.
+        /// </summary>
+        private static bool Own(VisualElement e, VisualElement part) {
+            for (var a = e; a != null; a = a.hierarchy.parent) {
+                if (OwnFast(a)) {
+                    OwnPtr.Add(e.Pointer);
+                    return true;
+                }
+                if (part != null && a.Pointer == part.Pointer) break;
+            }
+            return false;
         }
         public static void RemoveAll() {
             GiveBack();

@@ -131,7 +131,7 @@ internal static class NotePaper
         if (!Cache.TryGetValue(key, out var g) || g.paper == null)
         {
             var made = MessagePaper.Sheet(w, h, false, false, false, false);
-            g = (made.edges, made.ink, now);
+            g = (made.Paper, made.Shadow, now);
             if (Logged.Add("made"))
             {
                 Plugin.Logger.LogInfo("Note paper: notes drawn with the letter's paper "
@@ -176,7 +176,7 @@ internal static class NotePaper
         {
             return;
         }
-        var sh = MessagePaper.ShadowOf(g.shadow, l.width, l.height);
+        var sh = MessagePaper.ShadowOf(g.shadow, l.width, l.height, false, false, 0.7f);
         sh.pickingMode = PickingMode.Ignore;
         e.Insert(0, sh);
     }

@@ -66,7 +66,7 @@ static class PageMemory
     public static List<string> LongInjuriesOf(IEnumerable<string> keys) => Lookup(LongInjuries, keys);
 
     // The remembered look, only if it was made under the current rule.
-    public static (int, string, List<string>)? LookOf(IEnumerable<string> keys)
+    public static (int Tier, string Tone, List<string> Foils)? LookOf(IEnumerable<string> keys)
     {
         var look = keys == null ? null : Lookup(CardLooks, keys);
         // The stored look is [tier, tone, comma-separated foils, rule]. Entries written under
@@ -318,8 +318,8 @@ static class PageMemory
                    Dictionary<string, TacticRole> Tactics, Dictionary<string, CareerData> Careers,
                    Dictionary<string, Sharpness> Sharp, Dictionary<string, Clause> Clauses,
                    Dictionary<string, Understanding> Understood,
-                   (Dictionary<string, TrainingPlan> Plans, Dictionary<string, CardPref> Prefs)) All
-        => (Promises, ProsCons, Tactics, Careers, Sharp, Clauses, Understood, (Plans, CardPrefs));
+                   Dictionary<string, TrainingPlan> Plans, Dictionary<string, CardPref> Prefs) All
+        => (Promises, ProsCons, Tactics, Careers, Sharp, Clauses, Understood, Plans, CardPrefs);
     internal static void Changed() => Version++;
 
     // The version once it has held still for 0.8 s.

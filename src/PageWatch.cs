@@ -3,8 +3,8 @@ using System.Diagnostics;
 namespace IxveVia;
 
 /// <summary>
-/// One scan a frame for the page changing - a profile header or a card frame coming up -
-/// done with the game's own tree queries.
+/// One scan a frame for the page changing - a profile header or a card frame coming up - and
+/// for a visible FM list gaining rows, done with the game's own tree queries.
 /// <para>
 /// Seen holds every element seen this session, not only the ones on the page, so it is cleared
 /// when it grows large. The scan's average cost is logged once; when it is too slow, the scan
@@ -21,9 +21,12 @@ internal static class PageWatch
     private static double _total;
     private static int _runs, _every = 1, _frame;
     private static bool _logged;
+    /// <summary>Rows per list at the last scan, keyed by the list's native pointer.</summary>
+    private static Dictionary<System.IntPtr, int> _rows = new();
 
-    /// <returns>whether a profile header and whether a card frame are on screen unseen - edge-triggered</returns>
-    public static (bool Header, bool Card) Look()
+    /// <returns>whether a profile header or a card frame is on screen unseen (edge-triggered), and
+    /// whether a visible list has more rows than at the last scan</returns>
+    public static (bool Changed, bool ListGrew) Look()
     {
         // _every is 1, or 3 once the scan proved slow. A skipped frame reports nothing, but a new
         // element stays unseen and comes up on the next scan.
@@ -58,6 +61,20 @@ internal static class PageWatch
             }
         }
 
+        // FM's table rows and streamed list items, counted per list; a list not seen before
+        // grew from none.
+        bool grew = false;
+        var rows = new Dictionary<System.IntPtr, int>();
+        foreach (var row in Panels.FindAll("streamed-table__row").Concat(Panels.FindAll("streamed-object-list-item")))
+        {
+            var list = row.hierarchy.parent;
+            if (list == null) continue;
+            var n = rows[list.Pointer] = rows.GetValueOrDefault(list.Pointer) + 1;
+            // Checked once per list, as its count passes the last one.
+            if (!grew && n == _rows.GetValueOrDefault(list.Pointer) + 1 && Shown.Visible(list)) grew = true;
+        }
+        _rows = rows;
+
         Clock.Stop();
         _total += Clock.Elapsed.TotalMilliseconds;
         // Averaged over 600 scans: 420 ms in all gives 0.70 ms and the switch to every third
@@ -81,6 +98,6 @@ internal static class PageWatch
             _runs = 0;
         }
 
-        return (header, card);
+        return (header || card, grew);
     }
 }

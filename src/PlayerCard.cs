@@ -1962,7 +1962,7 @@ internal static partial class PlayerCard
         return null;
     }
 
-    internal static void Background(VisualElement? e, Texture2D? tex, int slice)
+    internal static void Background(VisualElement? e, Texture2D? tex, int slice = 0)
     {
         if (e == null)
         {
@@ -2128,6 +2128,65 @@ internal static partial class PlayerCard
             StringComparison.OrdinalIgnoreCase))) ?? "";
         // Only the digits of the id are kept. Empty without a binding.
         return Regex.Replace(v, @"\D", "");
+    }
+
+    /// The photo slot: the facepack's face first; else FM's own picture, of which a copy is kept per
+    /// man, so that while FM's picture is blank (it rebinds) his last face stands in ("jm-photo-kept").
+    private static void Portrait(VisualElement card)
+    {
+        var photo = Tree.ByName(card, "jm-photo");
+        if (photo == null)
+        {
+            return;
+        }
+
+        var kept = Tree.ByName(photo, "jm-photo-kept")?.TryCast<Image>();
+        var pack = PackFace(card, photo);
+        var id = CardPersonId(card);
+        var shown = pack ? null : ShownPicture(photo, kept, 0);
+        // A new face of FM's is copied at most every half second.
+        if (shown != null && id.Length > 0 && Time.unscaledTime - _portraitAt > 0.5f && Shown.Pic(shown) is { } pic
+            && (!Portraits.TryGetValue(id, out var had) || had.Source != pic.SourceOf))
+        {
+            _portraitAt = Time.unscaledTime;
+            Graveyard.Bury(had);
+            Portraits[id] = pic.Copy(256);
+        }
+
+        // The kept face shows only while neither the pack nor FM shows one.
+        var stand = !pack && shown == null && id.Length > 0 && Portraits.TryGetValue(id, out var keptPic) ? keptPic : null;
+        if (stand != null && kept == null)
+        {
+            kept = new Image
+            {
+                name = "jm-photo-kept", pickingMode = PickingMode.Ignore, scaleMode = ScaleMode.ScaleAndCrop,
+                style = { position = Position.Absolute, right = 0, bottom = 0, left = 0, top = 0 }
+            };
+            photo.Add(kept);
+        }
+
+        if (kept == null)
+        {
+            return;
+        }
+
+        if (stand != null)
+        {
+            stand.ShowIn(kept);
+        }
+
+        var display = stand != null ? DisplayStyle.Flex : DisplayStyle.None;
+        if (kept.style.display.value != display)
+        {
+            kept.style.display = display;
+        }
+
+        var log = stand != null ? "kept " + id : pack ? "pack " + id : "fm " + id;
+        if (log != _portraitLog)
+        {
+            _portraitLog = log;
+            Plugin.Logger.LogInfo($"Card: face {log}.");
+        }
     }
 
     /// Face packs: shows the facepack's face for this person over FM's picture and hides

@@ -173,7 +173,7 @@ public class Ticker : MonoBehaviour
         // behind it do not react.
         if (CardArchiveView.IsOpen) Hover.Frame(CardArchiveView.HoverRoots);
         else Hover.Frame(ProfileLayout.HoverRoots()
-            .Concat(PlayerCard.AllCards).Concat(TacticsCards.HoverRoots).Concat(TacticsPage.HoverRoots())
+            .Concat(PlayerCard.AllCards).Concat(TacticsCards.HoverRoots).Concat(TacticsPage.HoverRoots)
             .Concat(HoverCard.HoverRoots).Concat(StartScreen.HoverRoots).Concat(LoadScreen.HoverRoots)
             .Concat(SettingsWindow.HoverRoots).Concat(CardEditor.StartRoots)
             .Concat(ClubOverview.HoverRoots).Concat(PortalPage.HoverRoots)
@@ -184,7 +184,7 @@ public class Ticker : MonoBehaviour
         // TacticsCardsEnabled.
         if (Plugin.PitchFacesEnabled.Value) { TacticsPage.Frame(); TacticsCards.Frame(); }
         HoverCard.Frame();
-        FmStaffTip.Frame();
+        ClubOverview.StaffPopups();
         if (Plugin.ProfileTiles.Value) Features.Run(TrainingPage.Frame, true, 7);
         if (Plugin.ProfileTiles.Value) Features.Run(ClubOverview.Frame, true, 15);
         else ClubOverview.RemoveAll();

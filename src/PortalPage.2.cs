@@ -94,7 +94,7 @@ internal static partial class PortalPage
                 // Marks are kept by headline. They are kept again when there is no entry yet, when
                 // the count has changed, or when any kept picture has died.
                 if (!SeenMarks.TryGetValue(s.Head, out List<Pic> m) || m.Count != s.Marks.Count || !m.All(p => p.Alive))
-                    KeepMarks(s.Head, s.Marks.Select(p => p.Keep()).ToList());
+                    KeepMarks(s.Head, s.Marks.Select(p => p.Copy()).ToList());
             }
             else if (SeenMarks.TryGetValue(s.Head, out List<Pic> mine) && mine.All(p => p.Alive))
                 s.Marks.AddRange(mine);

@@ -13,8 +13,9 @@ internal static partial class PortalPage
     private static void Fixtures(VisualElement box, Data d, bool de)
     {
         BoxLook(box, de ? "Spielplan" : "Fixtures", de ? "H heim · A auswärts" : "H home · A away", null, null);
-        var ov = box[0];
-        if (d.FixturesLink != null) { ov.tooltip = de ? "FMs Spielplan" : "FM's fixtures"; ov.OnClick(() => FmNav.Press(de ? "Spielplan" : "Fixtures", d.FixturesLink!)); }
+        // The title: box[0] is the 2-px gold rule.
+        var ov = box[1];
+        if (d.FixturesLink != null) { ov.tooltip = de ? "FMs Spielplan" : "FM's fixtures"; Hover.OnClick(ov, () => FmNav.Press(de ? "Spielplan" : "Fixtures", d.FixturesLink!)); }
 
         var next   = NextFx(d);
         // With no next match the anchor sits past the end, so the window becomes the last nine
@@ -47,12 +48,12 @@ internal static partial class PortalPage
             cmp.style.height = 18;
             Border(cmp, 1, new Color(0.92f, 0.9f, 0.85f, 0.18f));
             Round(cmp, 3);
-            if (f.CompLink != null) { cmp.tooltip = f.Comp; cmp.OnClick(() => FmNav.OpenLink(f.Comp, f.CompLink!)); }
+            if (f.CompLink != null) { cmp.tooltip = f.Comp; Hover.OnClick(cmp, () => FmNav.OpenLink(f.Comp, f.CompLink!)); }
             PicEl(row, f.Crest, 162, 5, 18, 18);
             var club = T(row, "<u>" + f.Club + "</u>", 192, 6, 13.5f, Tx, "r", 380);
             // Auto width, capped at the slot, so a long name cannot outgrow its cell.
             club.style.width = StyleKeyword.Auto; club.style.maxWidth = 380;
-            if (f.ClubLink != null) { club.tooltip = f.Club; club.OnClick(() => FmNav.OpenLink(f.Club, f.ClubLink!)); }
+            if (f.ClubLink != null) { club.tooltip = f.Club; Hover.OnClick(club, () => FmNav.OpenLink(f.Club, f.ClubLink!)); }
             // A match is played or it is not. A clock that has passed the kickoff on a match
             // nobody ever staged is NOT playing it, and must never read as a decided game.
             var res = f.Played ? Outcome(f, out _, out _) : '?';
@@ -75,7 +76,7 @@ internal static partial class PortalPage
                 sc.tooltip = f.Played ? (de ? "Spielbericht" : "Match report") : (de ? "Spielvorschau" : "Match preview");
                 // The tooltip is read at click time and so names the same screen the cell was
                 // labelled with.
-                var b = f.ResultButton; sc.OnClick(() => FmNav.Press(sc.tooltip, b));
+                var b = f.ResultButton; Hover.OnClick(sc, () => FmNav.Press(sc.tooltip, b));
             }
         }
     }
@@ -150,7 +151,7 @@ internal static partial class PortalPage
             var cl = T(rowEl, "<u>" + r.Club + "</u>", cleft - 12, ty, 13, nm, "r", cW - cleft - 6);
             // Auto width, capped at the column.
             cl.style.width = StyleKeyword.Auto; cl.style.maxWidth = cW - cleft - 6;
-            if (r.Link != null) { cl.tooltip = r.Club; var link = r.Link; cl.OnClick(() => FmNav.OpenLink(r.Club, link)); }
+            if (r.Link != null) { cl.tooltip = r.Club; var link = r.Link; Hover.OnClick(cl, () => FmNav.OpenLink(r.Club, link)); }
             var c = r.Me ? Gold : Mu;
             T(rowEl, r.W.ToString(System.Globalization.CultureInfo.InvariantCulture), cW - 12, ty, 13, c, "r", 16, TextAnchor.UpperRight);
             // Draws are derived as played − won − lost, floored at zero. 10 played, 6 won and 3
@@ -203,7 +204,7 @@ internal static partial class PortalPage
         void Part(float y, string icon, string label, string free, string spentLabel, string spent, VisualElement? btn, string what)
         {
             Icon(box, icon, 14, y + 1, 14, Mu);
-            T(box, label, 32, y, 12.5f, Mu, width: 280);
+            T(box, label, 32, y, 12.5f, Mu, w: 280);
             var amt = free; var per = "";
             // A trailing per-year marker is cut from the big figure and added back in the page's
             // language in smaller grey. "£50K p/a" shows "£50K" followed by " p/a".
@@ -231,7 +232,7 @@ internal static partial class PortalPage
             T(box, spent, 14, y + 74, 12.5f, Tx, "sb", 304, TextAnchor.UpperRight);
             // The whole part presses FM's own readout for this pair.
             if (btn != null)
-            { var hit = El(box, 0, y - 6, 332, 100); hit.tooltip = what; hit.OnClick(() => FmNav.Press(what, btn)); }
+            { var hit = El(box, 0, y - 6, 332, 100); hit.tooltip = what; Hover.OnClick(hit, () => FmNav.Press(what, btn)); }
         }
         Part(40, "game-concepts-transfer_small",  de ? "Transferbudget · verfügbar" : "Transfer budget · available", d.TransferFree, de ? "diese Saison ausgegeben" : "spent this season", d.TransferSpent, d.TransferButton, de ? "Transferbudget" : "Transfer budget");
         Fill(box, 14, 146, 304, 1, Line);
@@ -271,7 +272,7 @@ internal static partial class PortalPage
                 if (d.TrainingButton != null)
                 {
                     var tb = d.TrainingButton; cell.tooltip = de ? "Trainingsplan öffnen" : "Open the training schedule";
-                    cell.OnClick(() => FmNav.Press("Training", tb));
+                    Hover.OnClick(cell, () => FmNav.Press("Training", tb));
                 }
                 var ev = k < day.Events.Count ? day.Events[k] : null;
                 // Match cells are gold, rest cells darker than sessions.
@@ -311,7 +312,7 @@ internal static partial class PortalPage
     {
         BoxLook(box, "Data Hub", de ? "Analyse-Team" : "analysis team");
         // The whole box is clickable, whichever branch draws the contents.
-        if (d.HubButton != null) { box.tooltip = "Data Hub"; box.OnClick(() => FmNav.Press("Data Hub", d.HubButton!)); }
+        if (d.HubButton != null) { box.tooltip = "Data Hub"; Hover.OnClick(box, () => FmNav.Press("Data Hub", d.HubButton!)); }
 
         // A real headline shows with its text; "No Data" falls through to the countdown.
         if (d.HubHead.Length > 0 && !Regex.IsMatch(d.HubHead, @"^(No Data|Keine Daten)", RegexOptions.IgnoreCase))

@@ -127,6 +127,61 @@ internal static partial class PortalPage
         if (e.style.visibility.keyword != StyleKeyword.Undefined || e.style.visibility.value != Visibility.Hidden) e.style.visibility = Visibility.Hidden;
     }
 
+    /// One pass over the page: our layer over the overview, FM's state read, FM's tiles faded, each
+    /// block redrawn where its key changed.
+    private static void Draw(VisualElement overview, VisualElement mainGrid)
+    {
+        // A layer lost with its page, or left on another overview, is built anew over this one.
+        if (_layer == null || _layer.panel == null || !Is(_layer.hierarchy.parent, overview))
+        {
+            _layer?.RemoveFromHierarchy();
+            _layer = El(null, 0, 0, 0, 0);
+            _layer.name = LayerName;
+            _layer.AddToClassList(LayerName);
+            _canvas = El(_layer, 0, 0, DW, DH);
+            _canvas.style.transformOrigin = new StyleTransformOrigin(new TransformOrigin(0f, 0f));
+            // hierarchy.Add places it over FM's tiles, bypassing any content container.
+            overview.hierarchy.Add(_layer);
+        }
+        // The design size scaled to fit the overview whole, centred across its width.
+        var size = overview.layout.size;
+        float s = Math.Min(size.x / DW, size.y / DH);
+        _layer.style.width = size.x; _layer.style.height = size.y;
+        _canvas.style.left = (size.x - DW * s) / 2;
+        _canvas.style.scale = new StyleScale(new Scale(new Vector3(s, s, 1f)));
+
+        Host(mainGrid);
+        var d = Read(mainGrid);
+        foreach (var n in new[] { "Messages", "ClubTeamReport", "DataHub", "TransferBudget", "WageBudget", "News", "FixtureSchedule", "LeagueTable", "Training" })
+            Hide(Tree.ByName(mainGrid, n));
+
+        // The head across the top; below it the inbox, the paper over the fixtures, the table, and
+        // budgets, week and Data Hub in the last column.
+        bool de = Plugin.German;
+        Section("head", 0, 0, DW, 142, HeadKey(d, de), b => Head(b, d, de));
+        Section("inbox", 0, 150, 470, 798, InboxKey(d, de), b => Inbox(b, d, de));
+        Section("paper", 483, 150, 680, 470, PaperKey(d, de), b => Paper(b, d, de));
+        Section("fixtures", 483, 632, 680, 316, FixKey(d, de), b => Fixtures(b, d, de));
+        Section("table", 1176, 150, 332, 798, TableKey(d, de), b => Table(b, d, de));
+        Section("money", 1522, 150, 332, 262, MoneyKey(d, de), b => Money(b, d, de));
+        Section("week", 1522, 422, 332, 258, WeekKey(d, de), b => Week(b, d, de));
+        Section("hub", 1522, 690, 332, 258, HubKey(d, de), b => Hub(b, d, de));
+        CheckIcons();
+        // Slow draws are logged at most five times per session.
+        if (Steps.Count > 0 && _slowLogs++ < 5)
+            Plugin.Logger.LogInfo("Portal: slow blocks " + string.Join(", ", Steps.Select(x => $"{x.Step} {x.Ms} ms")) + ".");
+        Steps.Clear();
+        Report(d);
+    }
+
+    /// Presses FM's own control behind one of our rows or links.
+    private static void Press(VisualElement fmButton) => FmNav.Press("Portal " + fmButton?.name, fmButton);
+
+    private static void Log(string text) => Plugin.Logger.LogInfo(text);
+
+    /// Screen order, top to bottom.
+    private static float Top(VisualElement e) => e.worldBound.y;
+
     // ---- one box per block of the page ---------------------------------------------------------
     // Each block lives under its own box under _canvas and is redrawn only when its key changes.
 

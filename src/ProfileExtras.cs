@@ -337,7 +337,7 @@ internal static class ProfileExtras
         return u;
     }
 
-    internal static VisualElement Pitch(string position)
+    internal static VisualElement Pitch(string position = null)
     {
         var pitch = new VisualElement { pickingMode = PickingMode.Ignore };
         pitch.AddToClassList("jm-pitch");

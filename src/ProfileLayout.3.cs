@@ -178,7 +178,7 @@ internal static partial class ProfileLayout
     /// never searched for a case: where the game has no further block behind a player's own attributes,
     /// the first case would be read, which is not the attribute list.
     /// </summary>
-    private static void ReadAttributes(VisualElement e, List<(string Name, List<AttrRow> Rows)> groups, int depth)
+    private static void ReadAttributes(VisualElement e, List<(string Name, List<AttrRow> Rows)> groups, int depth = 0)
     {
         // Hidden subtrees are not read, and the walk stops below depth 40.
         if (e == null || depth > 40 || e.resolvedStyle.display == DisplayStyle.None) return;
@@ -350,7 +350,7 @@ internal static partial class ProfileLayout
         foreach (var list in Panels.FindAll("KeyAttributesList"))
         {
             // Lists that are detached from a panel or not visible are skipped.
-            if (list?.panel == null || !Shown.Visible(list)) continue; // only when the page is on the screen
+            if (list?.panel == null || !IxveVia.Shown.Visible(list)) continue; // only when the page is on the screen
             VisualElement card = null;
             int up = 0;
             // Up to fourteen ancestors are searched for the role name of this list's card.

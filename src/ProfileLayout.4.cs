@@ -165,6 +165,20 @@ namespace IxveVia
             return reputation;
         }
 
+        // The value FM shows beside a title in the Info block: the named value text, else the
+        // visible text after the title in the title's own row (the rows are ragged: not every
+        // value sits in its named element). An empty value gives "".
+        private static string RaggedText(VisualElement info, string titleName, string valueName)
+        {
+            string value = Bind.Plain(Tree.Text(Tree.ByName(info, valueName))) ?? "";
+            var title = Tree.ByName(info, titleName);
+            if (value.Length > 0 || title?.hierarchy.parent == null) return value;
+            var row = new List<string>();
+            VisibleTexts(title.hierarchy.parent, row);
+            int at = row.IndexOf(Bind.Plain(Tree.Text(title)) ?? "");
+            return at >= 0 && at + 1 < row.Count ? row[at + 1] : "";
+        }
+
         internal static string BandClub {
             // Empty until the first band has been read.
             get { return _bandClub ?? ""; }

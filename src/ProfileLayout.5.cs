@@ -24,7 +24,7 @@ internal static partial class ProfileLayout
     }
 
     /// <summary>Every visible text, top to bottom.</summary>
-    private static void VisibleTexts(VisualElement? e, List<string> into, int depth)
+    private static void VisibleTexts(VisualElement? e, List<string> into, int depth = 0)
     {
         // Hidden subtrees and tooltips are skipped with all their children. The order is
         // depth-first, so a parent's text comes before its children's.
@@ -206,7 +206,7 @@ internal static partial class ProfileLayout
         return "t" + (i.image == null ? 0 : i.image.Pointer) + i.uv;
     }
 
-    private static Image? FirstImage(VisualElement? e, int depth)
+    private static Image? FirstImage(VisualElement? e, int depth = 0)
     {
         if (e == null || depth > 30)
             return null;

@@ -81,7 +81,7 @@ internal static partial class ProfileLayout
     private static readonly HashSet<string> UnpickLogged = new();
     private static readonly List<VisualElement> Invisibles = new();
 
-    private static readonly string[] SmallTiles = { "Happiness", "FItness", "PlayerForm", "PlayerTrainingOverview" };
+    private static readonly string[] SmallTiles = { "Happiness", "Fitness", "PlayerForm", "PlayerTrainingOverview" };
     /// <summary>
     /// Matches a leading tally: "7 / 10 apps" gives 7 and 10.
     /// </summary>
@@ -414,7 +414,7 @@ internal static partial class ProfileLayout
     }
 
     /// <summary>2 for a key attribute row, 1 for a preferred one, else 0.</summary>
-    internal static int AttributeMark(VisualElement e)
+    internal static int MarkFromClasses(VisualElement e)
     {
         if (e == null) return 0;
         foreach (string c in Tree.Classes(e))
@@ -428,7 +428,7 @@ internal static partial class ProfileLayout
         return 0;
     }
 
-    internal static bool IsOopMarked(VisualElement e)
+    internal static bool OopFromClasses(VisualElement e)
         => e != null && Tree.Classes(e).Any(c => c.StartsWith("attributes-row", StringComparison.Ordinal)
                                                  && (c.Contains("key") || c.Contains("prefer")) && c.Contains("oop"));
 }

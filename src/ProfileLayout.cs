@@ -357,9 +357,10 @@ internal static partial class ProfileLayout
     }
 
     /// <summary>
-    /// An unknown path reads as "", the same as an empty probe.
+    /// An unknown path reads as "", the same as an empty probe, and is noted, so the next layout
+    /// pass puts a probe on it.
     /// </summary>
-    private static string Probe(string path) => _probes.TryGetValue(path, out var v) ? v : "";
+    private static string Probe(string path) => _probes.TryGetValue(path, out var v) ? v : _probes[path] = "";
 
     internal static string ProbeFirst(params string[] paths)
     {

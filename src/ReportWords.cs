@@ -106,6 +106,15 @@ namespace IxveVia
                 ["Abwurf"] = (new[] { "Präziser Abwurf", "startet Angriffe mit der Hand", "Ungenauer Abwurf", "seine Abwürfe kommen selten an" }, new[] { "Precise throwing", "starts attacks with his hands", "Inaccurate throwing", "his throws rarely arrive" }),
             };
 
+        /// <summary>The four words for an attribute in the plug-in's language: strength title and
+        /// reason, weakness title and reason. A missing phrase becomes the attribute and its value.</summary>
+        public static string[] For(string attr, int value)
+        {
+            var words = ByName.TryGetValue(attr ?? "", out var w) ? (Plugin.German ? w.De : w.En) : new string[4];
+            var reason = Plugin.German ? $"{attr}: {value} von 20" : $"{attr}: {value} of 20";
+            return new[] { words[0] ?? attr, words[1] ?? reason, words[2] ?? attr, words[3] ?? reason };
+        }
+
     }
 
 }

@@ -191,8 +191,8 @@ internal static partial class ScoutingMail
             r.Value = Txt(r.ValueText);
             r.Grade = Txt(r.GradeText);
             r.GradeWord = Txt(r.GradeWordText);
-            r.Flag = r.NatFlag != null ? Shown.Pic(r.NatFlag, pref: 0) : null;
-            r.Crest = r.ClubImg != null ? Shown.Pic(r.ClubImg, pref: 0) : null;
+            r.Flag = r.NatFlag != null ? Shown.Pic(r.NatFlag, depth: 0) : null;
+            r.Crest = r.ClubImg != null ? Shown.Pic(r.ClubImg, depth: 0) : null;
             try { r.Sel = r.Check != null && r.Check.value; } catch (Exception) { r.Sel = false; }
             (r.Lo, r.Hi) = Range(r.Value);
             r.Flags.Clear();                               // rebuild — cheap, these are few

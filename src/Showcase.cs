@@ -51,7 +51,7 @@ internal static class Showcase
     internal static List<FormDto> FormOf(VisualElement card)
     {
         return PlayerCard.FormOf(card)
-                         .Select(f => new FormDto { Kind = f.Kind, Icon = f.Icon, Coin = f.Coin, Tip = f.Tip })
+                         .Select(f => new FormDto { Kind = f.Kind, Icon = f.Glyph, Coin = f.Medal, Tip = f.Tip })
                          .ToList();
     }
 

@@ -206,6 +206,38 @@ internal static class Graveyard
         }
         catch (Exception) { }
     }
+
+    /// <summary>
+    /// Every frame from the ticker, at work every 5 s: frees the textures buried at least
+    /// <see cref="Delay"/> ago and logs the running total at most every 10 minutes.
+    /// </summary>
+    public static void Sweep()
+    {
+        var now = Time.unscaledTime;
+        if (now < _next) return;
+        _next = now + 5f;
+        // Graves are in burial order, so the ripe ones are at the front.
+        var n = 0;
+        while (n < Dead.Count && now - Dead[n].buried >= Delay) n++;
+        if (n == 0) return;
+        for (var i = 0; i < n; i++)
+        {
+            var t = Dead[i].t;
+            try
+            {
+                Buried.Remove(t.Pointer);
+                _freedMb += t.width * (double)t.height * 4 / (1024 * 1024);   // RGBA32, mipmaps not counted
+                t.TryCast<RenderTexture>()?.Release();
+                UnityEngine.Object.Destroy(t);
+                _freed++;
+            }
+            catch (Exception) { }
+        }
+        Dead.RemoveRange(0, n);
+        if (now < _report) return;
+        _report = now + 600f;
+        Plugin.Logger.LogInfo($"Graveyard: {_freed} textures freed so far (about {_freedMb:0.0} MB), {Dead.Count} waiting.");
+    }
 }
 
 /// <summary>Paper textures under our pages and header bars. The files are data - data/paper-light.jpg and data/paper-dark.jpg beside the dll; without them nothing is drawn over the plain colours. Loaded on demand, once.</summary>
@@ -305,7 +337,9 @@ internal static class SkinRoot
 internal static class SkinUpdate
 {
     const string Version = "1.31.0";
-    const string Info = "https://skin-updates.example/downloads/IxveViaSkin.json";   // version and points
+    // version and points; test override (env var), like the licence server's
+    static string Info => (System.Environment.GetEnvironmentVariable("SELRATEC_UPDATE_URL") is { Length: > 0 } u
+        ? u.TrimEnd('/') : "https://skin-updates.example") + "/downloads/IxveViaSkin.json";
     const string Zip = "https://skin-updates.example/downloads/IxveViaSkin.zip?from=update";
     /// <summary>The product page, where the changes behind a version are described.</summary>
     public const string Page = "https://skin-updates.example/products/journeyman-skin";

@@ -89,6 +89,83 @@ internal static partial class SlipMail
         }
     }
 
+    /// <summary>
+    /// The pass from the message hub: finds the wide tile of the open message, frames its
+    /// sections again when they have moved, then keeps the frames with their scroll views.
+    /// </summary>
+    public static void Frame()
+    {
+        var tile = TrainingMail.Tiles().Find(Is);
+        if (tile is null)
+        {
+            if (_layer is not null) RemoveAll();
+            return;
+        }
+        if (_tile is null || _tile.Pointer != tile.Pointer) RemoveAll();
+        _tile = tile;
+        Build(tile);
+        Follow();
+    }
+
+    /// <summary>
+    /// One photo frame per section, in one layer placed under FM's sections. Sections in a
+    /// scroll view go into that view's group: a clip on the viewport and a mover that Follow
+    /// shifts with the content.
+    /// </summary>
+    private static void Build(VisualElement tile)
+    {
+        Rect tb = tile.worldBound;
+        if (float.IsNaN(tb.width)) return;
+        var parts = Sections(tile, tb);
+        string key = string.Join(";", parts.Select(p => $"{(int)p.R.x},{(int)p.R.y},{(int)p.R.width},{(int)p.R.height},{p.Photo},{(p.Sv is null ? 0 : p.Sv.Pointer)}"));
+        if (key == _key && _layer is not null && _layer.panel is not null) return;
+        _key = key;
+        try { _layer?.RemoveFromHierarchy(); } catch (Exception) { }
+        Groups.Clear();
+        _layer = new VisualElement { name = LayerName, pickingMode = PickingMode.Ignore };
+        MessagePaper.Place(_layer, 0f, 0f, tb.width, tb.height);
+        tile.hierarchy.Insert(Under(tile), _layer);
+        foreach (var p in parts)
+        {
+            VisualElement host = _layer;
+            if (p.Sv is not null)
+            {
+                var g = Groups.Find(x => Same(x.Sv, p.Sv));
+                if (g is null)
+                {
+                    g = new Group
+                    {
+                        Sv = p.Sv,
+                        Clip = new VisualElement { name = "jm-slips-clip", pickingMode = PickingMode.Ignore },
+                        Move = new VisualElement { name = "jm-slips-move", pickingMode = PickingMode.Ignore },
+                    };
+                    g.Clip.style.position = Position.Absolute;
+                    g.Clip.style.overflow = Overflow.Hidden;
+                    g.Move.style.position = Position.Absolute;
+                    g.Clip.Add(g.Move);
+                    _layer.Add(g.Clip);
+                    Groups.Add(g);
+                }
+                host = g.Move;
+            }
+            Photo(host, p.R);
+        }
+        Shirts(tile);
+        if (Logged.Add("built" + tile.name + parts.Count))
+            Plugin.Logger.LogInfo($"Mail slips: #{tile.name} – {parts.Count} section(s) framed, {parts.Count(p => p.Photo)} photo(s), {Groups.Count} scrolling group(s).");
+    }
+
+    /// <summary>The nearest scroll view between e and the tile, or null when e does not scroll.</summary>
+    private static ScrollView ScrollOf(VisualElement e, VisualElement tile)
+    {
+        for (var a = e.hierarchy.parent; a is not null && a.Pointer != tile.Pointer; a = a.hierarchy.parent)
+        {
+            var sv = a.TryCast<ScrollView>();
+            if (sv is not null) return sv;
+        }
+        return null;
+    }
+
     /// <summary>The mail photo: rim, shadow and paper only, tile-local, untinted.</summary>
     private static void Photo(VisualElement host, Rect r)
     {

@@ -226,6 +226,7 @@ internal static class StartScreen
         Place(intro);
         Mk.UpdateLicense(_lic);
         Update();
+        Lab.Tick(intro);
         if (_edLock != null)
         {
             _edLock.style.display = CardLicense.Paid ? DisplayStyle.None : DisplayStyle.Flex;

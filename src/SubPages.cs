@@ -102,6 +102,64 @@ internal static class SubPages
         PlaceLog.Clear();
     }
 
+    /// <summary>The drawing entry, every frame while a player's sub-page is shown: which page it is, FM's values read at
+    /// most twice a second, our tiles over FM's page (right of the card when it is there, with the column under the card
+    /// as a tile of its own) and FM's own controls moved onto them. FM's page stays laid out but unseen.</summary>
+    public static void Draw(VisualElement safeArea, VisualElement header, VisualElement card)
+    {
+        var grid = Tree.ByName(safeArea, "GridLayoutElementContent");
+        var page = grid == null ? "" : PageOf(grid);
+        // Another page, or another grid, starts from FM's own state again.
+        if (_page.Length > 0 && (page != _page || grid.Pointer != _grid)) RemoveAll();
+        if (page.Length == 0) return;
+        _page = page;
+        _grid = grid.Pointer;
+        _gridRoot = GridRoot(grid) ?? grid;
+        var layer = Layer(safeArea, header);
+        var now = Time.unscaledTime;
+        // Nothing is drawn before FM's page shows content of its own.
+        if (_shown <= 0f)
+        {
+            var by = "";
+            _shown = ContentBottom(_gridRoot, layer, ref by, 0);
+            if (_shown <= 0f) return;
+            _shownBy = by;
+            _shownAt = now;
+            Plugin.Logger.LogInfo($"Sub-page {_page}: FM's content reaches down to {Math.Round(_shown)} ({_shownBy}).");
+        }
+        if (_data == null || now - _readAt > 0.5f)
+        {
+            _readAt = now;
+            _data = _page == "personal" ? ReadPersonal(grid) : _page == "contract" ? ReadContract(grid) : ReadTransfer(grid);
+            // Changed values build every tile anew.
+            var key = _page + "|" + Loc.German + "|" + _data.Key();
+            if (key != _key)
+            {
+                _key = key;
+                foreach (var t in Tiles.Values) t.RemoveFromHierarchy();
+                Tiles.Clear();
+            }
+        }
+        var area = _gridRoot.worldBound;
+        var safe = safeArea.worldBound;
+        var cb = card != null && card.panel != null ? card.worldBound : Rect.zero;
+        var x0 = cb.width > 0 ? Math.Max(area.x, cb.xMax + 10f) : area.x;
+        var W = area.xMax - x0;
+        var H = safe.yMax - 10f - area.y;
+        var left = cb.width > 0 ? new Rect(cb.x, cb.yMax + 10f, cb.width, safe.yMax - cb.yMax - 20f) : Rect.zero;
+        if (float.IsNaN(area.x) || W < 200f || H < 200f) return;
+        var top = $"tiles at {Math.Round(x0)},{Math.Round(area.y)} {Math.Round(W)}×{Math.Round(H)}, column under the card {Math.Round(left.height)} high";
+        if (top != _topLog) { _topLog = top; Plugin.Logger.LogInfo($"Sub-page {_page}: {top}."); }
+        if (_page == "personal") DrawPersonal(layer, _data, x0, area.y, W, H, left);
+        else if (_page == "contract") DrawContract(layer, _data, grid, x0, area.y, W, H, left);
+        else DrawTransfer(layer, _data, grid, x0, area.y, W, H, left);
+        Set(_gridRoot, "visibility", e => e.style.visibility = Visibility.Hidden, e =>
+        {
+            var prev = e.style.visibility;
+            return () => e.style.visibility = prev;
+        });
+    }
+
     internal static string PageOf(VisualElement grid)
     {
         // Personal is checked first and transfer needs both elements. A grid matching none gives
@@ -460,8 +518,8 @@ internal static class SubPages
         foreach (var c in Tree.Classes(e))
             if (c.StartsWith("happiness-"))
             {
-                if (c.Contains("delighted") || c.Contains("very-happy") || c.Contains("happy-")) return "good";
                 if (c.Contains("unhappy") || c.Contains("very-unhappy") || c.Contains("abysmal")) return "bad";
+                if (c.Contains("delighted") || c.Contains("very-happy") || c.Contains("happy-")) return "good";
                 return "ok";
             }
         return "";

@@ -197,6 +197,61 @@ internal static partial class TacticsCards
         return new PitchFaces.Spot { H = PhotoH, W = PhotoW, Top = 0f, Left = (w - PhotoW) / 2f };
     }
 
+    // Each slow pass after the faces: one card per FM tile on each pitch, then each pitch laid out.
+    internal static void Layout(List<(VisualElement face, VisualElement shirt)> list)
+    {
+        if (!Enabled)
+        {
+            if (Cards.Count > 0 || Decks.Count > 0) RemoveAll();
+            return;
+        }
+        TacticsLists.Tick();
+        foreach (var c in Cards.Values) c.Seen = false;
+        var decks = new List<Deck>();
+        foreach (var (face, shirt) in list)
+        {
+            var tile = TileOf(shirt);
+            var pitch = tile == null ? null : PitchOf(tile);
+            if (pitch == null) continue;
+            var deck = DeckOf(pitch);
+            if (!decks.Contains(deck))
+            {
+                decks.Add(deck);
+                deck.Mode = ModeOf(pitch, ActiveMode(pitch));
+                deck.Cards.Clear();
+            }
+            // A card no longer in this pitch's layer (FM rebuilt the pitch) lets go and is taken up
+            // again, by its player's name where it can.
+            if (Cards.TryGetValue(tile.Pointer, out var c) && c.El.hierarchy.parent?.Pointer != deck.El.Pointer)
+            {
+                Keep(c);
+                c = null;
+            }
+            c ??= Reuse(Bind.Plain(Value(face, "position.Player.Name")) ?? "", tile, deck) ?? Make(tile, deck);
+            Cards[tile.Pointer] = c;
+            c.Face = face;
+            c.Shirt = shirt;
+            c.Pitch = pitch;
+            c.Seen = true;
+            deck.Cards.Add(c);
+            Fill(c, deck.Mode);
+        }
+        // Tiles FM no longer shows get their card's hold back; pitches without cards get theirs.
+        foreach (var (key, c) in Cards.ToList())
+            if (!c.Seen)
+            {
+                Keep(c);
+                Cards.Remove(key);
+            }
+        foreach (var (key, d) in Decks.ToList())
+            if (!decks.Contains(d))
+            {
+                GiveBack(d);
+                Decks.Remove(key);
+            }
+        foreach (var d in decks) Place(d);
+    }
+
     private static Deck DeckOf(VisualElement pitch)
     {
         // The stored layer is reused only while it is still attached directly under this pitch.
@@ -747,6 +802,14 @@ internal static partial class TacticsCards
             $"Tactics card {c.Name} ({id}): FM shows no image – {(kept ? "FM's face from popup/profile shown" : "no FM face remembered yet (hover the player once)")}; {detail}.");
     }
 
+    private static void PhotoLog(Card c, string id, string source, float w, float h, VisualElement im)
+    {
+        // Once per player and source, so a photo that changes its source shows up again.
+        if (PhotoLogged.Count > 120 || !PhotoLogged.Add(id + c.Name + source)) return;
+        Plugin.Logger.LogInfo(
+            $"Tactics card {c.Name} ({id}): photo from {source} {w:0}×{h:0}, drawn {im.style.width.value.value:0}×{im.style.height.value.value:0} at {im.style.left.value.value:0},{im.style.top.value.value:0}.");
+    }
+
     private static void Stars(Card c)
     {
         var row = ByName(c.El, "jm-tcd-stars");
@@ -841,6 +904,14 @@ internal static partial class TacticsCards
         }
         Walk(root, 0);
         return list;
+    }
+
+    // Whether an ancestor of e below stop carries the name.
+    private static bool Ancestor(VisualElement e, VisualElement stop, string name)
+    {
+        for (var p = e.hierarchy.parent; p != null && p.Pointer != stop.Pointer; p = p.hierarchy.parent)
+            if (p.name == name) return true;
+        return false;
     }
 
     private static bool IsTrue(string v) =>
@@ -1554,6 +1625,49 @@ internal static partial class TacticsCards
         }
     }
 
+    // Hidden by display or visibility on the element or an ancestor up to root. FM's tile itself
+    // only carries the card's opacity 0, which does not count.
+    private static bool HiddenUpTo(VisualElement e, VisualElement root)
+    {
+        for (var i = 0; e != null && i < 40; i++, e = e.hierarchy.parent)
+        {
+            if (e.resolvedStyle.display == DisplayStyle.None || e.resolvedStyle.visibility == Visibility.Hidden) return true;
+            if (e.Pointer == root.Pointer) return false;
+        }
+        return false;
+    }
+
+    // FM's element is shifted by translate so its centre sits on the card part's centre; it keeps
+    // its size. Its own translate and every clipping ancestor up to the pitch are stored for Drop.
+    // True when it was moved now.
+    private static bool Lay(Card c, VisualElement fmEl, VisualElement target)
+    {
+        if (fmEl == null || target == null || fmEl.panel == null) return false;
+        var from = fmEl.worldBound;
+        var to = target.worldBound;
+        // k converts panel units to FM's layout units, as in Place.
+        var k = fmEl.layout.width > 1f ? from.width / fmEl.layout.width : 1f;
+        if (float.IsNaN(from.x) || float.IsNaN(to.x) || to.width < 1f || float.IsNaN(k) || k <= 0f) return false;
+        if (!c.Moved.ContainsKey(fmEl.Pointer)) c.Moved[fmEl.Pointer] = (fmEl, fmEl.style.translate);
+        // FM's tile was opened in Take; the ones between it and the pitch, and inside it, are
+        // opened here, so the moved element is not cut off.
+        for (var p = fmEl.hierarchy.parent; p != null && p.Pointer != c.Pitch.Pointer; p = p.hierarchy.parent)
+        {
+            if (p.Pointer == c.Root.Pointer) continue;
+            var o = p.style.overflow;
+            if (o.keyword == StyleKeyword.Undefined && o.value == Overflow.Visible) continue;
+            c.Clips.Add((p, o));
+            p.style.overflow = Overflow.Visible;
+        }
+        var t = fmEl.style.translate.keyword == StyleKeyword.Undefined ? fmEl.style.translate.value : new Translate(0f, 0f);
+        var x = t.x.value + (to.center.x - from.center.x) / k;
+        var y = t.y.value + (to.center.y - from.center.y) / k;
+        // Under half a unit off counts as in place, so a laid element is not written again.
+        if (Math.Abs(x - t.x.value) < 0.5f && Math.Abs(y - t.y.value) < 0.5f) return false;
+        fmEl.style.translate = new Translate(x, y);
+        return true;
+    }
+
     private static bool Within(VisualElement e, VisualElement root)
     {
         for (var i = 0; e != null && i < 40; i++, e = e.hierarchy.parent)
@@ -1613,6 +1727,44 @@ internal static partial class TacticsCards
             Reach(list[i], r);
         }
         Pills(deck);
+    }
+
+    // Lower cards lie in front of higher ones, the hovered card in front of all, as in Hits.
+    private static void Order(Deck deck)
+    {
+        var want = deck.Cards.Where(x => x.El.hierarchy.parent?.Pointer == deck.El.Pointer)
+            .OrderBy(x => x == _hover ? 1 : 0).ThenBy(x => x.Y).ToList();
+        // Restacked only when the drawing order differs, so an unchanged deck is left alone.
+        var at = want.Select(x => deck.El.hierarchy.IndexOf(x.El)).ToList();
+        if (at.Zip(at.Skip(1), (a, b) => a < b).All(x => x)) return;
+        foreach (var c in want) c.El.BringToFront();
+    }
+
+    // The card's clickable part: an invisible element inside FM's tile over the card's uncovered
+    // part, so presses and drags there reach FM's tile. Rebuilt when FM's tile lost it.
+    private static void Reach(Card c, Rect cut)
+    {
+        if (c.Hit == null || c.Hit.hierarchy.parent?.Pointer != c.Root.Pointer)
+        {
+            c.Hit?.RemoveFromHierarchy();
+            c.Hit = new VisualElement { name = "jm-tc-hit" };
+            c.Hit.style.position = Position.Absolute;
+            c.Root.hierarchy.Add(c.Hit);
+        }
+        var tile = c.Root.worldBound;
+        var k = c.Root.layout.width > 1f ? tile.width / c.Root.layout.width : 1f;
+        if (float.IsNaN(tile.x) || float.IsNaN(k) || k <= 0f) return;
+        // Absolute children sit inside the tile's border.
+        var rs = c.Root.resolvedStyle;
+        var s = c.Hit.style;
+        var left = (cut.x - tile.x) / k - rs.borderLeftWidth;
+        var top = (cut.y - tile.y) / k - rs.borderTopWidth;
+        var w = Math.Max(0f, cut.width / k);
+        var h = Math.Max(0f, cut.height / k);
+        if (Math.Abs(s.left.value.value - left) > 0.3f) s.left = left;
+        if (Math.Abs(s.top.value.value - top) > 0.3f) s.top = top;
+        if (Math.Abs(s.width.value.value - w) > 0.3f) s.width = w;
+        if (Math.Abs(s.height.value.value - h) > 0.3f) s.height = h;
     }
 
     private static void Pills(Deck deck)

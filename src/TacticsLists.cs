@@ -159,6 +159,53 @@ internal static class TacticsLists
     private const string HostName = "jm-tlists";
     private static readonly Dictionary<string, int> Restarts = new();
 
+    /// <summary>
+    /// Each slow pass, before the cards are filled: every running job reads its ways. The first way
+    /// with seasons ends the job read once its milestone count has held for a second (none after
+    /// 12 s reads like the profile card). A job whose face left ends, and its player starts again
+    /// from For, up to 3 times; a job past the timeout ends for good.
+    /// </summary>
+    internal static void Tick()
+    {
+        foreach (Job job in Jobs.Values.ToList())
+        {
+            float age = Time.unscaledTime - job.Started;
+            if (job.Face.panel == null || job.Ways.Any(w => w.Host.panel == null))
+            {
+                Finish(job, null, null, false, "face gone");
+                if ((Restarts[job.Who] = Restarts.GetValueOrDefault(job.Who) + 1) > 3) Failed.Add(job.Who);
+                continue;
+            }
+            Known read = null;
+            string way = null;
+            try
+            {
+                foreach (Way w in job.Ways)
+                {
+                    List<Career.Row> rows = Career.SeasonRows(w.Host, job.Who, job.Position, out bool keeper, w.Lists);
+                    List<string> stones = Career.BoundMilestones(w.Host, job.Who, w.Lists, out bool bound);
+                    if (rows == null) continue;
+                    job.Shown = true;
+                    int n = stones?.Count ?? 0;
+                    if (n != job.BoundCount) { job.BoundCount = n; job.BoundAt = Time.unscaledTime; }
+                    if (bound && Time.unscaledTime - job.BoundAt > 1f || n == 0 && age > 12f)
+                    { read = new Known { Rows = rows, Keeper = keeper, Stones = stones ?? new List<string>(), Fallback = n == 0 }; way = w.Name; }
+                    break;
+                }
+            }
+            catch (Exception e) { Finish(job, null, null, false, e.Message); Failed.Add(job.Who); continue; }
+            if (read != null) { Finish(job, read, way, true, null); continue; }
+            // A slow job tells its state once, at most 20 times in all.
+            if (!job.Told && age > 10f && Told < 20)
+            {
+                job.Told = true;
+                Told++;
+                Plugin.Logger.LogInfo($"Tactics card {job.Who}: lists still reading after {age:0} s ({(job.Shown ? "seasons in" : "no seasons")}) – {State(job)}.");
+            }
+            if (age > Timeout) { Finish(job, null, null, false, "timeout"); Failed.Add(job.Who); }
+        }
+    }
+
     private static string State(TacticsLists.Job job)
     {
         if (job.Ways.Count == 0) return "no ways";

@@ -404,6 +404,15 @@ internal static partial class TacticsPage
         return list;
     }
 
+    /// <summary>Like <see cref="Named"/>, by class.</summary>
+    private static List<VisualElement> Classed(VisualElement root, string cls)
+    {
+        var list = new List<VisualElement>();
+        var qs = root.Query(null, cls).Build().ToList();
+        for (int i = 0; i < qs.Count; i++) list.Add(qs[i]);
+        return list;
+    }
+
     /// <summary>The nearest ancestor (not <paramref name="e"/> itself) that matches, within <paramref name="max"/> levels.</summary>
     private static VisualElement Up(VisualElement e, Func<VisualElement, bool> match, int max)
     {
@@ -534,7 +543,172 @@ internal static partial class TacticsPage
         return w;
     }
 
+    // ---------------------------------------------------------------- the cards-on layout
+
+    /// <summary>
+    /// Cards on: our view switch and tools (with the cards button) on the pitch card, FM's tactics
+    /// bar fitted, FM's player list narrowed to <see cref="ColW"/> with all its columns and the room
+    /// it gives up added to the pitch. Runs every slow pass; values are only written where off.
+    /// </summary>
+    private static void Apply(VisualElement pitch)
+    {
+        var setter = Up(pitch, x => x.name == "PitchesWidthStyleSetter", 30);
+        var card = setter == null ? null : Named(setter, "pitch-variables").FirstOrDefault(Shown);
+        if (card == null) return;
+        var header = Up(card, x => Tree.ByClass(x, "tactics-nav-primary-actions-property-1-base") != null, 30);
+        if (header != null) FitRows(header);
+
+        // The view switch at the card's top left: one button per FM view, pressing FM's own.
+        if (_views == null || _views.hierarchy.parent?.Pointer != card.Pointer)
+        {
+            _views?.RemoveFromHierarchy();
+            _views = El("jm-tp-views", "jm-tp-views");
+            _views.style.position = Position.Absolute;
+            _views.style.flexDirection = FlexDirection.Row;
+            foreach (var n in ViewNames)
+            {
+                var b = El("jm-tp-view-" + n, "jm-tp-view");
+                b.Add(El("jm-tp-view-" + n + "-ic", "jm-tp-view__i"));
+                b.Add(Text("jm-tp-view__t", ""));
+                _views.Add(b);
+            }
+            card.hierarchy.Add(_views);
+        }
+        var words = ViewWords;
+        for (int i = 0; i < ViewNames.Length; i++)
+        {
+            var mine = _views.hierarchy[i];
+            var fm = Named(pitch.panel.visualTree, ViewNames[i]).FirstOrDefault(x => x.TryCast<SIButton>() != null && Shown(x));
+            Icon(mine, fm, words[i]);
+            mine.EnableInClassList("jm-tp-view--on", fm != null && fm.ClassListContains("buttongroup__button--active"));
+            var label = mine.hierarchy[1].TryCast<Label>();
+            if (label.text != words[i]) label.text = words[i];
+        }
+        // The tools at the card's top right, holding the cards button.
+        if (_tools == null || _tools.hierarchy.parent?.Pointer != card.Pointer)
+        {
+            _tools?.RemoveFromHierarchy();
+            _tools = El("jm-tp-tools", "jm-tp-tools");
+            _tools.style.position = Position.Absolute;
+            _tools.style.flexDirection = FlexDirection.Row;
+            card.hierarchy.Add(_tools);
+        }
+        CardsButton(_tools);
+        // Both bars sit BoxPad in from the card's sides, TopGap below its top edge.
+        _views.style.left = _tools.style.right = BoxPad;
+        _views.style.top = _tools.style.top = TopGap;
+
+        // FM's player list: the nearest ancestor of the pitch's width setter holding it is the
+        // pane set, and the list's pane the child of it that holds the list.
+        if (_table == null || _table.panel == null || _tableHost == null || _tableHost.hierarchy.parent == null)
+        {
+            _table = _tableHost = null;
+            var set = setter;
+            for (int i = 0; i < 12 && _table == null && (set = set.hierarchy.parent) != null; i++)
+                _table = Tree.Find(set, x => Tree.TypeName(x) == "StreamedTable" && Shown(x), 0);
+            if (_table == null) return;
+            _tableHost = Up(_table, x => x.hierarchy.parent?.Pointer == set.Pointer, 30) ?? _table;
+            _paneSet = set.Pointer;
+            _tableSig = 0;
+        }
+        var pitchPane = Up(setter, x => x.hierarchy.parent?.Pointer == _paneSet, 30);
+        if (pitchPane == null || pitchPane.Pointer == _tableHost.Pointer) return;
+        // FM's own widths, as remembered before ours were written.
+        float fmPitch = PaneWidth(pitchPane), fmTable = PaneWidth(_tableHost), fmSetter = PaneWidth(setter);
+        if (fmPitch < 1f || fmTable < 1f || fmSetter < 1f) return;
+        _extraW = fmTable - ColW;
+        Width(_tableHost, ColW);
+        Width(pitchPane, fmPitch + _extraW);
+        Width(setter, fmSetter + _extraW);
+        Columns(_table);
+
+        // One wheel notch moves the list by one row.
+        if (_scroll == null || _scroll.panel == null)
+        {
+            GiveScroll();
+            _scroll = Tree.Find(_table, x => x.TryCast<ScrollView>() != null, 0)?.TryCast<ScrollView>();
+            if (_scroll != null) _scrollWas = _scroll.mouseWheelScrollSize;
+        }
+        var row = Tree.ByClass(_table, "streamed-table__row");
+        var rowH = row == null ? 0f : row.layout.height;
+        if (_scroll != null && rowH > 1f && Math.Abs(_scroll.mouseWheelScrollSize - rowH) > 0.5f) _scroll.mouseWheelScrollSize = rowH;
+        if (Logged.Add("layout" + (int)_extraW))
+            Plugin.Logger.LogInfo($"Tactics page: cards layout – player list {ColW:0} wide (FM {fmTable:0}), pitch {fmPitch + _extraW:0} wide (FM {fmPitch:0}), player column {_playerW:0}, {HiddenCols.Count} columns shown twice hidden.");
+    }
+
+    /// <summary>
+    /// Which column is which, from the header words; the columns shown twice hidden, and the
+    /// player column given what the others leave of <see cref="ColW"/>, in the header and every row.
+    /// </summary>
+    private static void Columns(VisualElement table)
+    {
+        var heads = Classed(table, "streamed-table__header");
+        var rows = Classed(table, "streamed-table__row");
+        // Nothing is read again while the header, the rows and the width stay the same.
+        int sig = HashCode.Combine(heads.Count, rows.Count, rows.Aggregate(0L, (a, r) => a * 31 + r.Pointer), (int)table.layout.width);
+        if (sig == _tableSig) return;
+        _tableSig = sig;
+        HiddenCols.Clear();
+        _playerCol = _slotCol = -1;
+        for (int i = 0; i < heads.Count; i++)
+        {
+            var word = (Bind.Plain(Tree.FirstText(heads[i])) ?? "").Trim().ToLowerInvariant();
+            if (_playerCol < 0 && PlayerColumns.Contains(word)) _playerCol = i;
+            else if (_slotCol < 0 && SlotColumns.Contains(word)) _slotCol = i;
+            else if (DupColumns.Contains(word)) HiddenCols.Add(i);
+        }
+        float others = 0f;
+        for (int i = 0; i < heads.Count; i++)
+            if (i != _playerCol && !HiddenCols.Contains(i)) others += PaneWidth(heads[i]);
+        _playerW = Math.Max(120f, ColW - others);
+        var lines = new List<List<VisualElement>> { heads };
+        foreach (var r in rows)
+        {
+            var cells = Tree.ByName(r, "DragObject") ?? r;
+            var line = new List<VisualElement>();
+            for (int i = 0; i < cells.hierarchy.childCount; i++)
+                if (cells.hierarchy[i].ClassListContains("streamed-table__cell")) line.Add(cells.hierarchy[i]);
+            lines.Add(line);
+        }
+        foreach (var line in lines)
+            for (int i = 0; i < line.Count; i++)
+            {
+                Display(line[i], !HiddenCols.Contains(i));
+                if (i == _playerCol) Width(line[i], _playerW);
+            }
+    }
+
     // ---------------------------------------------------------------- the cards menu
+
+    /// <summary>
+    /// Our cards button and its menu, made once and moved into <paramref name="parent"/> when they
+    /// sit elsewhere. A click opens or closes the menu.
+    /// </summary>
+    private static void CardsButton(VisualElement parent)
+    {
+        if (parent == null) return;
+        if (_button == null || _menu == null)
+        {
+            _button = El("jm-tp-kbtn", "jm-tp-kbtn");
+            _button.Add(El("jm-tp-kbtn-ic", "jm-tp-kbtn__i"));
+            _button.Add(Text("jm-tp-kbtn__t", Loc.T("Karten", "Cards")));
+            _button.tooltip = Loc.T("Karten auf dem Feld", "Cards on the pitch");
+            _menu = El("jm-tp-kmenu", "jm-tp-kmenu");
+            _button.style.position = _menu.style.position = Position.Absolute;
+            _menu.style.display = DisplayStyle.None;
+            Hover.OnClick(_button, () =>
+            {
+                _open = !_open;
+                Menu();
+            });
+        }
+        if (_button.hierarchy.parent?.Pointer != parent.Pointer)
+        {
+            parent.Add(_button);
+            parent.Add(_menu);
+        }
+        _button.EnableInClassList("jm-tp-kbtn--open", _open);
+    }
 
     /// <summary>Shows or hides the menu; rebuilds its items only when a setting or the language changed.</summary>
     private static void Menu()
@@ -641,6 +815,36 @@ internal static partial class TacticsPage
     // ---------------------------------------------------------------- the player's rows
     // One player's row of the tactics table, its player dropdown, an icon class, and the
     // text of its Picked slot.
+
+    /// <summary>
+    /// The player's row in FM's list, by id (digits), read from the id probe of the row's face.
+    /// The map is read afresh when the list changed, once a second, or when a row found has left.
+    /// </summary>
+    private static VisualElement RowOf(string id)
+    {
+        var table = _table ?? _lastTable;
+        if (string.IsNullOrEmpty(id) || table == null || table.panel == null) return null;
+        bool stale = _rowMapTable != table.Pointer || Time.unscaledTime - _rowMapAt > 1f;
+        if (!stale && RowMap.TryGetValue(id, out var found))
+        {
+            if (found.panel != null) return found;
+            stale = true;
+        }
+        if (!stale) return null;
+        _rowMapTable = table.Pointer;
+        _rowMapAt = Time.unscaledTime;
+        RowMap.Clear();
+        if (RowProbes.Count > 400) RowProbes.Clear();
+        foreach (var row in Classed(table, "streamed-table__row"))
+        {
+            if (!RowProbes.TryGetValue(row.Pointer, out var probe) || probe == null || !Inside(probe, row))
+                RowProbes[row.Pointer] = probe = Tree.FindOutside(row, x => x.name == "jm-probe"
+                    && (Bind.PathOf(x) ?? "").EndsWith(".UniqueId", StringComparison.Ordinal), "jm-tlists", 0);
+            var key = probe == null ? "" : new string((Bind.Value(probe) ?? "").Where(char.IsDigit).ToArray());
+            if (key.Length > 0) RowMap[key] = row;
+        }
+        return RowMap.GetValueOrDefault(id);
+    }
 
     internal static VisualElement Row(string id)
     {

@@ -283,6 +283,102 @@ internal static partial class TeamReportMail
         _read = null;
     }
 
+    /// <summary>
+    /// The pass from the message hub on the team report tile: FM's block is hidden under our board,
+    /// read again twice a second, and drawn again once what it shows has held still for 0.3 s.
+    /// </summary>
+    public static void Draw(VisualElement tile)
+    {
+        float now = Time.unscaledTime;
+        if (_tile is null || _tile.Pointer != tile.Pointer || _layer is null || _layer.panel is null)
+        {
+            RemoveAll();
+            _tile = tile;
+            _since = now;
+            _readAt = -10f;
+            _readKey = "";
+            // The block is the lowest element that holds the pitch, the fixture and the notes.
+            var field = Tree.ByName(tile, "TacticsField");
+            _block = field;
+            while (_block is not null && _block.Pointer != tile.Pointer
+                   && !(Tree.ByName(_block, "FixtureCard") is not null && Tree.ByName(_block, "TeamReport_StrengthAndWeaknessesBlock") is not null))
+                _block = _block.hierarchy.parent;
+            _block ??= tile;
+            _layer = new VisualElement { name = "jm-tr", pickingMode = PickingMode.Ignore };
+            _layer.style.position = Position.Absolute;
+            _layer.style.left = 0f;
+            _layer.style.top = 0f;
+            _layer.style.width = DW;
+            _layer.style.transformOrigin = new StyleTransformOrigin(new TransformOrigin(0f, 0f));
+            // FM's block is hidden whole; our board inside it is shown on its own.
+            _layer.style.visibility = Visibility.Visible;
+            _block.Add(_layer);
+            _hidden = (_block, _block.style.visibility);
+            _block.style.visibility = Visibility.Hidden;
+            Opened.Add((_block, _block.style.overflow));
+            _block.style.overflow = Overflow.Visible;
+        }
+        float bw = _block.layout.width, bh = _block.layout.height;
+        if (float.IsNaN(bw) || bw < 100f) return;
+        // The board is drawn DW wide and scaled to the block; it is at least 600 high.
+        float s = bw / DW;
+        float dh = Mathf.Round(Math.Max(600f, bh / s));
+        if (Math.Abs(_layer.style.scale.value.value.x - s) > 0.001f)
+            _layer.style.scale = new StyleScale(new Scale(new Vector2(s, s)));
+        if (Math.Abs(_layer.style.height.value.value - dh) > 0.5f) _layer.style.height = dh;
+        if (now - _readAt >= 0.5f)
+        {
+            _readAt = now;
+            var r = Read(_block, tile);
+            string k = r.Key();
+            if (k != _readKey)
+            {
+                _readKey = k;
+                _readChanged = now;
+                _read = r;
+            }
+        }
+        string key = _readKey + "|" + (int)dh;
+        if (_read is not null && key != _key && now - _readChanged >= 0.3f)
+        {
+            _key = key;
+            Build(_read, dh);
+            // Our ticket's clubs, the view slips and "show all" press FM's own.
+            foreach (var (fm, mine) in Targets)
+            {
+                var (game, ours) = (fm, mine);
+                if (game is not null && ours is not null) Hover.OnClick(ours, () => Press(game));
+            }
+            if (_drawnAt <= 0f)
+                Plugin.Logger.LogInfo($"Team report: first drawn {now - _since:0.0} s after the mail was found (board {DW:0}×{dh:0} at {s:0.00}).");
+            _drawnAt = now;
+        }
+        if (!_dumped && _read is not null && _read.Spots.Count == 0 && now - _since > 3f)
+        {
+            _dumped = true;
+            TreeDump.WriteSubtree(_block, "team-report");
+        }
+        // The names on our board take FM's popup like the mail's own names.
+        foreach (var t in PopupTargets)
+            if (!MailPopups.Targets.Contains(t)) MailPopups.Targets.Add(t);
+        if (_read is not null)
+            Careers.Tick(_read.Spots.Select(sp => (Who(sp), sp.Root, sp.Get("player.BestPositionShortString"), sp.NameEl?.TryCast<SIText>())));
+    }
+
+    /// <summary>FM's own control behind one of ours: its button pressed, else its link run.</summary>
+    private static void Press(VisualElement fm)
+    {
+        var button = fm.TryCast<SIButton>() ?? Tree.Find(fm, x => x.TryCast<SIButton>() is not null)?.TryCast<SIButton>();
+        if (button is not null)
+        {
+            Plugin.Logger.LogInfo($"Team report: click – FM's button #{button.name} pressed.");
+            button.SimulateButtonClick(false);
+            return;
+        }
+        var text = Tree.Find(fm, x => (Tree.Text(x) ?? "").IndexOf("<link", StringComparison.OrdinalIgnoreCase) >= 0)?.TryCast<SIText>();
+        if (text is not null) FmNav.OpenLink("team report " + (Bind.Plain(text.text) ?? ""), text);
+    }
+
     // ─── layout ────────────────────────────────────────────────────────────
 
     private static readonly Color Ink = new(0.129f, 0.114f, 0.094f);
@@ -436,6 +532,145 @@ internal static partial class TeamReportMail
             r.News.Add((Rich(line), IconOf(item),
                 line.IndexOf("<link", StringComparison.OrdinalIgnoreCase) >= 0 ? text : null));
         }
+    }
+
+    /// <summary>
+    /// The manager in the fixture card (outside its header): his linked name, his id from the same
+    /// binding, and the label–value lines beside him.
+    /// </summary>
+    private static void ReadManager(Report r, VisualElement fix)
+    {
+        var name = Tree.FindOutside(fix, x => x.TryCast<SIText>() is not null
+            && (Bind.PathOf(x) ?? "").IndexOf("Manager", StringComparison.OrdinalIgnoreCase) >= 0
+            && (Bind.Plain(Tree.Text(x)) ?? "").Any(char.IsLetter) && Shown(x, fix), "TeamReport_FixtureHeader");
+        if (name is null) return;
+        r.Manager = Bind.Plain(Tree.Text(name)) ?? "";
+        r.ManagerEl = name;
+        // "team.Manager.Name" gives the id at "team.Manager.UniqueId".
+        string path = Bind.PathOf(name);
+        int dot = path.LastIndexOf('.');
+        if (dot > 0) r.ManagerId = Int(Probe(name.hierarchy.parent, path.Substring(0, dot) + ".UniqueId"));
+        var box = name.hierarchy.parent?.hierarchy.parent;
+        if (box is null) return;
+        foreach (var row in Kids(box))
+        {
+            if (Inside(name, row)) continue;
+            var texts = Tree.Texts(row).Select(Bind.Plain).Where(x => !string.IsNullOrWhiteSpace(x)).ToList();
+            // At most three facts, each a label and its value.
+            if (texts.Count == 2 && r.Facts.Count < 3) r.Facts.Add((texts[0], texts[1]));
+        }
+    }
+
+    /// <summary>
+    /// The club's name beside its table line: the linked text in the row, or a bound name, looked for
+    /// up to two levels above the row.
+    /// </summary>
+    private static string ClubName(VisualElement row, out VisualElement el)
+    {
+        el = null;
+        for (int up = 0; row is not null && el is null && up < 3; up++, row = row.hierarchy.parent)
+        {
+            var box = row;
+            el = Tree.Find(box, x => (Tree.Text(x) ?? "").IndexOf("<link", StringComparison.OrdinalIgnoreCase) >= 0 && Shown(x, box))
+                 ?? Tree.Find(box, x => (Bind.PathOf(x) ?? "").EndsWith("Name", StringComparison.OrdinalIgnoreCase) && Shown(x, box));
+        }
+        return el is null ? "" : Bind.Plain(Tree.Text(el)) ?? "";
+    }
+
+    /// <summary>The items FM's list shows now (its list items, else its shown children).</summary>
+    private static IEnumerable<VisualElement> Items(VisualElement list)
+    {
+        var items = new List<VisualElement>();
+        if (list is null) return items;
+        foreach (var e in list.Query(null, "virtualised-list__item").Build().ToList())
+            if (Shown(e, list)) items.Add(e);
+        return items.Count > 0 ? items : Kids(list.contentContainer ?? list);
+    }
+
+    /// <summary>
+    /// The players on FM's pitch: each shirt (else each linked name) with its place on the pitch 0..1,
+    /// its name, rating and FM's values probed in it; and the view switches, the formation and
+    /// mentality, or FM's note when there is no match.
+    /// </summary>
+    private static void ReadPitch(Report r, VisualElement field)
+    {
+        Rect fb = field.worldBound;
+        if (float.IsNaN(fb.width) || fb.width < 10f) return;
+        var roots = Under(field).Where(x => Tree.TypeName(x) == "FMTacticsShirt" && Shown(x, field)).ToList();
+        if (roots.Count == 0)
+            foreach (var x in field.Query().Build().ToList())
+            {
+                if (x.TryCast<SIText>() is null || (Tree.Text(x) ?? "").IndexOf("<link", StringComparison.OrdinalIgnoreCase) < 0 || !Shown(x, field)) continue;
+                // Up to the element that holds only this one name.
+                var top = x;
+                while (top.hierarchy.parent is { } p && p.Pointer != field.Pointer
+                       && Under(p).Count(y => (Tree.Text(y) ?? "").Contains("<link")) == 1)
+                    top = p;
+                roots.Add(top);
+            }
+        foreach (var root in roots)
+        {
+            Rect b = root.worldBound;
+            if (float.IsNaN(b.width) || b.width < 1f) continue;
+            var name = Tree.Find(root, x => (Tree.Text(x) ?? "").IndexOf("<link", StringComparison.OrdinalIgnoreCase) >= 0)
+                       ?? Tree.Find(root, x => x.TryCast<SIText>() is not null && (Bind.Plain(Tree.Text(x)) ?? "").Any(char.IsLetter));
+            var sp = new Spot
+            {
+                Root = root, NameEl = name,
+                U = Mathf.Clamp01((b.center.x - fb.x) / fb.width), V = Mathf.Clamp01((b.center.y - fb.y) / fb.height),
+                Shirt = Bind.Plain(Tree.Text(name)) ?? "",
+                Rating = Tree.Texts(root).Select(Bind.Plain).FirstOrDefault(x => Regex.IsMatch(x ?? "", @"^\d+[.,]\d+$")) ?? "",
+            };
+            foreach (string path in Paths) sp.Vals[path] = Probe(root, path, "pitch");
+            r.Spots.Add(sp);
+        }
+        foreach (var e in field.Query().Build().ToList())
+        {
+            string type = Tree.TypeName(e);
+            bool drop = type.Contains("Dropdown");
+            if ((type != "SIButton" && !drop) || !Shown(e, field)) continue;
+            string label = Tree.Texts(e).Select(Bind.Plain).FirstOrDefault(x => !string.IsNullOrWhiteSpace(x)) ?? "";
+            if (label.Length == 0) continue;
+            bool active = Tree.Classes(e).Any(c => c.Contains("selected") || c.Contains("active") || c.EndsWith("--on", StringComparison.Ordinal));
+            r.Views.Add((label, active, drop, e));
+        }
+        var texts = Under(field).Where(x => x.TryCast<TextElement>() is not null && Shown(x, field) && !Inside(x, roots)).ToList();
+        for (int i = 0; i < texts.Count; i++)
+        {
+            string t = Bind.Plain(Tree.Text(texts[i])) ?? "";
+            if (r.Formation.Length == 0 && Regex.IsMatch(t.Trim(), @"^\d(-\d){2,4}"))
+            {
+                r.Formation = t.Trim();
+                // The mentality is the next text with a word in it.
+                r.Mentality = texts.Skip(i + 1).Select(x => Bind.Plain(Tree.Text(x)) ?? "").FirstOrDefault(x => x.Any(char.IsLetter) && x.Length < 40) ?? "";
+            }
+        }
+        if (r.Spots.Count == 0)
+            r.NoMatch = texts.Select(x => Bind.Plain(Tree.Text(x)) ?? "").FirstOrDefault(x => x.Count(char.IsLetter) >= 12) ?? "";
+    }
+
+    private static bool Inside(VisualElement e, List<VisualElement> boxes) => boxes.Any(b => Inside(e, b));
+
+    /// <summary>The element and everything under it, as a list of our own.</summary>
+    private static List<VisualElement> Under(VisualElement e)
+    {
+        var all = new List<VisualElement>();
+        foreach (var x in e.Query().Build().ToList()) all.Add(x);
+        return all;
+    }
+
+    /// <summary>
+    /// The player to watch: the team's key player where he is on the pitch, else the first whose
+    /// surname the news or the notes name.
+    /// </summary>
+    private static void Watch(Report r, VisualElement tile)
+    {
+        r.Watch = r.KeyPlayer.Length > 0 ? r.Spots.FindIndex(sp => sp.Get("player.UniqueId") == r.KeyPlayer) : -1;
+        if (r.Watch >= 0) { r.WatchWhy = "key player"; return; }
+        var said = Words(string.Join(" ", r.News.Select(n => Bind.Plain(n.Text))
+            .Concat(r.Pros.Concat(r.Cons).Select(i => i.Title + " " + Bind.Plain(i.Text)))));
+        r.Watch = r.Spots.FindIndex(sp => Words(Last(Who(sp))) is { Count: > 0 } w && w.All(said.Contains));
+        r.WatchWhy = r.Watch >= 0 ? "named in the report" : "";
     }
 
     private static void ReadPlayers(Report r, VisualElement fix)

@@ -80,6 +80,220 @@ internal static partial class TotwMail
         }
     }
 
+    /// <summary>The pass from the message hub: draws over the award tile of the open message, or takes everything away when there is none.</summary>
+    public static void Frame()
+    {
+        var tile = TrainingMail.Tiles().Find(Is);
+        if (tile == null)
+        {
+            if (_layer != null || _tLayer != null) RemoveAll();
+            _since = 0f;
+            return;
+        }
+        if (_since <= 0f) _since = Time.unscaledTime;
+        Draw(tile);
+    }
+
+    /// <summary>
+    /// FM's players on the pitch of the shown award: each linked name outside the table, climbed up to the
+    /// element that holds only that one name, with its place on the pitch and FM's values probed inside it.
+    /// </summary>
+    private static System.Collections.Generic.List<Spot> ReadSpots(VisualElement tile, out VisualElement pitch)
+    {
+        pitch = null;
+        var spots = new System.Collections.Generic.List<Spot>();
+        var sec = new[] { "ClubAward", "NationalTeamAward" }.Select(n => Tree.ByName(tile, n)).FirstOrDefault(x => x != null && Shown(x, tile));
+        if (sec == null) return spots;
+        var players = Tree.ByName(sec, "Players");
+        bool IsLink(VisualElement x) => x.TryCast<SIText>() != null && (Tree.Text(x) ?? "").IndexOf("<link", StringComparison.OrdinalIgnoreCase) >= 0;
+        int Links(VisualElement e) { int n = 0; Tree.Find(e, x => { if (IsLink(x)) n++; return false; }); return n; }
+        foreach (var e in sec.Query().Build().ToList())
+        {
+            if (!IsLink(e) || players != null && Tree.IsUnder(e, players) || (e.name ?? "").StartsWith("jm", StringComparison.Ordinal) || !Shown(e, sec)) continue;
+            var ind = e;
+            while (ind.hierarchy.parent != null && ind.hierarchy.parent.Pointer != sec.Pointer && Links(ind.hierarchy.parent) == 1) ind = ind.hierarchy.parent;
+            pitch ??= ind.hierarchy.parent;
+            var sp = new Spot { Ind = ind, Surname = Bind.Plain(Tree.Text(e)) ?? "" };
+            var pb = pitch.worldBound;
+            sp.Center = ind.worldBound.center - new Vector2(pb.x, pb.y);
+            if (!ProbedFor.TryGetValue(ind.Pointer, out var was) || was != sp.Surname || Probes[ind.Pointer].Any(x => x.panel == null))
+            {
+                if (Probes.TryGetValue(ind.Pointer, out var old)) foreach (var o in old) { try { o.RemoveFromHierarchy(); } catch (Exception) { } }
+                var box = new VisualElement { name = "jm-totw-probes", pickingMode = PickingMode.Ignore };
+                box.style.position = Position.Absolute;
+                box.style.width = 0f; box.style.height = 0f;
+                box.style.overflow = Overflow.Hidden;
+                foreach (var p in Paths) box.Add(Bind.Probe(p));
+                ind.Add(box);
+                Bind.Now(box, 0);
+                Probes[ind.Pointer] = new System.Collections.Generic.List<VisualElement> { box };
+                ProbedFor[ind.Pointer] = sp.Surname;
+            }
+            var probes = Probes[ind.Pointer][0];
+            for (int i = 0; i < probes.childCount; i++) sp.V[Bind.PathOf(probes[i]) ?? ""] = Bind.Plain(Bind.Value(probes[i])) ?? "";
+            if (sp.Surname.Length > 0) spots.Add(sp);
+        }
+        return spots;
+    }
+
+    /// <summary>
+    /// The pitch card: FM's players become mail cards where FM shows them, sized to the pitch, FM's own
+    /// spots hidden under them. Drawn again only when a player or his place changes; the name band of a
+    /// card opens the player and shows FM's popup. Careers of the players are read for the cards.
+    /// </summary>
+    private static void DrawPitch(VisualElement tile)
+    {
+        var spots = ReadSpots(tile, out var pitch);
+        // FM's values may come a moment later; the cards wait up to 3 s for them.
+        if (spots.Count == 0 || pitch == null || spots.Any(sp => sp.Get("player.UniqueId").Length == 0) && Time.unscaledTime - _since < 3f) return;
+        KeepHidden(spots);
+        var names = TableNames(tile);
+        Rect tb = tile.worldBound, pb = pitch.worldBound;
+        if (float.IsNaN(pb.width) || pb.width < 100f) return;
+        var keys = spots.Select(sp => $"{sp.Surname}/{sp.Get("player.UniqueId")}@{(int)sp.Center.x},{(int)sp.Center.y}").ToList();
+        var key = string.Join(";", keys) + $"|{(int)pb.width}x{(int)pb.height}|{string.Join(",", names)}|{Plugin.German}";
+        if (key == _key && _layer != null && _layer.panel != null)
+        {
+            Lists(spots, names);
+            return;
+        }
+        var now = Time.unscaledTime;
+        if (now - _drawsSince > 10f) { _drawsSince = now; _draws = 0; }
+        if (++_draws > 5 && Logged.Add("often" + (int)_drawsSince))
+            Plugin.Logger.LogInfo($"Team of the week: pitch drawn {_draws} times in 10 s – FM keeps moving its players.");
+        _key = key;
+        _drawnAt = now;
+        _spotKeys = keys;
+        Drop(CardTargets);
+        try { _layer?.RemoveFromHierarchy(); } catch (Exception) { }
+        _pitch = pitch;
+        _layer = new VisualElement { name = "jm-totw", pickingMode = PickingMode.Ignore };
+        MessagePaper.Place(_layer, pb.x - tb.x, pb.y - tb.y, pb.width, pb.height);
+        _layer.style.overflow = Overflow.Visible;
+        tile.Add(_layer);
+        // Five cards across and four deep fit the pitch, at 0.22 to 0.45 of a card's size.
+        var scale = Mathf.Clamp(Math.Min(pb.width / 5f / CardW, pb.height / 4f / CardH), 0.22f, 0.45f);
+        float cw = CardW * scale, ch = CardH * scale;
+        foreach (var sp in spots)
+        {
+            var who = names.FirstOrDefault(n => Same(n, sp.Surname)) ?? sp.Surname;
+            var x = Mathf.Clamp(sp.Center.x - cw / 2f, 0f, pb.width - cw);
+            var y = Mathf.Clamp(sp.Center.y - ch / 2f, 0f, pb.height - ch);
+            var card = ClubOverview.MailCard(_layer, who, Int(sp.Get("player.UniqueId")), Int(sp.Get("player.Nation.UniqueId")),
+                sp.Get("player.SquadNumberBlankIfInvalid"), sp.Get("player.BestPositionShortString"),
+                Int(sp.Get("player.SeasonStatsCombinedRow.Appearances")), Dbl(sp.Get("player.SeasonStatsCombinedRow.AverageRating")),
+                Int(sp.Get("player.SeasonStatsCombinedRow.Goals")), Int(sp.Get("player.SeasonStatsCombinedRow.CleanSheets")),
+                Int(sp.Get("player.TotalCareerClubAppearances")), Int(sp.Get("player.TotalCareerClubGoals")),
+                Int(sp.Get("player.TotalCareerLeagueCleanSheets")), Int(sp.Get("player.TotalCareerLeagueAssists")),
+                Int(sp.Get("player.TotalCareerLeaguePlayerOfTheMatchAwards")), Int(sp.Get("player.PlayerCareerClubCount")),
+                x, y, scale, out _, sp.Surname);
+            NoMouse(card);
+            var band = Tree.ByName(card, "jm-band");
+            var link = LinkOf(sp);
+            if (band != null && link != null)
+            {
+                band.pickingMode = PickingMode.Position;
+                Hover.OnClick(band, () => FmNav.OpenLink("team of the week " + who, link));
+                CardTargets.Add((band, link, 0));
+            }
+            Parts[sp.Ind.Pointer] = (band ?? card, card, sp.Ind);
+        }
+        if (Logged.Add("pitch" + spots.Count))
+            Plugin.Logger.LogInfo($"Team of the week: {spots.Count} cards at {scale:0.00} on FM's pitch {(int)pb.width}×{(int)pb.height}.");
+        Lists(spots, names);
+    }
+
+    /// <summary>
+    /// The newspaper table over FM's list of players: FM's headings and rows in ink on paper, the name
+    /// in bold (it opens the player and shows FM's popup), goals as balls and ratings in their colour, a
+    /// rule under the headings and between rows. FM's table stays laid out below, unseen and without its
+    /// hover spots. Drawn again only when a text or a row's place changes.
+    /// </summary>
+    private static void Table(VisualElement tile)
+    {
+        var table = ListTable(tile);
+        if (table == null) { RemoveTable(); return; }
+        Rect tb = tile.worldBound, lb = table.worldBound;
+        var rows = table.Query().Class("streamed-table__row").Build().ToList();
+        var heads = new System.Collections.Generic.List<(Rect, string)>();
+        var lines = new System.Collections.Generic.List<Line>();
+        bool InRow(VisualElement x) { for (var a = x; a != null && a.Pointer != table.Pointer; a = a.hierarchy.parent) if (a.ClassListContains("streamed-table__row")) return true; return false; }
+        Cell CellOf(TextElement t) => new Cell { R = t.worldBound, Size = t.resolvedStyle.fontSize, Fm = t, Text = Bind.Plain(t.text) ?? "" };
+        foreach (var e in table.Query().Build().ToList())
+        {
+            var t = e.TryCast<TextElement>();
+            if (t != null && !InRow(e) && Shown(e, table) && (Bind.Plain(t.text) ?? "").Trim().Length > 0) heads.Add((t.worldBound, Bind.Plain(t.text).Trim()));
+        }
+        heads.Sort((a, b) => a.Item1.x.CompareTo(b.Item1.x));
+        foreach (var row in rows)
+        {
+            var rb = row.worldBound;
+            if (float.IsNaN(rb.height) || rb.height < 8f || !Shown(row, table)) continue;
+            var line = new Line { R = rb };
+            int k = 0;
+            foreach (var e in row.Query().Build().ToList())
+            {
+                var t = e.TryCast<TextElement>();
+                if (t == null || !Shown(e, row) || (Bind.Plain(t.text) ?? "").Trim().Length == 0) continue;
+                if ((t.text ?? "").IndexOf("<link", StringComparison.OrdinalIgnoreCase) >= 0 && (line.Name == null || line.Club == null))
+                {
+                    if (line.Name == null) line.Name = CellOf(t); else line.Club = CellOf(t);
+                }
+                else if (k < line.Col.Length) line.Col[k++] = CellOf(t);
+            }
+            if (line.Name != null) lines.Add(line);
+        }
+        var key = $"{(int)lb.x},{(int)lb.y},{(int)lb.width},{(int)lb.height}|" + string.Join(";", heads.Select(h => h.Item2)) + "|"
+                  + string.Join(";", lines.Select(l => $"{(int)l.R.y}:{l.Name.Text}/{l.Club?.Text}/" + string.Join("/", l.Col.Select(c => c?.Text))));
+        if (key == _tKey && _tLayer != null && _tLayer.panel != null) { CheckInk(); return; }
+        _tKey = key;
+        Drop(TableTargets);
+        try { _tLayer?.RemoveFromHierarchy(); } catch (Exception) { }
+        _tTable = table;
+        if (_tHidden.Item1 == null) { _tHidden = (table, table.style.opacity, true); table.style.opacity = 0f; }
+        foreach (var h in table.Query().Class("object-preview-hover-hotspot").Build().ToList())
+            if (h.pickingMode != PickingMode.Ignore) { Hotspots.Add((h, h.pickingMode)); h.pickingMode = PickingMode.Ignore; }
+        _tLayer = new VisualElement { name = "jm-totw-table", pickingMode = PickingMode.Ignore };
+        MessagePaper.Place(_tLayer, lb.x - tb.x, lb.y - tb.y, lb.width, lb.height);
+        _tLayer.style.backgroundColor = new Color(0.953f, 0.937f, 0.902f);
+        tile.Add(_tLayer);
+        _probeDot = _probeRule = null;
+        float headBottom = 0f;
+        foreach (var (r, text) in heads)
+        {
+            NewsArticle.T(_tLayer, text.ToUpper(CultureInfo.CurrentCulture), r.x - lb.x, r.y - lb.y, 11f, NInk2, "b", r.width + 8f);
+            headBottom = Math.Max(headBottom, r.yMax - lb.y);
+        }
+        if (heads.Count > 0) Rule(0f, headBottom + 2f, lb.width, 1.2f, NInk);
+        foreach (var l in lines)
+        {
+            float mid = l.R.center.y - lb.y;
+            var name = NewsArticle.T(_tLayer, l.Name.Text, l.Name.R.x - lb.x, mid - 10f, Math.Max(12f, l.Name.Size), NInk, "b", 0f);
+            var link = l.Name.Fm.TryCast<SIText>();
+            if (link != null)
+            {
+                name.pickingMode = PickingMode.Position;
+                var who = l.Name.Text;
+                Hover.OnClick(name, () => FmNav.OpenLink("team of the week " + who, link));
+                TableTargets.Add((name, link, 0));
+            }
+            if (l.Club != null) NewsArticle.T(_tLayer, l.Club.Text, l.Club.R.x - lb.x, mid - 9f, Math.Max(11f, l.Club.Size), NInk2, "", 0f);
+            foreach (var c in l.Col)
+            {
+                if (c == null) continue;
+                var col = ColOf(c.R.center.x, heads);
+                var head = col < 0 ? "" : heads[col].Item2.ToLowerInvariant();
+                var r = col < 0 ? c.R : heads[col].Item1;
+                if (head.Contains("goal") || head.Contains("tor")) Goals(c.Text, r, lb, mid);
+                else if (Regex.IsMatch(c.Text, @"^\d+[.,]\d+$")) NewsArticle.T(_tLayer, c.Text, r.x - lb.x, mid - 10f, 15f, RatingInk(Dbl(c.Text)), "b", r.width).style.unityTextAlign = TextAnchor.UpperCenter;
+                else NewsArticle.T(_tLayer, c.Text, r.x - lb.x, mid - 10f, 14f, NInk, "", r.width).style.unityTextAlign = TextAnchor.UpperCenter;
+            }
+            Rule(0f, l.R.yMax - lb.y, lb.width, 0.8f, NRule);
+        }
+        _drawnTableAt = Time.unscaledTime;
+        if (Logged.Add("table" + lines.Count)) Plugin.Logger.LogInfo($"Team of the week: newspaper table of {lines.Count} rows, {heads.Count} headings.");
+    }
+
     public static void RemoveAll()
     {
         RemoveCards();

@@ -121,7 +121,7 @@ internal static class TrainingBoard
         if (!double.TryParse((rating ?? "").Replace(',', '.'),
             NumberStyles.Float, CultureInfo.InvariantCulture, out _))
             rating = live.Rating; // not drawn this round: FM keeps it per player
-        var form = NoteForm(board, player, (rating ?? "").Replace(',', '.'));
+        var form = NoteForm(board, name, (rating ?? "").Replace(',', '.'));
 
         var keys = PageMemory.KeysOf(name);
         bool note = groups != null && groups.Count > 0 && (name != _notedFor || Time.unscaledTime >= _notedAt);

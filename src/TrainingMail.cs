@@ -2624,11 +2624,404 @@ namespace IxveVia
             PreviewPassed.Clear();
         }
 
+        private static float _nextRead;
+
         /// <summary>
-        /// Called every frame. Placement and selection work runs only while the card is attached.
+        /// The tiles (class si-tile) of the open message, in the tree's order; empty without a
+        /// message.
+        /// </summary>
+        internal static List<VisualElement> Tiles()
+        {
+            var tiles = new List<VisualElement>();
+            VisualElement top = MessagePaper.Root;
+            if (top == null)
+            {
+                return tiles;
+            }
+
+            var all = UQueryExtensions.Query(top, (string)null, "si-tile").Build().ToList();
+            for (int i = 0; i < all.Count; i++)
+            {
+                tiles.Add(all[i]);
+            }
+
+            return tiles;
+        }
+
+        /// <summary>
+        /// Lays the card over the training report of the open message and keeps it current, at
+        /// most every 0.5 s. A new tile starts from scratch; FM's name, the probes and the map are
+        /// looked for again while they are missing, and the card is rebuilt only when its data key
+        /// changes. Without a training mail everything is taken away.
+        /// </summary>
+        private static void Attach()
+        {
+            if (Time.unscaledTime < _nextRead)
+            {
+                return;
+            }
+
+            _nextRead = Time.unscaledTime + 0.5f;
+            VisualElement top = MessagePaper.Root;
+            List<VisualElement> tiles = Tiles();
+            VisualElement tile = top != null && IsTrainingMail(top) ? tiles.FirstOrDefault(Is) : null;
+            if (tile == null)
+            {
+                if (_card != null)
+                {
+                    RemoveAll();
+                }
+
+                return;
+            }
+
+            if (_tile == null || _tile.Pointer != tile.Pointer || _card == null || _card.panel == null)
+            {
+                RemoveAll();
+                _tile = tile;
+                _openedAt = Time.unscaledTime;
+                _card = new VisualElement { name = CardName, pickingMode = PickingMode.Position };
+                _card.AddToClassList(CardName);
+                _card.style.position = Position.Absolute;
+                _card.style.left = 0f;
+                _card.style.top = 0f;
+                _card.style.right = 0f;
+                _card.style.bottom = 0f;
+                tile.Add(_card);
+            }
+
+            if (_fmName == null || _fmName.panel == null)
+            {
+                _fmName = PersonName(tiles, tile);
+                _nameTile = _fmName == null ? null : TileOf(_fmName);
+            }
+
+            VisualElement probes = Probes(_fmName);
+            PosMap(_fmName);
+            Data d = Read(top, tile, _fmName, probes);
+            string key = d.Key();
+            if (key != _key)
+            {
+                _key = key;
+                Build(d);
+                if (Tell("built" + d.Name, 1))
+                {
+                    Plugin.Logger.LogInfo($"Training mail: card for '{d.Name}' – rating {d.Rating}, {d.Attrs.Sum((g) => g.Rows.Count)} attributes ({d.Marks} marked), {d.Weeks.Count} weeks, {d.Spots.Count} spots, after {Time.unscaledTime - _openedAt:0.0} s.");
+                }
+            }
+
+            Fit();
+            Dropdowns();
+            FeedAliases();
+        }
+
+        /// <summary>
+        /// Picks the level whose copies work: the first candidate that shows FM's words wins, and
+        /// after 6 s without one the first level is kept. The other candidates are taken away and
+        /// the winner becomes the host of every field.
+        /// </summary>
+        private static void Race()
+        {
+            if (_variant >= 0 || Candidates.Count == 0)
+            {
+                return;
+            }
+
+            int win = -1;
+            foreach (List<(int Index, VisualElement Host)> list in Candidates.Values)
+            {
+                foreach ((int index, VisualElement host) in list)
+                {
+                    if (win < 0 && host.panel != null && Words(host, 0).Any())
+                    {
+                        win = index;
+                    }
+                }
+            }
+
+            bool late = Time.unscaledTime - _raceSince > 6f;
+            if (win < 0 && !late)
+            {
+                return;
+            }
+
+            _variant = win < 0 ? Candidates.Values.First()[0].Index : win;
+            foreach ((string key, List<(int Index, VisualElement Host)> list) in Candidates.ToList())
+            {
+                foreach ((int index, VisualElement host) in list)
+                {
+                    if (index == _variant)
+                    {
+                        Hosts[key] = host;
+                        continue;
+                    }
+
+                    try
+                    {
+                        host.RemoveFromHierarchy();
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+
+                Candidates[key] = list.Where((c) => c.Index == _variant).ToList();
+            }
+
+            Plugin.Logger.LogInfo($"Training mail: FM's copies keep the way '{VariantNames[_variant]}'" + (win < 0 ? " (none showed FM's words in 6 s)." : "."));
+        }
+
+        /// <summary>
+        /// Runs a pressed field once its time has come: FM's dropdown copy is opened, and 0.4 s
+        /// later it is checked. A list that did not open gets a click on the copy, twice at most;
+        /// after that, or without a copy, FM's training page of the player is opened instead.
+        /// </summary>
+        private static void Pending()
+        {
+            if (_pendKey == null || Time.unscaledTime < _pendAt)
+            {
+                return;
+            }
+
+            SIDropdown dd = DropOf(_pendKey);
+            if (_verifyAt <= 0f)
+            {
+                if (dd == null)
+                {
+                    Plugin.Logger.LogInfo($"Training mail: no FM dropdown for '{_pendKey}' – FM's training page instead.");
+                    OpenTraining(_pendPlayer);
+                    _pendKey = null;
+                    return;
+                }
+
+                _retries = 0;
+                dd.ShowDropdown();
+                _verifyAt = Time.unscaledTime + 0.4f;
+                return;
+            }
+
+            if (Time.unscaledTime < _verifyAt)
+            {
+                return;
+            }
+
+            if (dd != null && dd.IsOpen)
+            {
+                _selKey = _pendKey;
+                _selBefore = FmShown(_pendKey);
+                _selSince = Time.unscaledTime;
+                _pendKey = null;
+                return;
+            }
+
+            if (dd != null && _retries < 2)
+            {
+                _retries++;
+                FmNav.ClickAt(dd, dd.worldBound.center);
+                _verifyAt = Time.unscaledTime + 0.4f;
+                return;
+            }
+
+            Plugin.Logger.LogInfo($"Training mail: FM's list for '{_pendKey}' did not open after {_retries} clicks – FM's training page instead.");
+            OpenTraining(_pendPlayer);
+            _pendKey = null;
+        }
+
+        /// <summary>
+        /// Follows a field whose FM list is open. Once the list is closed, the value FM's copy
+        /// shows is watched for up to 3 s; a changed value rebuilds the card at once.
+        /// </summary>
+        private static void WatchSelection()
+        {
+            if (_selKey == null)
+            {
+                return;
+            }
+
+            SIDropdown dd = DropOf(_selKey);
+            if (dd != null && dd.IsOpen)
+            {
+                _selSince = Time.unscaledTime;
+                return;
+            }
+
+            string now = FmShown(_selKey);
+            if (now != _selBefore)
+            {
+                Plugin.Logger.LogInfo($"Training mail: '{_selKey}' changed in FM's list from '{_selBefore}' to '{now}'.");
+                _key = "";
+                _nextRead = 0f;
+                _selKey = null;
+            }
+            else if (Time.unscaledTime - _selSince > 3f)
+            {
+                _selKey = null;
+            }
+        }
+
+        /// <summary>
+        /// FM's popup for the card's name: a nearly invisible box bound to FM's name link is made
+        /// once per FM name beside FM's name and laid over the card's name while the mouse is
+        /// there, so FM's hover detector shows its player popup. Meanwhile the card's elements
+        /// above it let the mouse through; 0.3 s after the mouse left they take it again and the
+        /// box is parked.
+        /// </summary>
+        private static void PlacePreview()
+        {
+            if (_previewFailed || _nameEl == null || _nameEl.panel == null || _fmName == null || _fmName.panel == null)
+            {
+                return;
+            }
+
+            if (_previewPreloaded != _fmName.Pointer)
+            {
+                UnpassPreview();
+                try
+                {
+                    _preview?.RemoveFromHierarchy();
+                }
+                catch (Exception)
+                {
+                }
+
+                _preview = null;
+                _previewPreloaded = _fmName.Pointer;
+                SIText link = _fmName.TryCast<SIText>();
+                SI.Core.TypedValue value = link == null ? null : MailPopups.LinkValues(link).FirstOrDefault((v) => v is { IsNull: false });
+                BindingRemapper box = Bind.Remap("jmnone", "game");
+                box.name = PreviewName;
+                box.pickingMode = PickingMode.Ignore;
+                box.style.position = Position.Absolute;
+                box.style.left = -5000f;
+                box.style.opacity = 0.01f;
+                _fmName.hierarchy.parent.Add(box);
+                Bind.Now(box, 0);
+                if (value == null || !BindList.SetValue(link, box, "binding", value))
+                {
+                    box.RemoveFromHierarchy();
+                    _previewFailed = true;
+                    Plugin.Logger.LogInfo("Training mail: FM's name link gives no player – no FM popup on the card's name.");
+                    return;
+                }
+
+                _preview = box;
+            }
+
+            if (_preview == null || _preview.panel == null)
+            {
+                return;
+            }
+
+            bool over = MouseInput.InPanel(_nameEl, out Vector2 mouse) && _nameEl.worldBound.Contains(mouse);
+            if (!over)
+            {
+                if (_previewOverSince > 0f && _previewLeftAt <= 0f)
+                {
+                    _previewLeftAt = Time.unscaledTime;
+                }
+                else if (_previewOverSince > 0f && Time.unscaledTime - _previewLeftAt > 0.3f)
+                {
+                    UnpassPreview();
+                    _preview.style.left = -5000f;
+                    _previewOverSince = 0f;
+                }
+
+                return;
+            }
+
+            _previewLeftAt = 0f;
+            if (_previewOverSince <= 0f)
+            {
+                _previewOverSince = Time.unscaledTime;
+                for (VisualElement at = _nameEl; at != null && _card != null; at = at.hierarchy.parent)
+                {
+                    if (at.pickingMode != PickingMode.Ignore)
+                    {
+                        PreviewPassed.Add((at, at.pickingMode));
+                        at.pickingMode = PickingMode.Ignore;
+                    }
+
+                    if (at.Pointer == _card.Pointer)
+                    {
+                        break;
+                    }
+                }
+            }
+
+            // The box takes the name's place in its parent's units, as PlaceDropdowns does.
+            VisualElement parent = _preview.hierarchy.parent;
+            Rect pb = parent.worldBound, nb = _nameEl.worldBound;
+            float scale = parent.layout.width > 1f && pb.width > 1f ? pb.width / parent.layout.width : 1f;
+            _preview.style.left = (nb.x - pb.x) / scale;
+            _preview.style.top = (nb.y - pb.y) / scale;
+            _preview.style.width = nb.width / scale;
+            _preview.style.height = nb.height / scale;
+        }
+
+        /// <summary>
+        /// FM's attribute rows read straight from the tile when FM's grouping gives too little.
+        /// A row's name is its first text with letters and its value the last text with a digit;
+        /// rows are grouped by the nearest ancestor that is not a mere layout box, titled by its
+        /// first text outside the rows. The first row's tree is logged once.
+        /// </summary>
+        private static List<(string, List<(string, string, int)>)> TableRows(VisualElement tile)
+        {
+            var groups = new List<(string, List<(string, string, int)>)>();
+            var owners = new List<IntPtr>();
+            var rows = new List<VisualElement>();
+            foreach (string q in new string[] { "clickable-attributes_row", "non-clickable-attributes_row", "attributes_row" })
+            {
+                var found = UQueryExtensions.Query(tile, q, (string)null).Build().ToList();
+                for (int i = 0; i < found.Count; i++)
+                {
+                    rows.Add(found[i]);
+                }
+            }
+
+            if (rows.Count > 0 && Logged.Add("tablerow"))
+            {
+                LogRow(rows[0]);
+            }
+
+            foreach (VisualElement row in rows.OrderBy((r) => r.worldBound.y).ThenBy((r) => r.worldBound.x))
+            {
+                List<string> texts = Texts(row).Select((t) => Bind.Plain(t.text) ?? "").Where((t) => t.Trim().Length > 0).ToList();
+                string name = texts.FirstOrDefault((t) => t.Any(char.IsLetter));
+                string value = texts.LastOrDefault((t) => t.Any(char.IsDigit));
+                if (name == null || value == null)
+                {
+                    continue;
+                }
+
+                VisualElement owner = row.hierarchy.parent;
+                while (owner != null && owner.Pointer != tile.Pointer && LayoutBox(owner))
+                {
+                    owner = owner.hierarchy.parent;
+                }
+
+                IntPtr key = owner?.Pointer ?? IntPtr.Zero;
+                int at = owners.IndexOf(key);
+                if (at < 0)
+                {
+                    VisualElement head = owner == null ? null : Tree.Find(owner, (x) => x.TryCast<TextElement>() != null && !rows.Any((r) => Inside(x, r)) && !string.IsNullOrWhiteSpace(Bind.Plain(Tree.Text(x))));
+                    owners.Add(key);
+                    groups.Add((Bind.Plain(Tree.Text(head)) ?? "", new List<(string, string, int)>()));
+                    at = groups.Count - 1;
+                }
+
+                groups[at].Item2.Add((name.Trim(), value.Trim(), RowMark(row)));
+            }
+
+            return groups;
+        }
+
+        /// <summary>
+        /// Called every frame. The card is laid on and kept current first; placement and selection
+        /// work runs only while the card is attached.
         /// </summary>
         public static void Frame()
         {
+            Attach();
             if (_card != null && _card.panel != null)
             {
                 PlaceDropdowns();
@@ -2761,6 +3154,10 @@ namespace IxveVia
             }
 
             _preview = null;
+            _previewPreloaded = IntPtr.Zero;
+            _previewFailed = false;
+            _previewOverSince = 0f;
+            _pendKey = _selKey = null;
             _previewTpl = null;
             _probes = null;
             _fmName = null;

@@ -35,7 +35,9 @@ internal static class Feed
 			Badge = "";
 	}
 
-	private const string Remote = "https://syralin.com/skin-feed.json";
+	// test override (env var), like the licence server's
+	private static string Remote => (Environment.GetEnvironmentVariable("SELRATEC_FEED_URL") is { Length: > 0 } u
+		? u.TrimEnd('/') : "https://syralin.com") + "/skin-feed.json";
 	private static List<Item> _rotate, _links;
 
 	public static List<Item> Rotate

@@ -23,7 +23,7 @@ namespace IxveVia
             var row = FlexRow(box, 12, 36, 446, 26);
             for (int i = 0; i < 4; i++)
             {
-                var t = d.Tabs.FirstOrDefault(x => x.Board == ids[i]);
+                var t = d.Tabs.FirstOrDefault(x => x.Label == ids[i]);
                 // A board missing from d.Tabs gets no chip, so the row can hold fewer than four.
                 if (t == null) continue;
                 // A negative Count means no number is shown, only the label.
@@ -35,6 +35,7 @@ namespace IxveVia
                 string what = de ? labels[i] : enLabels[i];
                 Chip(row, text, t.On, () =>
                 {
+                    Press(tab.Button);
                     bool fromUs = Bind.StringFirst(tab, "Name", "TabName", "Title");
                     Log("portal inbox tab " + what + " " + (fromUs ? "by us" : "by FM"));
                 }, de ? "Filter umschalten" : "Switch filter");
