@@ -338,6 +338,63 @@ internal static class FindingNames
         }
     }
 
+    /// <summary>
+    /// The pass from the message hub: every key findings paragraph of the open mail (a text starting
+    /// with a link, in a findings block) gets its cover, read again when its text changes and laid
+    /// over the name; faces are worked on, and covers whose paragraph is gone are dropped.
+    /// </summary>
+    public static void Frame(VisualElement root)
+    {
+        if (root == null)
+        {
+            if (Items.Count > 0 || _who != null) RemoveAll();
+            return;
+        }
+        var seen = new HashSet<nint>();
+        var block = Tree.Find(root, x => (x.name ?? "").Contains("Findings"));
+        if (block != null)
+        {
+            if (_who == null || _who.panel == null)
+            {
+                // The host of the face bindings, out of sight.
+                _who = new VisualElement { name = "jm-kf-who", pickingMode = PickingMode.Ignore };
+                _who.style.position = Position.Absolute;
+                _who.style.left = -5000;
+                _who.style.opacity = 0f;
+                root.Add(_who);
+            }
+            foreach (var e in block.Query().Build().ToList())
+            {
+                var t = e.TryCast<SIText>();
+                string raw = t?.text ?? "";
+                if (t == null || !FirstLink.IsMatch(raw) || (t.name ?? "").StartsWith("jm-", StringComparison.Ordinal)) continue;
+                /* the paragraph: the element around the text's content */
+                var body = Up(t, "Content", 3)?.hierarchy.parent;
+                if (body == null || body.panel == null) continue;
+                if (!Items.TryGetValue(t.Pointer, out var it) || it.Holder.panel == null)
+                {
+                    Drop(it);
+                    it = Make(t, body);
+                    body.Add(it.Holder);
+                    Items[t.Pointer] = it;
+                }
+                if (raw != it.Raw) Read(it, raw);
+                var rs = t.resolvedStyle;
+                var wb = t.worldBound;
+                Lay(it, new Rect(wb.x + rs.paddingLeft, wb.y + rs.paddingTop, wb.width - rs.paddingLeft - rs.paddingRight, wb.height - rs.paddingTop - rs.paddingBottom));
+                if (it.Person && !MailPopups.Targets.Contains(it.Target)) MailPopups.Targets.Add(it.Target);
+                if (it.Img.image == null && Faces.TryGetValue(it.Name, out var f) && f.Tex != null) it.Img.image = f.Tex;
+                seen.Add(t.Pointer);
+            }
+        }
+        Who();
+        foreach (var key in Items.Keys.Where(k => !seen.Contains(k)).ToList())
+        {
+            Drop(Items[key]);
+            Items.Remove(key);
+        }
+    }
+
     private static void Drop(Item? it)
     {
         if (it == null)

@@ -67,7 +67,8 @@ internal static class GraphicsIndex
     private static readonly Regex FaceMapping = new(
         @"from=""([^""]+)""\s+to=""graphics/pictures/person/(?:r-)?(\d+)/portrait""",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
-    private static readonly Dictionary<string, Texture2D> Windows = new();
+    /// <summary>Bands by file and window shape (aspect to a tenth): hosts of another shape get their own band.</summary>
+    private static readonly Dictionary<(string File, float Aspect), Texture2D> Windows = new();
     private static readonly string[] PictureExtensions = { ".png", ".jpg", ".jpeg" };
     // Records that don't follow the one-record-per-line, from-before-to, double-quoted form are
     // rewritten into that form: attributes in either quote style and any order, entities decoded.
@@ -241,6 +242,11 @@ internal static class GraphicsIndex
             {
                 removed = Textures.Count;
                 Textures.Clear();
+            }
+            // Window bands made from a changed file (or from any, when everything is dropped) are made again.
+            foreach (var key in Windows.Keys.Where(k => _rereadFiles == null || replaced.Contains(k.File)).ToList())
+            {
+                Windows.Remove(key);
             }
             // Bumped after every adopted re-read, whether or not a texture was dropped, because
             // the maps may now point to other files.
@@ -426,7 +432,8 @@ internal static class GraphicsIndex
     private static Texture2D Band(string file, float aspect)
     {
         // A cached null means this file already failed here, so it is not decoded again.
-        if (Windows.TryGetValue(file, out var cached))
+        var key = (file, (float)Math.Round(aspect, 1));
+        if (Windows.TryGetValue(key, out var cached))
         {
             return cached;
         }
@@ -438,7 +445,7 @@ internal static class GraphicsIndex
             // Load passes true since its textures are only drawn.
             if (!ImageConversion.LoadImage(source, File.ReadAllBytes(file), false))
             {
-                Windows[file] = null;
+                Windows[key] = null;
                 return null;
             }
             var width = source.width;
@@ -492,13 +499,13 @@ internal static class GraphicsIndex
             texture.SetPixels32(band);
             // Uploads the band and makes it non-readable, dropping its CPU copy.
             texture.Apply(false, true);
-            Windows[file] = texture;
+            Windows[key] = texture;
             return texture;
         }
         catch (Exception e)
         {
             Plugin.Logger.LogWarning($"Stadium window not possible: {file} ({e.Message})");
-            Windows[file] = null;
+            Windows[key] = null;
             return null;
         }
         finally

@@ -1396,6 +1396,7 @@ internal static partial class MailPopups
         Bind.Now(s.NameProbe);
         s.Name = Bind.Plain(Bind.Value(s.NameProbe)) ?? "";
         s.Tpl = tpl;
+        HoverCard.Own(tpl);   // FM's popup for it is kicked when FM leaves it empty
         // The element FM's tooltip hangs on takes the hover while the spot is active.
         s.Hot = HoverCard.TipIn(tpl)?.hierarchy.parent;
         if (s.Hot is not null) s.Hot.pickingMode = PickingMode.Position;

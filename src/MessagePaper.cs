@@ -1526,15 +1526,13 @@ namespace IxveVia {
             }
             if (Root == null) return;
             PumpSheets();
+            if (now >= _nextPass) Pass(now);
+            // The paper follows FM's layout ten times a second.
             if (now >= _nextQuick) {
                 _nextQuick = now + 0.1f;
-                _tiles = Tiles();
-                // The board lies under the message as soon as one of its tiles is a board mail.
-                bool board = _tiles.Exists(t => Safe(() => OnBoard(t) || Clipboard(t)));
-                if (board) Board(_tiles);
+                if (_onBoard) Board(_tiles);
                 else Letter();
             }
-            if (now >= _nextPass) Pass(now);
             if (_spread != null) {
                 int plaques = 0;
                 var blocks = _spread.Stage == 1 ? UQueryExtensions.Query(_root, (string)null, (string)null).Build().ToList() : null;
@@ -1550,6 +1548,7 @@ namespace IxveVia {
             Run("names", MailPopups.Frame);
         }
         private static List<VisualElement> _tiles = new List<VisualElement>();
+        private static bool _onBoard;
         private static readonly HashSet<string> MailsOn = new HashSet<string>();
         /// <summary>
         /// FM's tiles of the open message (class si-tile), shown and laid out; a tile inside another
@@ -1581,6 +1580,9 @@ namespace IxveVia {
             _stepWatch.Restart();
             var total = Stopwatch.StartNew();
             _trainingMail = Safe(() => TrainingMail.IsTrainingMail(_root));
+            _tiles = Tiles();
+            // The board lies under the message as soon as one of its tiles is a board mail.
+            _onBoard = _tiles.Exists(t => Safe(() => OnBoard(t) || Clipboard(t)));
             Mail("scouting", ScoutingMail.Is, ScoutingMail.Draw, ScoutingMail.RemoveAll);
             Mail("team report", TeamReportMail.Is, TeamReportMail.Draw, TeamReportMail.RemoveAll);
             // The other mails find their own tile in the pane, on the same pass.
@@ -1632,6 +1634,10 @@ namespace IxveVia {
         private static void Letter() {
             Rect l = _root.layout;
             if (float.IsNaN(l.width) || l.width < 100f || l.height < 100f) return;
+            if (_board.Item2 != null) {
+                try { _board.Item2.RemoveFromHierarchy(); } catch (Exception) { }
+                _board = default;
+            }
             float w = Mathf.Round(l.width - 2f * (Margin - 12f)), h = Mathf.Round(l.height - SheetTop - 8f);
             string size = (int)w + "x" + (int)h;
             if (_sheet == null || _sheet.panel == null || size != _size) {

@@ -52,8 +52,18 @@ internal static class NewgenFaces
         if (Logged.Count < 200 && Logged.Add(key)) Plugin.Logger.LogInfo(line);
     }
 
-    /// <summary>Does nothing.</summary>
-    public static void Offer(string id, string name, Func<TypedValue> get) { }
+    /// <summary>
+    /// A player without a face: his name is kept and, once per id, a request is queued for FM's
+    /// portrait manager; get reads his record when the request is made.
+    /// </summary>
+    public static void Offer(string id, string name, Func<TypedValue> get)
+    {
+        if (string.IsNullOrEmpty(id)) return;
+        if (!string.IsNullOrEmpty(name)) Names[id] = name;
+        // Nothing is queued once no picture id form was found (Ask logged that once).
+        if (_noRid || !Asked.Add(id)) return;
+        Asks.Enqueue((id, name, get));
+    }
 
     private static void Ask(NewGenPortraitManager m)
     {

@@ -232,6 +232,36 @@ namespace IxveVia
             return true;
         }
 
+        /// <summary>
+        /// Every frame from the newspaper with FM's news card (null when there is none). A new card
+        /// starts the page from scratch; a card found unfit stays FM's until FM shows another report
+        /// there. Returns whether our page has the card.
+        /// </summary>
+        internal static bool Frame(VisualElement card)
+        {
+            if (card == null || card.panel == null)
+            {
+                if (_card != null) Remove();
+                return false;
+            }
+            float now = Time.unscaledTime;
+            if (_card == null || _card.Pointer != card.Pointer)
+            {
+                Remove();
+                _card = card;
+                _since = now;
+            }
+            if (_failed)
+            {
+                // Looked at again once a second, and tried anew only for another headline.
+                if (now < _nextCheck || HeadPlain() == _failHead) return false;
+                Remove();
+                _card = card;
+                _since = now;
+            }
+            return Step() && !_failed;
+        }
+
         private static string Cut(string t) => t.Length <= 40 ? t : t.Substring(0, 40) + "…";
 
         /// <summary>FM's headline as plain text.</summary>

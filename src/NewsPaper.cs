@@ -388,6 +388,180 @@ internal static class NewsPaper
     }
 
     /// <summary>
+    /// Every frame: finds FM's news card (twice a second), hands it to the article page first; a card
+    /// the article leaves to FM becomes a newspaper – a sheet with masthead around it, FM's surfaces
+    /// turned to paper and its texts to ink, the card veiled until its headline is inked.
+    /// </summary>
+    public static void Frame()
+    {
+        var now = Time.unscaledTime;
+        if (now >= _nextFind)
+        {
+            _nextFind = now + 0.5f;
+            VisualElement best = null;
+            var area = 0f;
+            foreach (var tree in Panels.Roots())
+            {
+                var found = Tree.Find(tree, x => Panels.IsPanel(x) && (x.name ?? "").IndexOf("News", StringComparison.Ordinal) >= 0
+                    && (x.name ?? "").EndsWith("Card", StringComparison.Ordinal) && Panels.IsShown(x) && x.worldBound.width >= 300f);
+                if (found != null) Area(found, ref best, ref area);
+            }
+            if (best?.Pointer != _card?.Pointer)
+            {
+                RemoveAll();
+                _card = best;
+                _passes = 0;
+                _nextPass = 0f;
+                if (best != null) Plugin.Logger.LogInfo($"Newspaper: FM's news card #{best.name} {best.worldBound.width:0}×{best.worldBound.height:0} found.");
+            }
+        }
+        if (_card == null) return;
+        if (_card.panel == null)
+        {
+            RemoveAll();
+            return;
+        }
+        if (NewsArticle.Frame(_card))
+        {
+            // The page has the card: a newspaper already laid on it goes (the page is set anew).
+            if (_np != null) RemoveAll();
+            return;
+        }
+        var parent = _card.hierarchy.parent;
+        if (parent == null) return;
+        if (_np == null || _np.panel == null)
+        {
+            DropSheet();
+            _npFrame = _card;
+            _np = new VisualElement { name = "jm-np-sheet", pickingMode = PickingMode.Ignore };
+            _npShadow = new VisualElement { name = "jm-np-shadow", pickingMode = PickingMode.Ignore };
+            _npStack = new VisualElement { name = "jm-np-stack", pickingMode = PickingMode.Ignore };
+            _npSheet = new VisualElement { name = "jm-np-paper", pickingMode = PickingMode.Ignore };
+            _np.Add(_npShadow);
+            _np.Add(_npStack);
+            _np.Add(_npSheet);
+            // Before FM's card, so the sheet lies under it.
+            parent.hierarchy.Insert(parent.hierarchy.IndexOf(_card), _np);
+            _classed = _card;
+            _card.AddToClassList("jm-np");
+            // The sheet reaches past the card, so the card's parent may not clip it.
+            Opened.Add((parent, parent.style.overflow));
+            parent.style.overflow = Overflow.Visible;
+            _veiled = _card;
+            _veilOld = _card.style.opacity;
+            _veilSince = now;
+            _card.style.opacity = 0f;
+        }
+        var l = _npFrame.layout;
+        var size = Mathf.Round(l.width) + "x" + Mathf.Round(l.height + MastH);
+        if (!float.IsNaN(l.width) && l.width >= 300f && size != _npSize)
+        {
+            // A new size of FM's card: the sheet is measured and made anew.
+            _npSize = size;
+            _npAt = default;
+            Follow();
+            int w = (int)_npAt.z, h = (int)_npAt.w, sm = NewsArticle.ShadowMargin;
+            var tex = NewsArticle.SheetTextures(w, h);
+            Place(_npShadow, -sm, -sm / 2f, w + 2 * sm, h + 2 * sm);
+            _npShadow.style.backgroundImage = new StyleBackground(tex.Item2);
+            _npStack.Clear();
+            NewsArticle.Stack(_npStack, tex.Item1, 0f, 0f, w, h);
+            Place(_npSheet, 0f, 0f, w, h);
+            _npSheet.style.backgroundImage = new StyleBackground(tex.Item1);
+            foreach (var e in new[] { _npShadow, _npSheet })
+                e.style.backgroundSize = new StyleBackgroundSize(new BackgroundSize(Length.Percent(100f), Length.Percent(100f)));
+            Masthead(w);
+            _mastW = w;
+        }
+        Follow();
+        if (_veiled != null && (HeadInked(_card) || now - _veilSince > 1f)) Unveil();
+        if (now >= _nextPass) Pass(now);
+        Watch();
+    }
+
+    /// <summary>
+    /// FM's card on our paper: large pictures hidden, fills turned to paper (clear where large,
+    /// buttons tinted), lines to rules, corners square, light texts to ink – the headline and texts
+    /// with white runs through an ink copy.
+    /// </summary>
+    private static void Pass(float now)
+    {
+        _nextPass = now + (_passes++ < 3 ? 0.15f : 0.6f);
+        var cb = _card.worldBound;
+        var area = cb.width * cb.height;
+        if (float.IsNaN(area) || area < 1f) return;
+        var head = Tree.ByName(_card, "newsHeadlineText");
+        var papered = new HashSet<nint> { _card.Pointer };
+        foreach (var e in _card.Query().Build().ToList())
+        {
+            if ((e.name ?? "").StartsWith("jm-", StringComparison.Ordinal)) continue;
+            var b = e.worldBound;
+            if (float.IsNaN(b.width) || b.width < 1f) continue;
+            var r = e.resolvedStyle;
+            var t = e.TryCast<TextElement>();
+            if (t == null)
+            {
+                var image = r.backgroundImage.texture != null || r.backgroundImage.sprite != null ||
+                            r.backgroundImage.renderTexture != null || e.TryCast<Image>()?.image != null;
+                if (image)
+                {
+                    if (b.width * b.height >= area * 0.3f && !Hidden.Exists(x => x.Item1.Pointer == e.Pointer))
+                    {
+                        Hidden.Add((e, e.style.opacity));
+                        e.style.opacity = 0f;
+                    }
+                    continue;
+                }
+                var m = Get(e);
+                if (r.backgroundColor.a >= 0.25f)
+                {
+                    if (!m.Bg)
+                    {
+                        m.OldBg = e.style.backgroundColor;
+                        m.Bg = true;
+                    }
+                    var want = Tree.TypeName(e).Contains("Button") ? BtnTint
+                        : b.width * b.height >= area * 0.4f ? Clear
+                        : Lum(r.backgroundColor) < 0.5f ? Paper2 : Paper;
+                    if (e.style.backgroundColor.value != want) e.style.backgroundColor = want;
+                    papered.Add(e.Pointer);
+                }
+                if (!m.Border && r.borderTopWidth > 0.4f && r.borderTopColor.a > 0.05f && ColorDiff(r.borderTopColor, Rule) > 0.05f)
+                {
+                    m.OldBorder = e.style.borderTopColor;
+                    m.Border = true;
+                    e.style.borderLeftColor = e.style.borderRightColor = e.style.borderBottomColor = e.style.borderTopColor = Rule;
+                    e.style.borderLeftWidth = e.style.borderRightWidth = e.style.borderBottomWidth = e.style.borderTopWidth = 1f;
+                }
+                if (!m.Radius && r.borderTopLeftRadius > 0f && m.Bg)
+                {
+                    m.OldRadius = e.style.borderTopLeftRadius;
+                    m.Radius = true;
+                    e.style.borderTopLeftRadius = e.style.borderTopRightRadius = e.style.borderBottomLeftRadius = e.style.borderBottomRightRadius = 0f;
+                }
+                continue;
+            }
+            if (InkText.Has(t) || string.IsNullOrEmpty(t.text) || !OnPaper(t, papered)) continue;
+            if (head != null && t.Pointer == head.Pointer || InkText.HasWhite(t.text))
+            {
+                InkText.Keep(t, Ink, "news");
+                continue;
+            }
+            if (Lum(r.color) <= 0.5f) continue;
+            var mt = Get(t);
+            if (!mt.Color)
+            {
+                mt.OldColor = t.style.color;
+                mt.Color = true;
+            }
+            // Small print is the lighter ink.
+            mt.Ink = true;
+            mt.InkColour = r.fontSize < 13f ? Ink3 : Ink;
+            if (t.style.color.value != mt.InkColour) t.style.color = mt.InkColour;
+        }
+    }
+
+    /// <summary>
     /// Like DropSheet, each property is put back only while it still holds a value this class
     /// wrote.
     /// </summary>

@@ -217,6 +217,216 @@ internal static partial class ScoutingMail
         return list;
     }
 
+    // FM's row, read once per row element: which of its cells is which column, and FM's own
+    // pieces in them. FM's list reuses its row elements, so the texts are read anew each time.
+    private static Row Find(VisualElement fmRow)
+    {
+        if (Structure.TryGetValue(fmRow.Pointer, out var known)) return known;
+        var r = new Row { Fm = fmRow };
+        foreach (var cell in Cells(fmRow))
+        {
+            if (cell.Pointer == fmRow.Pointer) break;          // no cells: nothing to tell apart
+            var texts = Texts(cell);
+            string kind = "other";
+            var check = Tree.Find(cell, x => x.TryCast<Toggle>() != null, 0);
+            if (check != null)
+            {
+                kind = "check";
+                r.Check = check.TryCast<Toggle>();
+                r.CheckEl = Tree.ByClass(check, "unity-toggle__input") ?? check;
+            }
+            else if (Tree.ByClass(cell, "player-status") != null) { kind = "flags"; r.FlagsCell = cell; }
+            else if (texts.Count > 0)
+            {
+                kind = Column(texts.Select(t => Bind.PathOf(t) ?? "").FirstOrDefault(p => Column(p) != "other") ?? "");
+                if (kind == "other" && texts.Exists(t => (t.text ?? "").Contains("<link"))) kind = "name";
+                switch (kind)
+                {
+                    case "name":
+                        r.NameText = texts.FirstOrDefault(t => (t.text ?? "").Contains("<link")) ?? texts[0];
+                        r.NameLink = r.NameText;
+                        r.Hot = Tree.ByClass(cell, "object-preview-hover-hotspot");
+                        break;
+                    case "age": r.AgeText = texts[0]; break;
+                    case "nation": r.NatText = texts[0]; r.NatFlag = PicIn(cell); break;
+                    case "club": r.ClubText = texts[0]; r.ClubImg = PicIn(cell); break;
+                    case "pos": r.PosText = texts[0]; r.RoleText = texts.Skip(1).FirstOrDefault(); break;
+                    case "value": r.ValueText = texts[0]; break;
+                    case "grade": r.GradeText = texts[0]; r.GradeWordText = texts.Skip(1).FirstOrDefault(); r.GradeEl = cell; break;
+                }
+            }
+            r.Cells.Add((kind, cell));
+        }
+        Structure[fmRow.Pointer] = r;
+        return r;
+    }
+
+    // Which column a binding path of FM's belongs to; the club's and the nation's names count as theirs.
+    private static string Column(string path)
+    {
+        var p = path.ToLowerInvariant();
+        if (p.Length == 0) return "other";
+        if (p.Contains("recommend") || p.Contains("grade") || p.Contains("rating")) return "grade";
+        if (p.Contains("value") || p.Contains("price") || p.Contains("fee")) return "value";
+        if (p.Contains("position") || p.Contains("role")) return "pos";
+        if (p.Contains("club") || p.Contains("team")) return "club";
+        if (p.Contains("nation")) return "nation";
+        if (p.EndsWith("age") || p.Contains(".age.") || p.Contains("agestring")) return "age";
+        if (p.Contains("name")) return "name";
+        return "other";
+    }
+
+    // FM's picture in a cell: the first element (not a text) that shows an image.
+    private static VisualElement PicIn(VisualElement cell)
+        => Tree.Find(cell, x => x.TryCast<TextElement>() == null && (x.TryCast<Image>()?.image != null
+            || x.resolvedStyle.backgroundImage.texture != null || x.resolvedStyle.backgroundImage.sprite != null
+            || x.resolvedStyle.backgroundImage.vectorImage != null), 0);
+
+    // The pass from the message hub: our layers made once on FM's mail block, then each part drawn
+    // again from what FM shows now – the report when FM shows one, else the list or the cards.
+    // Every part keeps its own key, so an unchanged part costs little.
+    public static void Draw(VisualElement tile)
+    {
+        if (_tile == null || _tile.Pointer != tile.Pointer || _back == null || _back.panel == null)
+        {
+            RemoveAll();
+            _tile = tile;
+            _block = Tree.ByName(tile, "BindingExpect_PlayerRecommendationsMainBlock");
+            if (_block == null) return;
+            _back = Box(_block, BackName);
+            _block.Insert(0, _back);                            // ours, under FM's own
+            _sheetBox = Box(_back, "jm-sm-sheet");
+            _sheetBox.style.display = DisplayStyle.None;
+            _rows = Box(_back, "jm-sm-rows");
+            _head = Box(_back, "jm-sm-head");
+            _front = Box(_block, FrontName);
+            _cardsBox = Box(_front, "jm-sm-cards");
+            _seg = Box(_front, "jm-sm-seg");
+            _counts = Box(_front, "jm-sm-counts");
+            _counts.style.display = DisplayStyle.None;
+            _report = Box(_front, "jm-sr");
+            _report.style.display = DisplayStyle.None;
+            _whoBox = Box(_front, "jm-sm-who");                  // bindings only, out of sight
+            _whoBox.style.left = -5000;
+            _whoBox.style.opacity = 0f;
+            Plugin.Logger.LogInfo("Scouting mail: drawn over FM's mail block.");
+        }
+        if (_block == null) return;
+        _table = Tree.Find(_block, x => Tree.TypeName(x) == "StreamedTable", 0) ?? Tree.ByName(_block, "MessagesTable");
+        var now = Time.unscaledTime;
+        // FM's report of one player is read twice a second (at once after one of our buttons).
+        if (now - _reportReadAt > 0.5f)
+        {
+            _reportReadAt = now;
+            _rep = ReadReport(_block);
+        }
+        Seg();
+        if (_rep != null)
+        {
+            // FM shows a player's report: our list steps aside, our report lies over FM's.
+            ShowFmTable(true);
+            MinHeight(-1);
+            _rows.Clear(); _head.Clear(); _cardsBox.Clear();
+            Drawn.Clear(); CardVis.Clear();
+            _rowsKey = _headKey = _cardsKey = _sheetKey = "";
+            _counts.style.display = DisplayStyle.None;
+            _sheetBox.style.display = DisplayStyle.None;
+            var at = In(_front, _rep.Root);
+            _report.style.display = DisplayStyle.Flex;
+            _report.style.right = StyleKeyword.Auto;
+            _report.style.bottom = StyleKeyword.Auto;
+            _report.style.left = Mathf.Round(at.x);
+            _report.style.top = Mathf.Round(at.y);
+            _report.style.width = Mathf.Round(at.width);
+            var key = ReportKey(_rep);
+            if (key != _reportKey)
+            {
+                _reportKey = key;
+                DrawReport(_rep, _segRect.width);
+                if (_hiddenReport == null)
+                {
+                    _hiddenReport = _rep.Root;
+                    _rep.Root.style.opacity = 0f;
+                }
+                if (Logged.Add("report" + _rep.Name))
+                    Plugin.Logger.LogInfo($"Scouting report: {_rep.Name} drawn over FM's report ({_rep.Index + 1} of {_rep.Count}).");
+            }
+            // FM's report is grown to ours, so what follows it moves down with it.
+            float need = _report.layout.height;
+            if (!float.IsNaN(need) && need > _rep.Root.layout.height + 1f && Math.Abs(need - _grownTo) > 1f)
+            {
+                _grown = _rep.Root;
+                _grownTo = need;
+                _grown.style.minHeight = need;
+            }
+            return;
+        }
+        if (_report.style.display.value != DisplayStyle.None) HideReport();
+        if (_table == null) return;
+        _list = ReadRows(_table);
+        ShowFmTable(false);
+        Sheet(_table);
+        Counts(tile);
+        Who(_list);
+        if (_cardsMode)
+        {
+            _rows.Clear(); _head.Clear();
+            Drawn.Clear();
+            foreach (var kv in RowTargets) MailPopups.Targets.Remove(kv);
+            RowTargets.Clear();
+            _rowsKey = _headKey = "";
+            _cardsBox.style.display = DisplayStyle.Flex;
+            Cards(_list);
+            Frame();
+        }
+        else
+        {
+            _cardsBox.style.display = DisplayStyle.None;
+            _cardsKey = "";
+            CardVis.Clear();
+            MinHeight(-1);
+            Header(_table, _list);
+            Rows(_list);
+        }
+        foreach (var t in RowTargets)
+            if (!MailPopups.Targets.Contains(t)) MailPopups.Targets.Add(t);
+    }
+
+    // Our List / Cards / FM switch, where FM's tab buttons sit (FM's own are made transparent).
+    private static void Seg()
+    {
+        var tabs = Tree.ByName(_block, "TabButtons");
+        if (tabs == null || _seg == null) return;
+        var r = In(_front, tabs);
+        if (float.IsNaN(r.x) || r.width < 20f) return;
+        _segRect = r;
+        if (_hiddenTabs == null)
+        {
+            _hiddenTabs = tabs;
+            tabs.style.opacity = 0f;
+        }
+        var key = $"{(int)r.x},{(int)r.y},{(int)r.height}|{_cardsMode}|{_rep != null}|{Loc.German}";
+        if (key == _segKey) return;
+        _segKey = key;
+        _seg.Clear();
+        _seg.style.right = StyleKeyword.Auto;
+        _seg.style.bottom = StyleKeyword.Auto;
+        _seg.style.left = Mathf.Round(r.x);
+        _seg.style.top = Mathf.Round(r.y);
+        _seg.style.height = Mathf.Round(r.height);
+        _seg.style.flexDirection = FlexDirection.Row;
+        _seg.style.alignItems = Align.Center;
+        string[] words = { Loc.T("Liste", "List"), Loc.T("Karten", "Cards"), "FM" };
+        for (int i = 0; i < 3; i++)
+        {
+            int choice = i;
+            bool on = i == 2 ? _rep != null : _rep == null && (i == 1) == _cardsMode;
+            var b = L(_seg, words[i], "jm-sm-seg__b" + (on ? " jm-sm-seg__b--on" : ""));
+            b.tooltip = i == 2 ? Loc.T("FMs eigene Berichtsansicht", "FM's own report view") : words[i];
+            Hover.OnClick(b, () => Choose(choice));
+        }
+    }
+
     private static VisualElement Up(VisualElement e, int n)
     {
         for (int i = 0; i < n && e != null; i++) e = e.hierarchy.parent;

@@ -2170,10 +2170,11 @@ internal static partial class TacticsCards
                     _mouseRestAt = now;
                 }
             }
-            // A fetch waits for a mouse at rest for 1.2 s, no hover, no button held and no other
-            // navigation. It also waits 0.4 s after the last attempt.
+            // A fetch waits for a mouse at rest for 1.2 s, no hover, no button held, no other
+            // navigation and no player popup card under the mouse (the fetch would close it). It
+            // also waits 0.4 s after the last attempt.
             if (now < _preNext || now - _mouseRestAt < 1.2f || FmNav.Busy || _hover != null
-                || MouseInput.LeftHeld())
+                || MouseInput.LeftHeld() || HoverCard.OnBox(mouse))
                 return;
             _preNext = now + 0.4f;
 

@@ -42,6 +42,7 @@ public sealed class Host
         Environment.SetEnvironmentVariable("HOME", home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
         Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Path.Combine(home, "Documents"));
+        foreach (var d in new[] { "Documents", ".config" }) Directory.CreateDirectory(Path.Combine(home, d)); // .NET gives "" for a missing one
         Paths.SetExecutablePath(Path.Combine(GameDir, "fm.exe"));
     }
 

@@ -88,7 +88,7 @@ public sealed class Site
         c.Response.ContentLength64 = bytes.Length;
         c.Response.OutputStream.Write(bytes);
         c.Response.Close();
-        Console.WriteLine($"Web: {c.Request.HttpMethod} {c.Request.Url.AbsolutePath} -> {status} {(type.StartsWith("application/json") && text.Length < 120 ? text : bytes.Length + " bytes")}");
+        Console.WriteLine($"Web: {c.Request.HttpMethod} {c.Request.Url.AbsolutePath} -> {status} {(text.Length < 120 ? text.TrimEnd() : bytes.Length + " bytes")}");
     }
 }
 

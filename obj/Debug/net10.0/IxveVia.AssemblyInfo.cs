@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("IxveVia")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+891e3370df0588c93611ad6613f37297be378b0d")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+fdbe65e432fdb997b5b9c5744ccc9c7108589e95")]
 [assembly: System.Reflection.AssemblyProductAttribute("IxveVia")]
 [assembly: System.Reflection.AssemblyTitleAttribute("IxveVia")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]

@@ -1,0 +1,47 @@
+// The game as the tests see it: one host for the whole run (the plug-in's state is static, as in the game, where
+// BepInEx loads it once), screens from the screens/ folder beside the tests, and the files the plug-in wrote.
+using Game;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace IxveVia.Tests;
+
+[CollectionDefinition("game")]
+public sealed class GameCollection : ICollectionFixture<GameFixture> { }
+
+public sealed class GameFixture
+{
+    public Host Host { get; }
+    public string Dir { get; }
+
+    public GameFixture()
+    {
+        Dir = Path.Combine(Path.GetTempPath(), "ixvevia-tests-" + Environment.ProcessId);
+        if (Directory.Exists(Dir)) Directory.Delete(Dir, true);
+        Host = new Host(Dir);
+        Host.Load();
+        Host.Frames(2);
+    }
+
+    public static string Screen(string name) => Path.Combine(AppContext.BaseDirectory, "screens", name);
+
+    // Shows a screen folder and lets the plug-in's ticks (slow pass every 0.4 s) run over it.
+    public void Show(string name, float seconds = 1.5f) { Host.Show(Screen(name)); Host.Wait(seconds); }
+
+    public string Log => File.ReadAllText(Path.Combine(Dir, "BepInEx", "LogOutput.log"));
+
+    public string Cfg => File.ReadAllText(Path.Combine(Dir, "BepInEx", "config", "com.syralin.journeyman.cfg"));
+
+    public VisualElement Find(string name) => Host.Find(name);
+
+    // F9: the plug-in's dump of the current screen; returns the newest dump's text.
+    public string Dump()
+    {
+        Host.Key(KeyCode.F9);
+        var dir = Path.Combine(Dir, "BepInEx", "IxveVia", "dumps");
+        return File.ReadAllText(new DirectoryInfo(dir).GetFiles().OrderBy(f => f.LastWriteTimeUtc).Last().FullName);
+    }
+}
