@@ -13,6 +13,7 @@
 //   templates/    one .xml per template: <Template> elements </Template>, registered by the file's name
 //   script.txt    one step a line: frames N | wait SECONDS | key KEY | move X Y | click X Y | click #NAME |
 //                 wheel X Y DELTA | screen FOLDER | clip TEXT   (a line starting with '#' is a comment)
+// The maker's web services are the stand-in of stubs/Web, started here on 127.0.0.1 and serving <game folder>/web.
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Xml.Linq;
@@ -44,6 +45,13 @@ public sealed class Host
         Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Path.Combine(home, "Documents"));
         foreach (var d in new[] { "Documents", ".config" }) Directory.CreateDirectory(Path.Combine(home, d)); // .NET gives "" for a missing one
         Paths.SetExecutablePath(Path.Combine(GameDir, "fm.exe"));
+        // The maker's web services are the stand-in in stubs/Web, serving the files of <game>/web, unless a run
+        // points the plug-in elsewhere itself.
+        if (Environment.GetEnvironmentVariable("SELRATEC_LICENSE_URL") == null)
+        {
+            var url = new Web.Site().Start(0, Directory.CreateDirectory(Path.Combine(GameDir, "web")).FullName);
+            foreach (var v in new[] { "SELRATEC_LICENSE_URL", "SELRATEC_FEED_URL", "SELRATEC_UPDATE_URL" }) Environment.SetEnvironmentVariable(v, url);
+        }
     }
 
     // BepInEx's part: the plug-in class is the one with [BepInPlugin] in the DLL.
