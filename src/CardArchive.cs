@@ -156,7 +156,7 @@ internal static class CardArchive
         if (string.IsNullOrWhiteSpace(save)) return null;
         // Same save: the loaded archive is reused. Another save: pending changes of the previous
         // one are written first, so switching loses nothing.
-        if (_file is not null && _file.Save == save) return _file;
+        if (_file is not null && SaveFiles.Stable(_file.Save) == SaveFiles.Stable(save)) return _file;
         if (_file is not null && _dirty) Write();
         var f = Read(save) ?? new ArchiveFile { Save = save };
         _file = f;

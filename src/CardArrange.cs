@@ -163,13 +163,15 @@ internal static class CardArrange
         {
             var row = p.Rows.Count > 0 ? p.Rows[^1] : null;
             // Each card is compared with the row's first card, so a chain of small steps cannot
-            // stretch one row. Cards arrive in tx order, which RowFits relies on.
+            // stretch one row.
             if (row == null || ty[i] - ty[row.Idx[0]] > ty_eq) { row = new Row(); p.Rows.Add(row); }
             row.Idx.Add(i);
         }
         for (int r = 0; r < p.Rows.Count; r++)
         {
             var row = p.Rows[r];
+            // A row's cards in tx order, which RowFits relies on (they arrived in ty order).
+            row.Idx.Sort((a, b) => tx[a].CompareTo(tx[b]));
             row.Ref = row.Idx.Average(i => ty[i]);
             bool gk = row.Idx.All(i => keeper[i]);
             // Lo and Hi keep the card centre between h/2+2-top and H-h/2. Rows made only of

@@ -49,9 +49,9 @@ internal static partial class CardEditor
         {
             var got = earned.Contains(foil);
             var wanted = Wanted(foil);
-            // Over means wanted but cut by ShownFoils. Forced means shown and listed in
+            // Over means earned and wanted but cut by ShownFoils. Forced means shown and listed in
             // FoilsForced.
-            var over = wanted && !view.Contains(foil);
+            var over = got && wanted && !view.Contains(foil);
             var forced = view.Contains(foil) && pref?.FoilsForced?.Contains(foil) == true;
             var opt = Row("jm-ed__foil");
             if (!got) opt.AddToClassList("jm-ed__foil--open");

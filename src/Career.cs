@@ -184,8 +184,8 @@ internal static partial class Career
         public Texture Crest, Comp;
     }
 
-    /// <summary>The hidden box the profile card binds: FM's career lists, the career totals and the
-    /// release clause.</summary>
+    /// <summary>The hidden box the profile card binds: FM's career lists, the career totals, the
+    /// release clause and the person's id.</summary>
     public static VisualElement Build()
     {
         var box = new VisualElement { name = "jm-career", pickingMode = PickingMode.Ignore };
@@ -195,7 +195,7 @@ internal static partial class Career
         box.style.overflow = Overflow.Hidden;
         box.style.visibility = Visibility.Hidden;
         box.Add(BindList.Build(true, "person", "player"));
-        foreach (var p in Totals.Concat(ClausePaths)) box.Add(Bind.Probe(p));
+        foreach (var p in Totals.Concat(ClausePaths).Append("person.UniqueId")) box.Add(Bind.Probe(p));
         return box;
     }
 

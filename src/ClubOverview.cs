@@ -169,8 +169,12 @@ namespace IxveVia
             // A new club binds its lists afresh.
             _club = V("Club.UniqueId");
             foreach (var f in Feeds) BindList.Pump(_host, f, _club);
+            // While the save's name is not known, game.GameName gives it (the archive keeps by save).
+            if (Career.SaveName.Length == 0 && V("game.GameName") is { Length: > 0 } save)
+            { Career.SaveName = save; Once("save" + save, "Club page: save '" + save + "' read – page memory loading."); }
             var d = Read();
-            if (d != null)
+            // The page's cards are drawn from the card parts, so it waits for them.
+            if (d != null && CardParts.Ready)
             {
                 var key = d.Key();
                 if (key != _key)
@@ -249,7 +253,8 @@ namespace IxveVia
             // element would otherwise store 0 and make it impossible to restore. The key is the
             // native pointer, so two wrappers of one element share an entry.
             if (!Hidden.ContainsKey(e.Pointer)) Hidden[e.Pointer] = (e, e.style.opacity);
-            if (e.style.opacity.value != 0f) e.style.opacity = 0f;
+            // An opacity FM sets by its style sheet is not inline, so the resolved one is asked.
+            if (e.resolvedStyle.opacity != 0f) e.style.opacity = 0f;
         }
 
         public static void Rebuild() => _key = "";

@@ -312,7 +312,7 @@ namespace IxveVia
                 // The row's own tooltip is emptied, so hovering the row goes only through the FM
                 // element linked by Match.
                 line.tooltip = "";
-                Match(line, "Attribute " + attr, () => Part(grid, attr));
+                Match(line, "Attribute " + attr, () => FmAttributeRow(grid, attr));
             }
             // The flexible gap takes the rest of the column
             right.Add(Col("jm-hp__spacer"));

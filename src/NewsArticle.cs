@@ -642,6 +642,7 @@ namespace IxveVia
             string hlSrc = "<line-height=45px>" + Link(Clean(_headline.text), null, out var hlIds);
             float hlH = Mathf.Min(_hl.MeasureTextSize(hlSrc, headW, VisualElement.MeasureMode.Exactly,
                 0f, VisualElement.MeasureMode.Undefined).y, 92f);
+            _hl.text = hlSrc;
             _hl.style.top = 146f;
             _hl.style.height = hlH;
             _hl.style.overflow = Overflow.Hidden;

@@ -247,6 +247,9 @@ internal static class PitchFaces
         {
             // Runs every tick, and Probe returns early for a path a face already has.
             foreach (var p in CardProbes) Probe(face, p);
+            // While the save's name is not known, game.GameName gives it (the face cache keeps by save).
+            if (Career.SaveName.Length == 0 && Bind.Value(ProbeIn(face, "game.GameName")) is { Length: > 0 } save)
+            { Career.SaveName = save; Plugin.Logger.LogInfo("Tactics page: save '" + save + "' read."); }
             Update(face, shirt, TacticsCards.Spot(shirt), 1);
         }
         foreach (var (face, shirt) in rows)

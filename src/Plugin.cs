@@ -186,6 +186,7 @@ public class Ticker : MonoBehaviour
         HoverCard.Frame();
         ClubOverview.StaffPopups();
         if (Plugin.ProfileTiles.Value) Features.Run(TrainingPage.Frame, true, 7);
+        else TrainingPage.RemoveAll();
         if (Plugin.ProfileTiles.Value) Features.Run(ClubOverview.Frame, true, 15);
         else ClubOverview.RemoveAll();
         if (Plugin.ProfileTiles.Value) Features.Run(PortalPage.Frame, true, 16);

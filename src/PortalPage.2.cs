@@ -185,7 +185,7 @@ internal static partial class PortalPage
         d.League = Txt(All(tile, "label").FirstOrDefault(x => Bind.PathOf(x) == "comp.Name"));
 
         // Our own row: FM's highlight colour in the club's name, or the club's own name.
-        string mine = Career.ManagerClubName ?? "", now = V("game.GameCurrentManager.Club.Name");
+        string mine = Career.ManagerClubName ?? "", now = OwnClub().Name;
         foreach (VisualElement row in Rows(tile))
         {
             List<VisualElement> c = Cells(row);

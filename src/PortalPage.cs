@@ -213,11 +213,11 @@ internal static partial class PortalPage
         if (_host != null && _host.panel != null) return;
         // A failed search is retried at most every 5 seconds.
         if (Time.unscaledTime < _hostTry) return;
-        _hostTry = Time.unscaledTime + 5f;
         var anchor = Tree.Find(grid, x => (Bind.PathOf(x) ?? "").StartsWith("club.", StringComparison.OrdinalIgnoreCase))
                      ?? Tree.Find(grid, x => Bind.PathOf(x) != null);
         if (anchor?.hierarchy.parent == null)
         {
+            _hostTry = Time.unscaledTime + 5f;
             Once("noanchor", "Portal: no bound FM text found – kick-off time missing.");
             return;
         }
@@ -312,8 +312,8 @@ internal static partial class PortalPage
     {
         t = (t ?? "").Trim();
         // The trailing digit run picks the format set, e.g. "24" selects the two-digit-year
-        // formats.
-        var year = System.Text.RegularExpressions.Regex.Match(t, @"(\d+)\s*$").Groups[1].Value;
+        // formats; a leading four-digit year ("2024-8-17") keeps the four-digit ones.
+        var year = System.Text.RegularExpressions.Regex.Match(t, @"^\d{4}\D|(\d+)\s*$").Groups[1].Value;
         // Day-first formats are tried before month-first, so an ambiguous "3/7/2024" reads as 3
         // July.
         var fmts = year.Length == 2 ? new[] { "d/M/yy", "d.M.yy", "M/d/yy" } : new[] { "d/M/yyyy", "d.M.yyyy", "M/d/yyyy", "yyyy-M-d" };

@@ -80,7 +80,9 @@ internal static partial class ProfileLayout
         // Only a different header starts a new hide; the same header just re-applies the layout.
         if (!Same(header, _header))
         {
+            // The band's club belongs to the header it was read from.
             _header = header;
+            _bandClub = "";
             // a new header: hide FM's area for a few frames while the card is built
             var hub = Ancestor(header, "GridSafeArea");
             if (hub != null && Plugin.HideWhileBuilding.Value)

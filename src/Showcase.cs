@@ -201,7 +201,7 @@ internal static class Showcase
         if (string.IsNullOrWhiteSpace(save)) return;
 
         // Reloads when the save changes, so cards never mix across saves.
-        if (_file == null || _file.Save != save)
+        if (_file == null || SaveFiles.Stable(_file.Save) != SaveFiles.Stable(save))
             _file = Read(save) ?? new ShowFile { Save = save };
 
         // Verein des Managers nachziehen.

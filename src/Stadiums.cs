@@ -172,9 +172,11 @@ internal static class Stadiums
             }
         }
  
-        // The picture is chosen again only when the stadium|club pair changes; otherwise only the
-        // window size and corners below are kept in step.
-        var key = $"{stadium}|{club}";
+        // The picture is chosen again only when the stadium|club pair or the host's shape (window
+        // aspect, photo or banner) changes; otherwise only the window size and corners below are kept in step.
+        var shape = WideMatchHead(e) ? $"{Math.Round(e.Host.layout.width * WindowShare / Math.Max(1f, e.Host.layout.height), 1)}"
+            : e.Host.layout.height > MaxBannerHeight ? "photo" : "banner";
+        var key = $"{stadium}|{club}|{shape}";
         if (key != e.Shown)
         {
             e.Shown = key;

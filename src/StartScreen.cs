@@ -141,7 +141,7 @@ internal static class StartScreen
 
         // Opacity is only written when it differs, so an unchanged value is not set again every
         // tick.
-        if (fm.style.opacity.value != 0f)
+        if (fm.resolvedStyle.opacity != 0f)
         {
             fm.style.opacity = 0f; // The FM picture is transparent – the mod background shows through.
         }
@@ -477,8 +477,9 @@ internal static class StartScreen
         // Free room between the tiles (plus 40 px) and the right margin (40 px).
         var room = ib.xMax - 40f - (right + 40f);
         // Widening is only tried while the tiles have neither been pushed by a margin nor scaled,
-        // and only when the free room already holds the column.
-        if (_margin == 0f && !_scaled && room >= w && Widen(intro, tiles, left, right, ib, top, w))
+        // and first only when the free room already holds the column; a widened grid leaves less
+        // room, so a try under way (1) or kept (2) is followed on regardless.
+        if (_margin == 0f && !_scaled && (room >= w || _widen is 1 or 2) && Widen(intro, tiles, left, right, ib, top, w))
         {
             return; // FM tile grid is being widened or widened – the column is placed beside it.
         }
@@ -630,7 +631,7 @@ internal static class StartScreen
             {
                 // Width and minimum width both get the same increase.
                 e.style.width = e.worldBound.width + inc;
-                e.style.minWidth = e.worldBound.width + inc;
+                e.style.minWidth = e.style.width;
             }
 
             _widenGrid = grid;

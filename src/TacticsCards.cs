@@ -342,6 +342,9 @@ internal static partial class TacticsCards
         // Taken out of Spare, so one card is never handed to two tiles.
         Spare.Remove(who);
         Take(root, c);
+        // Its place is that of the layout it was kept from; like a fresh card it takes the one
+        // remembered for this pitch, or gets laid out anew (Place).
+        c.S = 0f;
         deck.El.Add(c.El);
         if (Logged.Add("reuse")) Plugin.Logger.LogInfo(
             $"Tactics: card of {who} moved to FM's new tile (not rebuilt).");

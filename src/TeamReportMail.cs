@@ -310,16 +310,19 @@ internal static partial class TeamReportMail
             _layer.style.top = 0f;
             _layer.style.width = DW;
             _layer.style.transformOrigin = new StyleTransformOrigin(new TransformOrigin(0f, 0f));
-            // FM's block is hidden whole; our board inside it is shown on its own.
-            _layer.style.visibility = Visibility.Visible;
-            _block.Add(_layer);
+            // FM's block is hidden whole; our board lies over it, right after it, so it stays shown and
+            // takes the clicks.
+            var up = _block.hierarchy.parent;
+            up.hierarchy.Insert(up.hierarchy.IndexOf(_block) + 1, _layer);
             _hidden = (_block, _block.style.visibility);
             _block.style.visibility = Visibility.Hidden;
-            Opened.Add((_block, _block.style.overflow));
-            _block.style.overflow = Overflow.Visible;
+            Opened.Add((up, up.style.overflow));
+            up.style.overflow = Overflow.Visible;
         }
         float bw = _block.layout.width, bh = _block.layout.height;
         if (float.IsNaN(bw) || bw < 100f) return;
+        if (_layer.style.left.value.value != _block.layout.x) _layer.style.left = _block.layout.x;
+        if (_layer.style.top.value.value != _block.layout.y) _layer.style.top = _block.layout.y;
         // The board is drawn DW wide and scaled to the block; it is at least 600 high.
         float s = bw / DW;
         float dh = Mathf.Round(Math.Max(600f, bh / s));
@@ -779,8 +782,8 @@ internal static partial class TeamReportMail
         if (r.Ticket.HomeName.Length > 0 || r.Ticket.AwayName.Length > 0)
         {
             // The manager's surname goes on the ticket stub. This only happens when a ticket is
-            // drawn.
-            if (r.Manager.Length > 0)
+            // drawn, and once per report, which is drawn again when only the board's size changes.
+            if (r.Manager.Length > 0 && !r.Ticket.Stub.Exists(s => s.Item1 == (de ? "TRAINER" : "MANAGER")))
                 r.Ticket.Stub.Add((de ? "TRAINER" : "MANAGER", Last(r.Manager), 14f));
             ticket = ClubOverview.MailTicket(_layer, r.Ticket, LX, 20f, 0.8f);
             Tape(_layer, -12f, 12f, -38f);

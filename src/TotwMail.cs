@@ -234,7 +234,7 @@ internal static partial class TotwMail
             foreach (var e in row.Query().Build().ToList())
             {
                 var t = e.TryCast<TextElement>();
-                if (t == null || !Shown(e, row) || (Bind.Plain(t.text) ?? "").Trim().Length == 0) continue;
+                if (t == null || (e.name ?? "").StartsWith("jm", StringComparison.Ordinal) || !Shown(e, row) || (Bind.Plain(t.text) ?? "").Trim().Length == 0) continue;
                 if ((t.text ?? "").IndexOf("<link", StringComparison.OrdinalIgnoreCase) >= 0 && (line.Name == null || line.Club == null))
                 {
                     if (line.Name == null) line.Name = CellOf(t); else line.Club = CellOf(t);

@@ -103,6 +103,8 @@ internal static class TrainingPage
     /// </summary>
     public static void RemoveAll()
     {
+        // Nothing drawn or restyled since the last removal: nothing to undo, and no tree to walk.
+        if (_key.Length == 0 && _faded.Count == 0 && _cleared.Count == 0 && Styled.Count == 0) return;
         Restore();
 
         foreach (VisualElement root in Panels.Roots())
@@ -562,9 +564,9 @@ internal static class TrainingPage
         {
             return "";
         }
-        // This takes the first "text" under TrainingRating that parses as a number in the
-        // invariant culture. It returns "" if there is no such text or no box.
-        VisualElement number = Tree.Find(box, x => x.name == "text" && double.TryParse(Txt(x), NumberStyles.Float, CultureInfo.InvariantCulture, out _));
+        // This takes the first "text" under TrainingRating that parses as a number, a German
+        // comma read as the point. It returns "" if there is no such text or no box.
+        VisualElement number = Tree.Find(box, x => x.name == "text" && double.TryParse(Txt(x).Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out _));
         return number != null ? Txt(number) : "";
     }
 
@@ -738,12 +740,12 @@ internal static class TrainingPage
         if (box != null)
         {
             TextAt(c, Tree.Find(box, x => x.name == "text" && Txt(x).Length > 3), "jm-tp__cap");
-            VisualElement number = Tree.Find(box, x => x.name == "text" && double.TryParse(Txt(x), NumberStyles.Float, CultureInfo.InvariantCulture, out _));
+            VisualElement number = Tree.Find(box, x => x.name == "text" && double.TryParse(Txt(x).Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out _));
             if (number != null && Shown.Visible(number))
             {
                 c.Done.Add(number.Pointer);
                 string value = Txt(number);
-                double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double d);
+                double.TryParse(value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double d);
                 // The chip takes the StyleSetter's rect when there is one, and otherwise the
                 // number's rect.
                 VisualElement setter = Tree.ByName(box, "StyleSetter") ?? number;

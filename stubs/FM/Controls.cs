@@ -61,8 +61,9 @@ namespace SI.Bindable
         public void ApplyColours(Color start, Color end) { m_startColour = start; m_endColour = end; }
     }
 
-    // A hover popup: its Root (the popup's content) is shown in the panel's floating layer by its manipulator.
-    public class Tooltip : VisualElement
+    // A hover popup: its Root (the popup's content) is shown in the panel's floating layer by its manipulator,
+    // which FM attaches to the target (the parent) when the screen is bound: the pointer on the target shows it.
+    public class Tooltip : VisualElement, IBinds
     {
         public static Visuals s_visuals;
         public TooltipManipulator m_manipulator;
@@ -79,6 +80,8 @@ namespace SI.Bindable
 
         public VisualElement Target => hierarchy.parent;
 
+        public void BindToData() => Target?.RegisterCallback<PointerMoveEvent>(m_manipulator.Hover);
+
         public class TooltipManipulator : Il2CppSystem.Object
         {
             internal readonly Tooltip m_tooltip;
@@ -86,11 +89,19 @@ namespace SI.Bindable
 
             internal TooltipManipulator(Tooltip tip) { m_tooltip = tip; }
 
+            internal void Hover(PointerMoveEvent e)
+            {
+                if (s_visuals?.ActiveTooltip != m_tooltip || !s_visuals.IsVisible) ShowTooltip(this);
+            }
+
+            // One popup at a time: shown ones close, except those holding this tooltip (it opens over them).
             public static void ShowTooltip(TooltipManipulator m)
             {
                 var tip = m.m_tooltip;
                 if (tip.Root == null || tip.panel == null) return;
                 s_visuals ??= new Visuals();
+                foreach (var was in s_visuals.Open.ToArray())
+                    if (was != tip && was.Root?.Contains(tip) != true) { was.Root?.RemoveFromHierarchy(); s_visuals.Open.Remove(was); }
                 s_visuals.ActiveTooltip = tip;
                 s_visuals.ShowInternal();
             }
@@ -99,6 +110,7 @@ namespace SI.Bindable
             {
                 if (s_visuals?.ActiveTooltip != m.m_tooltip) return;
                 m.m_tooltip.Root?.RemoveFromHierarchy();
+                s_visuals.Open.Remove(m.m_tooltip);
                 s_visuals.ActiveTooltip = null;
             }
         }
@@ -107,6 +119,7 @@ namespace SI.Bindable
         {
             public static FloatingElement s_floatingElement;
             public Tooltip ActiveTooltip;
+            internal readonly List<Tooltip> Open = new();
 
             public bool IsVisible => ActiveTooltip?.Root?.panel != null;
 
@@ -114,6 +127,7 @@ namespace SI.Bindable
             {
                 if (ActiveTooltip?.Root == null || ActiveTooltip.panel == null) return;
                 Layer(ActiveTooltip).Add(ActiveTooltip.Root);
+                if (!Open.Contains(ActiveTooltip)) Open.Add(ActiveTooltip);
             }
 
             // The panel's "floating-element-root" layer, made on first use.

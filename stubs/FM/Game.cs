@@ -78,12 +78,12 @@ namespace FM.UI
         public static string ConvertObjectIDToAddressableID(int id, DatabaseTableType type) =>
             $"{type.ToString().ToLowerInvariant()}/{id}";
 
-        // A record's appearance as the portrait generator takes it: its "Appearance" entries, "key=value;…".
-        public static string EncodeNewgenAppearanceDescription(Record person)
+        // A newgen's appearance description record as the portrait generator takes it: "key=value;…".
+        public static string EncodeNewgenAppearanceDescription(Record description)
         {
             var parts = new List<string>();
-            if (person?.Json["Appearance"] is System.Text.Json.Nodes.JsonObject a)
-                foreach (var kv in a) parts.Add(kv.Key + "=" + kv.Value);
+            if (description != null)
+                foreach (var kv in description.Json) parts.Add(kv.Key + "=" + kv.Value);
             return string.Join(";", parts);
         }
     }
@@ -131,25 +131,30 @@ namespace FM.GamePlugin
         public string _NewgenAppearanceDescription_k__BackingField;
     }
 
-    // The store of generated portraits by resource id ("…/r-<person id>/…"); the host adds finished entries.
+    // The store of generated portraits by resource id ("…/r-<person id>/…"); the host adds finished entries and the
+    // pictures the generator can draw, by appearance description (Drawable).
     public class NewGenPortraitManager : Il2CppSystem.Object
     {
         public bool m_systemIsActive, m_configAllows, m_gameStateAllows;
         public Il2CppSystem.Collections.Generic.Dictionary<string, NewGenPortraitCacheEntry> m_entries = new();
+        public readonly Dictionary<string, Texture> Drawable = new();
 
         public string GetIDFromResourceID(string resourceId) =>
             Regex.Match(resourceId ?? "", @"(?:^|/)r-(\d+)(?:/|$)") is { Success: true } m ? m.Groups[1].Value : "";
 
-        // Nothing here can draw a face: the request is noted as failed and answered with no texture.
+        // The portrait for the appearance, when the host gave one; any other request is noted as failed and
+        // answered with no texture.
         public void GetNewgenFromResourceIDAsync(string resourceId, NewgenResourceGenerationData data, Il2CppSystem.Action<Texture> done)
         {
+            Drawable.TryGetValue(data.Description ?? "", out var tex);
             m_entries[resourceId] = new NewGenPortraitCacheEntry
             {
-                _GenerationPhase_k__BackingField = NewGenPortraitCacheEntry.Phase.Failed,
+                _GenerationPhase_k__BackingField = tex != null ? NewGenPortraitCacheEntry.Phase.MediaAvailable : NewGenPortraitCacheEntry.Phase.Failed,
+                _PortraitTexture_k__BackingField = tex,
                 _GenerationDate_k__BackingField = data.Date.Date,
                 _NewgenAppearanceDescription_k__BackingField = data.Description,
             };
-            done?.Invoke(null);
+            done?.Invoke(tex);
         }
     }
 }

@@ -8,18 +8,24 @@
 //                 stand-in, e.g. FixedAspectGridLayoutElement, becomes a VisualElement of that class name).
 //                 Attributes: name, class, text, tooltip, bind (a text's binding path), map (a BindingRemapper's
 //                 "alias=path;..."), template (a TemplateContainer's template), picking="ignore", and the inline
-//                 style: width, height, left, top, position, display, flex.
-//   values.json   the values FM's bindings serve (optional)
+//                 style: width, height, left, top, position, display, flex, background="#rrggbb", picture="W H" (a
+//                 background picture of that size, blank); colours="#start #end" of an SIGradient.
+//   values.json   the values FM's bindings serve (optional); its "$newgen" is FM's newgen portrait store:
+//                 {"active": bool, "date": "yyyy-MM-dd", "store": {cache key: picture}, "draws": {appearance: picture}}
+//                 (finished portraits, and those the generator draws for an appearance; pictures beside values.json)
 //   templates/    one .xml per template: <Template> elements </Template>, registered by the file's name
 //   script.txt    one step a line: frames N | wait SECONDS | key KEY | move X Y | click X Y | click #NAME |
-//                 wheel X Y DELTA | screen FOLDER | clip TEXT   (a line starting with '#' is a comment)
+//                 wheel X Y DELTA | screen FOLDER | clip TEXT | scene NAME...   (a line starting with '#' is a comment)
 // The maker's web services are the stand-in of stubs/Web, started here on 127.0.0.1 and serving <game folder>/web.
 using System.Reflection;
 using System.Reflection.Emit;
+using System.Text.Json.Nodes;
 using System.Xml.Linq;
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
+using FM.GamePlugin;
 using SI.Bindable;
+using SI.Core;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -78,6 +84,8 @@ public sealed class Host
             }
         var values = Path.Combine(folder, "values.json");
         if (File.Exists(values)) ScreenValues.Load(values);
+        if (File.Exists(values) && (ScreenValues.Root as JsonObject)?["$newgen"] is JsonObject newgen)
+            ManualSingleton<NewGenPortraitManager>.s_instance = Newgens(newgen, folder);
         var screen = XDocument.Load(Path.Combine(folder, "screen.xml")).Root;
         float w = Num(screen, "width", 1920), h = Num(screen, "height", 1080);
         Screen.SetResolution((int)w, (int)h, true);
@@ -89,6 +97,27 @@ public sealed class Host
             _docs.Add(doc);
         }
         Console.WriteLine($"Screen shown: {folder} ({_docs.Count} panels)");
+    }
+
+    static NewGenPortraitManager Newgens(JsonObject json, string folder)
+    {
+        Texture2D Png(JsonNode file)
+        {
+            var t = new Texture2D(2, 2) { name = (string)file };
+            ImageConversion.LoadImage(t, File.ReadAllBytes(Path.Combine(folder, (string)file)));
+            return t;
+        }
+        var m = new NewGenPortraitManager { m_systemIsActive = (bool?)json["active"] == true };
+        var day = new Il2CppSystem.DateTime(DateTime.Parse((string)json["date"] ?? "2027-07-01", System.Globalization.CultureInfo.InvariantCulture).Ticks);
+        foreach (var (key, file) in json["store"]?.AsObject() ?? new JsonObject())
+            m.m_entries[key] = new NewGenPortraitCacheEntry
+            {
+                _GenerationPhase_k__BackingField = NewGenPortraitCacheEntry.Phase.MediaAvailable,
+                _PortraitTexture_k__BackingField = Png(file),
+                _GenerationDate_k__BackingField = day,
+            };
+        foreach (var (appearance, file) in json["draws"]?.AsObject() ?? new JsonObject()) m.Drawable[appearance] = Png(file);
+        return m;
     }
 
     static float Num(XElement x, string a, float fallback) =>
@@ -124,6 +153,10 @@ public sealed class Host
                 case "position": e.style.position = v == "absolute" ? Position.Absolute : Position.Relative; break;
                 case "display": e.style.display = v == "none" ? DisplayStyle.None : DisplayStyle.Flex; break;
                 case "flex": e.style.flexDirection = v == "row" ? FlexDirection.Row : FlexDirection.Column; break;
+                case "background" when ColorUtility.TryParseHtmlString(v, out var bg): e.style.backgroundColor = bg; break;
+                case "picture" when v.Split(' ') is [var pw, var ph]: e.style.backgroundImage = new StyleBackground(new Texture2D(int.Parse(pw), int.Parse(ph))); break;
+                case "colours" when e is SIGradient g && v.Split(' ') is [var c1, var c2]:
+                    ColorUtility.TryParseHtmlString(c1, out g.m_startColour); ColorUtility.TryParseHtmlString(c2, out g.m_endColour); break;
             }
         }
         foreach (var c in x.Elements()) e.Add(Build(c));
@@ -213,6 +246,7 @@ public sealed class Host
                 case "wheel": RuntimePanel.Wheel(new Vector2(F(1), F(2)), F(3)); HostLoop.Scroll(0, -F(3)); Frames(1); break;
                 case "screen": Show(Path.Combine(dir, w[1])); Frames(1); break;
                 case "clip": GUIUtility.systemCopyBuffer = line.Substring(5); break;
+                case "scene": UnityEngine.SceneManagement.SceneManager.SetScenes(w[1..]); Frames(1); break;
                 default: throw new InvalidOperationException("Unknown script step: " + line);
             }
         }

@@ -1,7 +1,7 @@
 // Stand-in for the maker's web services: the licence API (/v1/activate, /v1/link/start, /v1/link/poll,
 // /v1/card/seal) and the files its sites serve (skin-feed.json, the update info IxveViaSkin.json), on
 // 127.0.0.1. It knows no key, account or token, so every licence question is refused in the shape the
-// plug-in reads as a refusal; a GET is answered with the file of that name from the folder it is given.
+// plug-in reads as a refusal; a GET is answered with the file at that path under the folder it is given.
 // The plug-in is pointed at it by SELRATEC_LICENSE_URL, SELRATEC_FEED_URL and SELRATEC_UPDATE_URL.
 using System;
 using System.Collections.Concurrent;
@@ -72,8 +72,8 @@ public sealed class Site
                 Send(c, 200, "<!doctype html><p>Sign-in declined: no account signs in here.</p>", "text/html; charset=utf-8");
                 break;
             default:
-                var file = Path.Combine(_folder, Path.GetFileName(path));
-                if (c.Request.HttpMethod == "GET" && File.Exists(file)) Send(c, 200, File.ReadAllText(file), "application/json; charset=utf-8");
+                var file = Path.GetFullPath(Path.Combine(_folder, path.TrimStart('/')));
+                if (c.Request.HttpMethod == "GET" && file.StartsWith(_folder + Path.DirectorySeparatorChar) && File.Exists(file)) Send(c, 200, File.ReadAllText(file), "application/json; charset=utf-8");
                 else Send(c, 404, new { error = "not-found" });
                 break;
         }

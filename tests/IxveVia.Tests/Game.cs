@@ -22,6 +22,22 @@ public sealed class GameFixture
         Dir = Path.Combine(Path.GetTempPath(), "ixvevia-tests-" + Environment.ProcessId);
         if (Directory.Exists(Dir)) Directory.Delete(Dir, true);
         Host = new Host(Dir);
+        // screens/<area>/graphics: packs in the user's FM graphics folder, which the plug-in reads once at start.
+        foreach (var pack in Directory.GetDirectories(Screen(""), "graphics", SearchOption.AllDirectories))
+            foreach (var f in Directory.GetFiles(pack, "*", SearchOption.AllDirectories))
+            {
+                var to = Path.Combine(Dir, "home", "Documents", "Sports Interactive", "Football Manager 27", "graphics", Path.GetRelativePath(pack, f));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(f, to, true);
+            }
+        // screens/<area>/web: files the web stand-in serves (the feed, the update info), asked for at the first frame.
+        foreach (var web in Directory.GetDirectories(Screen(""), "web", SearchOption.AllDirectories))
+            foreach (var f in Directory.GetFiles(web, "*", SearchOption.AllDirectories))
+            {
+                var to = Path.Combine(Dir, "web", Path.GetRelativePath(web, f));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(f, to, true);
+            }
         Host.Load();
         Host.Frames(2);
     }
