@@ -201,7 +201,7 @@ public class EditorTests(GameFixture game)
     [Fact]
     public void TheShowcaseKeepsEachCardLookedAtUnderItsSave()
     {
-        game.Show("editor/profile", 3.5f);
+        game.Show("editor/profile", 4.5f);
         game.Show("editor/second", 3.5f);               // empty season and milestone lists: a card from FM's totals
         game.Host.Wait(3);                               // the copies are written at most every 3 s
         var dir = Path.Combine(game.Dir, "BepInEx", "IxveVia", "showcase");

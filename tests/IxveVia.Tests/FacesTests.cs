@@ -98,7 +98,7 @@ public class FacesTests(GameFixture game)
         var faces = Path.Combine(game.Dir, "BepInEx", "IxveVia", "gesichter");
         string Saved(string id) => Directory.Exists(faces) ? Directory.GetFiles(faces, id + ".png", SearchOption.AllDirectories).FirstOrDefault() : null;
         Show("newgen");
-        // Written 6.5 s after the face was first kept, one a half second.
+        // Written 6.5 s after the face was first kept, one every half second.
         game.Host.Wait(8);
         var save = Path.GetDirectoryName(Saved("3001"));
         Assert.NotNull(Saved("3002"));
