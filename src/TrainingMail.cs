@@ -2885,6 +2885,7 @@ namespace IxveVia
                 }
 
                 _preview = null;
+                _previewTpl = null;
                 _previewPreloaded = _fmName.Pointer;
                 SIText link = _fmName.TryCast<SIText>();
                 SI.Core.TypedValue value = link == null ? null : MailPopups.LinkValues(link).FirstOrDefault((v) => v is { IsNull: false });
@@ -2910,6 +2911,16 @@ namespace IxveVia
             if (_preview == null || _preview.panel == null)
             {
                 return;
+            }
+
+            // FM's name cell fills the box: its tooltip is FM's player popup. Asked for again
+            // while FM has not loaded the template.
+            if (_previewTpl == null && (_previewTpl = Templates.Instantiate("PlayerPortraitNameCell-no-border")) != null)
+            {
+                _previewTpl.style.width = Length.Percent(100f);
+                _previewTpl.style.height = Length.Percent(100f);
+                _preview.Add(_previewTpl);
+                Bind.Now(_previewTpl);
             }
 
             bool over = MouseInput.InPanel(_nameEl, out Vector2 mouse) && _nameEl.worldBound.Contains(mouse);

@@ -89,6 +89,13 @@ namespace SI.Bindable
             set { m_textBinding = value; m_binder.IsBound = m_binder.IsReady = false; }
         }
 
+        // A template's copy keeps its binding, as in the game.
+        protected internal override void CopyFrom(VisualElement from)
+        {
+            base.CopyFrom(from);
+            if (from is SIText s) m_textBinding = s.m_textBinding;
+        }
+
         protected override Il2CppObjectBase CastTo(Type type) =>
             type == typeof(IBindableComponent) ? new IBindableComponent(this) : null;
 

@@ -82,6 +82,9 @@ namespace SI.Bindable
 
         public void BindToData() => Target?.RegisterCallback<PointerMoveEvent>(m_manipulator.Hover);
 
+        protected override Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase CastTo(Type type) =>
+            type == typeof(IBindableComponent) ? new IBindableComponent(this) : null;
+
         public class TooltipManipulator : Il2CppSystem.Object
         {
             internal readonly Tooltip m_tooltip;

@@ -9,7 +9,7 @@
 //                 Attributes: name, class, text, tooltip, bind (a text's binding path), map (a BindingRemapper's
 //                 "alias=path;..."), template (a TemplateContainer's template), picking="ignore", and the inline
 //                 style: width, height, left, top, position, display, flex, background="#rrggbb", picture="W H" (a
-//                 background picture of that size, blank); colours="#start #end" of an SIGradient.
+//                 background picture of that size, blank; an Image's own picture); colours="#start #end" of an SIGradient.
 //   values.json   the values FM's bindings serve (optional); its "$newgen" is FM's newgen portrait store:
 //                 {"active": bool, "date": "yyyy-MM-dd", "store": {cache key: picture}, "draws": {appearance: picture}}
 //                 (finished portraits, and those the generator draws for an appearance; pictures beside values.json)
@@ -154,7 +154,10 @@ public sealed class Host
                 case "display": e.style.display = v == "none" ? DisplayStyle.None : DisplayStyle.Flex; break;
                 case "flex": e.style.flexDirection = v == "row" ? FlexDirection.Row : FlexDirection.Column; break;
                 case "background" when ColorUtility.TryParseHtmlString(v, out var bg): e.style.backgroundColor = bg; break;
-                case "picture" when v.Split(' ') is [var pw, var ph]: e.style.backgroundImage = new StyleBackground(new Texture2D(int.Parse(pw), int.Parse(ph))); break;
+                case "picture" when v.Split(' ') is [var pw, var ph]:
+                    var pic = new Texture2D(int.Parse(pw), int.Parse(ph));
+                    if (e is Image im) im.image = pic; else e.style.backgroundImage = new StyleBackground(pic);
+                    break;
                 case "colours" when e is SIGradient g && v.Split(' ') is [var c1, var c2]:
                     ColorUtility.TryParseHtmlString(c1, out g.m_startColour); ColorUtility.TryParseHtmlString(c2, out g.m_endColour); break;
             }

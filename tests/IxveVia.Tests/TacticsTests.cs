@@ -193,4 +193,24 @@ public class TacticsTests(GameFixture game)
         Assert.Contains("KartenGroesse = auto", game.Cfg);
         Assert.Equal(11, Regex.Matches(game.Dump(), "#jm-tcd .jm-tcd ").Count);
     }
+
+    [Fact]
+    public void FacelessCardGetsItsFaceFromFmsPopupOpenedOutOfSight()
+    {
+        // Jon Hidden (2020) has no pack face; his list row holds FM's player popup with his picture.
+        game.Host.Move(1900, 1000);
+        game.Show("tactics/preload", 0);
+        VisualElement floating = null;
+        for (int i = 0; i < 300 && floating == null; i++)
+        {
+            game.Host.Frames(1);
+            if (game.Find("floating-element-root") is { } f && f.hierarchy.childCount > 0) floating = f;
+        }
+        Assert.Equal((Visibility.Hidden, 0f), (floating.resolvedStyle.visibility, floating.resolvedStyle.opacity));
+        game.Host.Wait(0.5f);
+        Assert.Contains("Taktikkarte: face of Jon Hidden (2020) via FM's invisible popup: read", game.Log);
+        Assert.Contains("Tactics card Jon Hidden (2020): photo from FM image 16×20", game.Log);
+        // FM's popup is closed again and the floating layer has its own look back.
+        Assert.Equal((0, Visibility.Visible, 1f), (floating.hierarchy.childCount, floating.resolvedStyle.visibility, floating.resolvedStyle.opacity));
+    }
 }

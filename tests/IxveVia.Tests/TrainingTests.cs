@@ -108,6 +108,36 @@ public class TrainingTests(GameFixture game)
         Assert.Equal(["FM link invoked: # link 0"], Fm(() => game.Host.Click(name.center.x, name.center.y)));
     }
 
+    // A click on a card field opens FM's dropdown copy laid over it; FM's changed value rebuilds the card.
+    [Fact]
+    public void CardFieldOpensFmsDropdownAndItsNewValueRebuildsTheCard()
+    {
+        game.Show("training/mail", 3f);
+        var field = All(game.Find("jm-tm")).First(e => e.ClassListContains("jm-tm__fv") && All(e).OfType<Label>().Any(l => l.text == "Advanced Forward")).worldBound;
+        Assert.Equal(["FM dropdown opened: TrainingPositionDropdown"], Fm(() => { game.Host.Click(field.center.x, field.center.y); game.Host.Wait(1f); }));
+        var values = JsonNode.Parse(File.ReadAllText(GameFixture.Screen("training/mail/values.json")));
+        values["person"]["PlayerTraining"]["TrainingPosition"]["NewPositionAndRoleRow"]["DisplayValue"] = "Deep Forward";
+        ScreenValues.Set(values);
+        ((SIDropdown)game.Find("TrainingPositionDropdown")).HideDropdown();
+        game.Host.Wait(1f);
+        Assert.Contains("Training mail: 'ip' changed in FM's list from 'Advanced Forward' to 'Deep Forward'.", game.Log);
+        Assert.Contains(".jm-tm__fvt \"Deep Forward\"", game.Dump());
+    }
+
+    [Fact]
+    public void HoverOnTheCardsNameBringsFmsPlayerPopup()
+    {
+        game.Show("training/mail", 3f);
+        var name = All(game.Find("jm-tm")).OfType<Label>().First(l => l.ClassListContains("jm-tm__name")).worldBound;
+        game.Host.Move(name.center.x, name.center.y);
+        game.Host.Move(name.center.x + 1, name.center.y);
+        game.Host.Wait(0.5f);
+        Assert.Equal("floating-element-root", game.Find("PlayerPopupContent").hierarchy.parent.name);
+        Assert.Equal("Jan Example", ((SIText)game.Find("PopupName")).text);
+        game.Host.Move(1800, 1000);
+        game.Host.Wait(0.5f);
+    }
+
     // The board notes the rating under the player's name without FM's "9. "; the mail finds that week.
     [Fact]
     public void TrainingMailShowsTheFormTheBoardNoted()
