@@ -314,13 +314,12 @@ internal static partial class Career
         d.Tier = EarnedTier(d.AllCoins);
         // The foils, each for what the card editor says it is for.
         bool Won(string kind) => awards.ContainsKey(kind);
-        var titleYears = titles.Where(x => x.Season > 0 && League(x.Comp)).Select(x => x.Season).ToHashSet();
         var foils = new List<(string Id, bool On)>
         {
             ("ballon", Won("a:ballon")), ("blackgold", Won("a:ballon")),
             ("rainbow", titles.Any(x => Abroad.IsMatch(x.Comp)) || Won("a:triple")),
             ("stars", Won("a:player")),
-            ("ember", awards.Where(a => a.Key is "a:scorer" or "a:assists").SelectMany(a => a.Value).Any(x => titleYears.Contains(x.Season))),
+            ("ember", awards.Where(a => a.Key is "a:scorer" or "a:assists").SelectMany(a => a.Value).Any(x => leagueYears.Contains(x.Season))),
             ("flash", lines.Any(l => FinalGoal.IsMatch(l[..l.LastIndexOf('|')]))),
             ("violet", coins.Count(c => c.Tier >= 4) >= 2),
             ("aurora", Won("a:talent")), ("frost", Won("a:team")),

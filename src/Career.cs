@@ -228,9 +228,7 @@ internal static partial class Career
     /// <summary>Nothing in the element takes a click (the bound links stay for ClubLink).</summary>
     public static void IgnoreClicks(VisualElement e)
     {
-        if (e == null) return;
-        e.pickingMode = PickingMode.Ignore;
-        for (int i = 0; i < e.hierarchy.childCount; i++) IgnoreClicks(e.hierarchy[i]);
+        if (e != null) Mk.NoPicking(e);
     }
 
     /// <summary>FM's linked club name in the box's season list, for FM's own club page.</summary>

@@ -345,11 +345,6 @@ internal static class FindingNames
     /// </summary>
     public static void Frame(VisualElement root)
     {
-        if (root == null)
-        {
-            if (Items.Count > 0 || _who != null) RemoveAll();
-            return;
-        }
         var seen = new HashSet<nint>();
         var block = Tree.Find(root, x => (x.name ?? "").Contains("Findings"));
         if (block != null)

@@ -355,7 +355,6 @@ internal static class InjuryMail
 
     public static void Frame()
     {
-        Attach();
         // Once _fixtures is set, even to an empty list, the feed is not pumped again until
         // RemoveAll clears it.
         if (_host == null || _host.panel == null || _feed == null || _fixtures != null) return;
@@ -404,13 +403,12 @@ internal static class InjuryMail
         }
     }
 
-    // Finds the injury tile of the open message and keeps the sheet over it: the host with the
-    // probes and FM's match list is made once per tile, FM's summary is faded out, the sheet is
-    // rebuilt when what it shows changes, and FM's block is held tall enough for it.
-    private static void Attach()
+    // The pass from the message hub: finds the injury tile of the open message and keeps the sheet
+    // over it: the host with the probes and FM's match list is made once per tile, FM's summary is
+    // faded out, the sheet is rebuilt when what it shows changes, and FM's block is held tall enough.
+    public static void Attach()
     {
-        VisualElement tile = null;
-        foreach (var t in TrainingMail.Tiles()) if (Is(t)) { tile = t; break; }
+        var tile = TrainingMail.Tiles().Find(Is);
         if (tile == null)
         {
             if (_layer != null) RemoveAll();

@@ -1588,6 +1588,7 @@ namespace IxveVia {
             // The other mails find their own tile in the pane, on the same pass.
             Run("focus", FocusMail.Frame);
             Run("fitness", FitnessMail.Frame);
+            Run("injury", InjuryMail.Attach);
             Run("player of the week", PotwMail.Frame);
             Run("team of the week", TotwMail.Frame);
             Run("slips", SlipMail.Frame);
@@ -1705,7 +1706,7 @@ namespace IxveVia {
             foreach (var tile in tiles) {
                 Rect t = tile.layout;
                 if (float.IsNaN(t.width) || t.width < 60f || t.height < 40f) continue;
-                bool green = GreenTile(tile), clip = !green && Safe(() => Clipboard(tile));
+                bool green = GreenTile(tile), clip = !green && Clipboard(tile);
                 string kind = (int)t.width + "x" + (int)t.height + (green ? "g" : clip ? "c" : "p");
                 if (Cards.TryGetValue(tile.Pointer, out var had) && had.E != null && had.E.panel != null && had.Key == kind) continue;
                 try { had.E?.RemoveFromHierarchy(); } catch (Exception) { }

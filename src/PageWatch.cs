@@ -65,7 +65,7 @@ internal static class PageWatch
         // grew from none.
         bool grew = false;
         var rows = new Dictionary<System.IntPtr, int>();
-        foreach (var row in Panels.FindAll("streamed-table__row").Concat(Panels.FindAll("streamed-object-list-item")))
+        foreach (var row in Panels.FindAll("streamed-table__row", "streamed-object-list-item"))
         {
             var list = row.hierarchy.parent;
             if (list == null) continue;

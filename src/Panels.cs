@@ -76,18 +76,19 @@ internal static class Panels
         return true;
     }
 
-    /// <summary>Every element in all live panels whose name, or one of whose USS classes, is <paramref name="name"/>.</summary>
-    public static List<VisualElement> FindAll(string name)
+    /// <summary>Every element in all live panels whose name, or one of whose USS classes, is one of <paramref name="names"/>; one walk, in tree order.</summary>
+    public static List<VisualElement> FindAll(params string[] names)
     {
         var found = new List<VisualElement>();
-        foreach (var tree in Roots()) Collect(tree, name, found, 0);
+        foreach (var tree in Roots()) Collect(tree, names, found, 0);
         return found;
     }
 
-    private static void Collect(VisualElement e, string name, List<VisualElement> into, int depth)
+    private static void Collect(VisualElement e, string[] names, List<VisualElement> into, int depth)
     {
         if (depth > Tree.MaxDepth) return;
-        if (e.name == name || e.ClassListContains(name)) into.Add(e);
-        for (int i = 0, n = e.hierarchy.childCount; i < n; i++) Collect(e.hierarchy[i], name, into, depth + 1);
+        foreach (var name in names)
+            if (e.name == name || e.ClassListContains(name)) { into.Add(e); break; }
+        for (int i = 0, n = e.hierarchy.childCount; i < n; i++) Collect(e.hierarchy[i], names, into, depth + 1);
     }
 }

@@ -45,8 +45,8 @@ internal static partial class ProfileLayout
         }
         if (_subPage)
         {
-            SubPages.Draw(safeArea, header, card);
-            if (card != null) SubPageLog($"{SubPages.PageOf(grid)}, tiles {(SubPages.Drawn ? "drawn" : "waiting")}");
+            SubPages.Draw(safeArea, grid, header, card);
+            if (card != null) SubPageLog($"{SubPages.Page}, tiles {(SubPages.Drawn ? "drawn" : "waiting")}");
             return;
         }
         if (SubPages.Active) SubPages.RemoveAll();
@@ -160,7 +160,8 @@ internal static partial class ProfileLayout
         Invisible(attributes);
         for (int i = 0; i < header.hierarchy.childCount; i++)
             if (!Within(card, header.hierarchy[i])) Invisible(header.hierarchy[i]);
-        var accent = ClubColours.ProfileAccent(safeArea.panel?.visualTree ?? safeArea);
+        // The header's gradient is found once (not a walk of the whole panel every frame); ProfileAccent looks it up under its parent.
+        var accent = ClubColours.ProfileAccent(Get("gradient", () => Tree.ByName(safeArea.panel?.visualTree ?? safeArea, "PlayerReportHeaderGradient"))?.hierarchy.parent);
         Flatten(block, posPart, Surface(accent));
         NoScroll(safeArea);
         Paint(layer, accent);

@@ -377,7 +377,6 @@ internal static partial class ScoutingMail
             _rowsKey = _headKey = "";
             _cardsBox.style.display = DisplayStyle.Flex;
             Cards(_list);
-            Frame();
         }
         else
         {

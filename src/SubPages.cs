@@ -69,6 +69,7 @@ internal static class SubPages
     private static Data _data;
     private static float _shown;
     public static bool Active => _page.Length > 0;
+    public static string Page => _page;
     public static bool Drawn => Tiles.Count > 0;
 
     public static void RemoveAll()
@@ -105,10 +106,9 @@ internal static class SubPages
     /// <summary>The drawing entry, every frame while a player's sub-page is shown: which page it is, FM's values read at
     /// most twice a second, our tiles over FM's page (right of the card when it is there, with the column under the card
     /// as a tile of its own) and FM's own controls moved onto them. FM's page stays laid out but unseen.</summary>
-    public static void Draw(VisualElement safeArea, VisualElement header, VisualElement card)
+    public static void Draw(VisualElement safeArea, VisualElement grid, VisualElement header, VisualElement card)
     {
-        var grid = Tree.ByName(safeArea, "GridLayoutElementContent");
-        var page = grid == null ? "" : PageOf(grid);
+        var page = PageOf(grid);
         // Another page, or another grid, starts from FM's own state again.
         if (_page.Length > 0 && (page != _page || grid.Pointer != _grid)) RemoveAll();
         if (page.Length == 0) return;

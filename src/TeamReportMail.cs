@@ -348,10 +348,7 @@ internal static partial class TeamReportMail
             Build(_read, dh);
             // Our ticket's clubs, the view slips and "show all" press FM's own.
             foreach (var (fm, mine) in Targets)
-            {
-                var (game, ours) = (fm, mine);
-                if (game is not null && ours is not null) Hover.OnClick(ours, () => Press(game));
-            }
+                if (fm is not null && mine is not null) Hover.OnClick(mine, () => Press(fm));
             if (_drawnAt <= 0f)
                 Plugin.Logger.LogInfo($"Team report: first drawn {now - _since:0.0} s after the mail was found (board {DW:0}×{dh:0} at {s:0.00}).");
             _drawnAt = now;
