@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using SI.Bindable;
 using UnityEngine.UIElements;
 using Xunit;
+using static IxveVia.Tests.Elements;
 
 namespace IxveVia.Tests;
 
@@ -43,13 +44,6 @@ static class OwnCareer
 [Collection("game")]
 public class CareerTests(GameFixture game)
 {
-    static IEnumerable<VisualElement> All(VisualElement e)
-    {
-        yield return e;
-        for (int i = 0; i < e.hierarchy.childCount; i++)
-            foreach (var c in All(e.hierarchy[i])) yield return c;
-    }
-
     string Text(string name) => (game.Find(name) as TextElement)?.text ?? "";
     string Tier => game.Find("jm-tier").resolvedStyle.display == DisplayStyle.None ? "" : Text("jm-tier");
     string Clubs => string.Join(",", All(game.Find("jm-clubs")).Where(e => e.ClassListContains("jm-card__clubwrap")).Select(e => e.tooltip));

@@ -3,6 +3,7 @@ using SI.Bindable;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
+using static IxveVia.Tests.Elements;
 
 namespace IxveVia.Tests;
 
@@ -28,13 +29,6 @@ public class ClubTests(GameFixture game) : IDisposable
     {
         for (int i = 0; i < CareerState.Length; i++) career.GetField(CareerState[i], BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, found[i]);
         career.GetProperty("ManagerClubId").SetValue(null, found[^1]);
-    }
-
-    static IEnumerable<VisualElement> All(VisualElement e)
-    {
-        yield return e;
-        for (int i = 0; i < e.hierarchy.childCount; i++)
-            foreach (var c in All(e.hierarchy[i])) yield return c;
     }
 
     List<string> Texts(VisualElement under) => under == null ? new() : All(under).OfType<TextElement>().Select(t => t.text).ToList();

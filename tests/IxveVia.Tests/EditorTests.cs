@@ -2,6 +2,7 @@ using System.Text.Json;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
+using static IxveVia.Tests.Elements;
 
 namespace IxveVia.Tests;
 
@@ -9,13 +10,6 @@ namespace IxveVia.Tests;
 [Collection("game")]
 public class EditorTests(GameFixture game)
 {
-    static IEnumerable<VisualElement> All(VisualElement e)
-    {
-        yield return e;
-        for (int i = 0; i < e.hierarchy.childCount; i++)
-            foreach (var c in All(e.hierarchy[i])) yield return c;
-    }
-
     VisualElement Main => game.Find("MainUIDocument");
 
     // A shown text element with this text (under the main panel, or under 'under').

@@ -61,3 +61,14 @@ public sealed class GameFixture
         return File.ReadAllText(new DirectoryInfo(dir).GetFiles().OrderBy(f => f.LastWriteTimeUtc).Last().FullName);
     }
 }
+
+public static class Elements
+{
+    // An element and everything under it, in tree order.
+    public static IEnumerable<VisualElement> All(VisualElement e)
+    {
+        yield return e;
+        for (int i = 0; i < e.hierarchy.childCount; i++)
+            foreach (var c in All(e.hierarchy[i])) yield return c;
+    }
+}

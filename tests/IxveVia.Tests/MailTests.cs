@@ -4,6 +4,7 @@ using SI.UI;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
+using static IxveVia.Tests.Elements;
 
 namespace IxveVia.Tests;
 
@@ -12,13 +13,6 @@ namespace IxveVia.Tests;
 [Collection("game")]
 public class MailTests(GameFixture game)
 {
-    static IEnumerable<VisualElement> All(VisualElement e)
-    {
-        yield return e;
-        for (int i = 0; i < e.hierarchy.childCount; i++)
-            foreach (var x in All(e.hierarchy[i])) yield return x;
-    }
-
     IEnumerable<VisualElement> Screen => All(game.Find("MainUIDocument"));
 
     VisualElement Text(string text) => Screen.First(e => e is TextElement t && t.text == text);

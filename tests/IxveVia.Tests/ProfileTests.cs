@@ -3,6 +3,7 @@ using SI.Bindable;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
+using static IxveVia.Tests.Elements;
 
 namespace IxveVia.Tests;
 
@@ -11,13 +12,6 @@ namespace IxveVia.Tests;
 [Collection("game")]
 public class ProfileTests(GameFixture game)
 {
-    static IEnumerable<VisualElement> All(VisualElement e)
-    {
-        yield return e;
-        for (int i = 0; i < e.hierarchy.childCount; i++)
-            foreach (var c in All(e.hierarchy[i])) yield return c;
-    }
-
     static List<string> Texts(VisualElement e) => e == null ? new() : All(e).OfType<Label>().Select(l => l.text).ToList();
 
     List<string> Tile(string name) => Texts(game.Find(name));

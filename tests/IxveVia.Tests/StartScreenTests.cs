@@ -3,6 +3,7 @@ using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
+using static IxveVia.Tests.Elements;
 
 namespace IxveVia.Tests;
 
@@ -13,13 +14,6 @@ namespace IxveVia.Tests;
 public class StartScreenTests(GameFixture game)
 {
     int Count(string text) => Regex.Matches(game.Log, Regex.Escape(text)).Count;
-
-    static IEnumerable<VisualElement> All(VisualElement e)
-    {
-        yield return e;
-        for (int i = 0; i < e.hierarchy.childCount; i++)
-            foreach (var x in All(e.hierarchy[i])) yield return x;
-    }
 
     VisualElement Root => game.Find("MainUIDocument-container");
 

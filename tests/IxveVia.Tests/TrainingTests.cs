@@ -4,6 +4,7 @@ using SI.Bindable;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
+using static IxveVia.Tests.Elements;
 
 namespace IxveVia.Tests;
 
@@ -12,13 +13,6 @@ namespace IxveVia.Tests;
 [Collection("game")]
 public class TrainingTests(GameFixture game)
 {
-    static IEnumerable<VisualElement> All(VisualElement e)
-    {
-        yield return e;
-        for (int i = 0; i < e.hierarchy.childCount; i++)
-            foreach (var x in All(e.hierarchy[i])) yield return x;
-    }
-
     int Named(string name) => All(game.Find("MainUIDocument")).Count(e => e.name == name);
 
     static int Count(string dump, string pattern) => Regex.Matches(dump, pattern).Count;
