@@ -192,10 +192,10 @@ internal static class CardUpgrade
 
         var wasHome = Career.AtMyClub(hisClub);
         Plugin.Logger.LogInfo($"Upgrade {name}: " + String.Join(", ", events.Select(e =>
-                e.Kind + (e.Id.Length > 0 ? " " + e.Id : "") + (e.Kind != "foil" ? $" {e.From}→{e.To}" : ""))
+                e.Kind + (e.Id.Length > 0 ? " " + e.Id : "") + (e.Kind != "foil" ? $" {e.From}→{e.To}" : "")))
                 + (Plugin.ShowUpgrades.Value
                     ? wasHome ? "" : " – waiting for the button in the card editor (not at your club)"
-                    : " – waiting for the button in the card editor (automatic off)")));
+                    : " – waiting for the button in the card editor (automatic off)"));
         // Returning here records nothing, so the upgrade stays pending and Offer reports "new"
         // until the button plays it. A running overlay (_stage set) defers it the same way.
         if (!Plugin.ShowUpgrades.Value || !wasHome || _stage != null) return;

@@ -53,8 +53,8 @@ public class CareerTests(GameFixture game)
         .Select(e => e.tooltip.Split('\n')[0].Split(':')[0] + ":" + Regex.Match(e.tooltip, @"(Bronze|Silver|Gold|Elite) tier").Groups[1].Value).ToList();
 
     // The young forward's career (no coins of its own) with other milestones ("text@d/m/yyyy"), under another
-    // name, on the header alone.
-    void ShowCareerWith(string name, string milestones)
+    // name, on the header alone (or on another profile screen).
+    void ShowCareerWith(string name, string milestones, string screen = "profile/keeper")
     {
         var v = JsonNode.Parse(File.ReadAllText(GameFixture.Screen("profile/forward/values.json")));
         v["person"]["Name"] = name;
@@ -62,7 +62,7 @@ public class CareerTests(GameFixture game)
         foreach (var m in milestones.Split(';'))
             list.Add(new JsonObject { ["MilestoneString"] = m.Split('@')[0], ["DateString"] = m.Split('@')[1] });
         v["person"]["CareerMilestones"]["MilestoneYearList"] = list;
-        game.Host.Show(GameFixture.Screen("profile/keeper"));
+        game.Host.Show(GameFixture.Screen(screen));
         ScreenValues.Set(v);
         game.Host.Wait(1.5f);
     }
@@ -132,5 +132,19 @@ public class CareerTests(GameFixture game)
             });
         }
         finally { scope.Value = "career"; }
+    }
+
+    // An upgrade seen between two visits of a profile is logged by its events; at another club than yours it waits.
+    [Theory]
+    [InlineData("Club C", "")]
+    [InlineData("Club B", " – waiting for the button in the card editor (not at your club)")]
+    public void AnUpgradeBetweenTwoVisitsIsLoggedByItsEvents(string yours, string waits)
+    {
+        OwnCareer.Run(game, yours, () =>
+        {
+            ShowCareerWith("Up Forward", "Made his professional debut@17/8/2024", "profile/forward");
+            ShowCareerWith("Up Forward", "Example League Top Goalscorer@1/6/2022;Example League Player of the Year@1/6/2022;Won the Example League@20/5/2022", "profile/forward");
+            Assert.Contains("Upgrade Up Forward: tier 0→2, foil ember, foil stars, badge a:player 0→3, badge a:scorer 0→3" + waits + "\n", game.Log);
+        });
     }
 }
