@@ -53,12 +53,12 @@ internal static class NewgenFaces
     }
 
     /// <summary>
-    /// A player without a face: his name is kept and, once per id, a request is queued for FM's
-    /// portrait manager; get reads his record when the request is made.
+    /// A player without a face: while AskFm is on, his name is kept and, once per id, a request is
+    /// queued for FM's portrait manager; get reads his record when the request is made.
     /// </summary>
     public static void Offer(string id, string name, Func<TypedValue> get)
     {
-        if (string.IsNullOrEmpty(id)) return;
+        if (!AskFm || string.IsNullOrEmpty(id)) return;
         if (!string.IsNullOrEmpty(name)) Names[id] = name;
         // Nothing is queued once no picture id form was found (Ask logged that once).
         if (_noRid || !Asked.Add(id)) return;

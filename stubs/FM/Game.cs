@@ -131,30 +131,17 @@ namespace FM.GamePlugin
         public string _NewgenAppearanceDescription_k__BackingField;
     }
 
-    // The store of generated portraits by resource id ("…/r-<person id>/…"); the host adds finished entries and the
-    // pictures the generator can draw, by appearance description (Drawable).
+    // The store of generated portraits by resource id ("…/r-<person id>/…"); the host adds finished entries. The
+    // portrait generator is not there: a request is answered with no texture.
     public class NewGenPortraitManager : Il2CppSystem.Object
     {
         public bool m_systemIsActive, m_configAllows, m_gameStateAllows;
         public Il2CppSystem.Collections.Generic.Dictionary<string, NewGenPortraitCacheEntry> m_entries = new();
-        public readonly Dictionary<string, Texture> Drawable = new();
 
         public string GetIDFromResourceID(string resourceId) =>
             Regex.Match(resourceId ?? "", @"(?:^|/)r-(\d+)(?:/|$)") is { Success: true } m ? m.Groups[1].Value : "";
 
-        // The portrait for the appearance, when the host gave one; any other request is noted as failed and
-        // answered with no texture.
-        public void GetNewgenFromResourceIDAsync(string resourceId, NewgenResourceGenerationData data, Il2CppSystem.Action<Texture> done)
-        {
-            Drawable.TryGetValue(data.Description ?? "", out var tex);
-            m_entries[resourceId] = new NewGenPortraitCacheEntry
-            {
-                _GenerationPhase_k__BackingField = tex != null ? NewGenPortraitCacheEntry.Phase.MediaAvailable : NewGenPortraitCacheEntry.Phase.Failed,
-                _PortraitTexture_k__BackingField = tex,
-                _GenerationDate_k__BackingField = data.Date.Date,
-                _NewgenAppearanceDescription_k__BackingField = data.Description,
-            };
-            done?.Invoke(tex);
-        }
+        public void GetNewgenFromResourceIDAsync(string resourceId, NewgenResourceGenerationData data, Il2CppSystem.Action<Texture> done) =>
+            done?.Invoke(null);
     }
 }

@@ -11,8 +11,7 @@
 //                 style: width, height, left, top, position, display, flex, background="#rrggbb", picture="W H" (a
 //                 background picture of that size, blank; an Image's own picture); colours="#start #end" of an SIGradient.
 //   values.json   the values FM's bindings serve (optional); its "$newgen" is FM's newgen portrait store:
-//                 {"active": bool, "date": "yyyy-MM-dd", "store": {cache key: picture}, "draws": {appearance: picture}}
-//                 (finished portraits, and those the generator draws for an appearance; pictures beside values.json)
+//                 {"store": {cache key: picture}} (finished portraits; pictures beside values.json)
 //   templates/    one .xml per template: <Template> elements </Template>, registered by the file's name
 //   script.txt    one step a line: frames N | wait SECONDS | key KEY | move X Y | click X Y | click #NAME |
 //                 wheel X Y DELTA | screen FOLDER | clip TEXT | scene NAME...   (a line starting with '#' is a comment)
@@ -101,22 +100,13 @@ public sealed class Host
 
     static NewGenPortraitManager Newgens(JsonObject json, string folder)
     {
-        Texture2D Png(JsonNode file)
+        var m = new NewGenPortraitManager();
+        foreach (var (key, file) in json["store"]?.AsObject() ?? new JsonObject())
         {
             var t = new Texture2D(2, 2) { name = (string)file };
             ImageConversion.LoadImage(t, File.ReadAllBytes(Path.Combine(folder, (string)file)));
-            return t;
+            m.m_entries[key] = new NewGenPortraitCacheEntry { _GenerationPhase_k__BackingField = NewGenPortraitCacheEntry.Phase.MediaAvailable, _PortraitTexture_k__BackingField = t };
         }
-        var m = new NewGenPortraitManager { m_systemIsActive = (bool?)json["active"] == true };
-        var day = new Il2CppSystem.DateTime(DateTime.Parse((string)json["date"] ?? "2027-07-01", System.Globalization.CultureInfo.InvariantCulture).Ticks);
-        foreach (var (key, file) in json["store"]?.AsObject() ?? new JsonObject())
-            m.m_entries[key] = new NewGenPortraitCacheEntry
-            {
-                _GenerationPhase_k__BackingField = NewGenPortraitCacheEntry.Phase.MediaAvailable,
-                _PortraitTexture_k__BackingField = Png(file),
-                _GenerationDate_k__BackingField = day,
-            };
-        foreach (var (appearance, file) in json["draws"]?.AsObject() ?? new JsonObject()) m.Drawable[appearance] = Png(file);
         return m;
     }
 

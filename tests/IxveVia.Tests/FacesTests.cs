@@ -6,7 +6,7 @@ namespace IxveVia.Tests;
 
 // Faces and stadium pictures over the graphics folder in screens/faces/graphics: pack "Alpha Stadiums" maps stadium
 // 500 and a face for player 1001 (not 1002), pack "Beta Stadiums" (read later) maps stadium 500 too and, in a record
-// left unclosed, stadium 600. Newgens 3001–3003 come from FM's portrait store (values.json "$newgen").
+// left unclosed, stadium 600. Newgens 3001 and 3002 come from FM's portrait store (values.json "$newgen").
 [Collection("game")]
 public class FacesTests(GameFixture game)
 {
@@ -78,18 +78,17 @@ public class FacesTests(GameFixture game)
         Assert.NotEqual(0f, In(game.Find("Row1"), "PersonImage").resolvedStyle.opacity);
     }
 
+    // A face FM has finished is read from its store; for one it has not, FM is not asked to draw one.
     [Fact]
-    public void NewgenFacesComeFromFmsStoreOrItsGeneratorAndAFaceItCannotDrawStaysMissing()
+    public void NewgenFacesComeFromFmsStoreAndNoneIsAskedFor()
     {
         Show("newgen", 4);
         var log = game.Log;
         Assert.Contains("FM face for player 3001 remembered (FMs Newgen-Speicher).", log);
-        Assert.Contains("FM newgen faces: request as 'graphics/pictures/person/r-3002/portrait', appearance 'Skin=3;Hair=short'", log);
-        Assert.Contains("FM newgen face Per Drawn (3002) generated and kept.", log);
-        Assert.Contains("FM newgen face Kai Blank (3003): FM delivered none", log);
         Assert.Contains("Tactics card Ole Stored (3001): photo from FM image 16×20", log);
-        Assert.Contains("Tactics card Per Drawn (3002): photo from FM image 16×20", log);
-        Assert.DoesNotContain("Tactics card Kai Blank (3003): photo from FM image", log);
+        Assert.DoesNotContain("Tactics card Per Blank (3002): photo from FM image", log);
+        Assert.DoesNotContain("FM newgen faces:", log);
+        Assert.DoesNotContain("FM newgen face Per Blank", log);
     }
 
     [Fact]
@@ -101,9 +100,7 @@ public class FacesTests(GameFixture game)
         // Written 6.5 s after the face was first kept, one every half second.
         game.Host.Wait(8);
         var save = Path.GetDirectoryName(Saved("3001"));
-        Assert.NotNull(Saved("3002"));
-        Assert.Equal(save, Path.GetDirectoryName(Saved("3002")));
-        Assert.Null(Saved("3003"));
+        Assert.Null(Saved("3002"));
         var texture = new Texture2D(2, 2);
         Assert.True(ImageConversion.LoadImage(texture, File.ReadAllBytes(Saved("3001"))));
         Assert.Equal((16, 20), (texture.width, texture.height));
