@@ -161,9 +161,11 @@ internal static class CardArchive
         var f = Read(save) ?? new ArchiveFile { Save = save };
         _file = f;
         _dirty = false;
-        // Club affiliation survives a restart – what the game itself does not keep, the archive restores.
+        // Club affiliation survives a restart – what the game itself does not keep, the archive restores;
+        // a club known before the save is kept from now on.
         if (_file.Club.Length > 0 && Career.YourClub.Length == 0)
             Career.RestoreUnder(_file.Club, _file.Since, _file.Mine);
+        else if (_file.Club.Length == 0 && Career.ManagerClubName.Length > 0) NoteUnder(Career.ManagerClubName, 0, null);
         Plugin.Logger.LogInfo($"Card archive {save}: {_file.Players.Count} players loaded ({FolderOf(save)}).");
         return _file;
     }

@@ -40,7 +40,8 @@ internal static partial class Career
     }
 
     /// <summary>The club you manage. A change to another club than the one known (or than the stint
-    /// the archive restored) starts a new stint under you on today's date.</summary>
+    /// the archive restored) starts a new stint under you on today's date; the first club known goes
+    /// to the save's archive (every season counts) unless the archive gives back the stint it kept.</summary>
     public static string ManagerClubName
     {
         get => _club;
@@ -50,6 +51,7 @@ internal static partial class Career
             var known = _club.Length > 0 ? _club : _under;
             _club = v;
             if (v.Length > 0 && known.Length > 0 && !Same(v, known)) Stint(v);
+            else if (v.Length > 0 && known.Length == 0 && CardArchive.Current is { Club.Length: 0 }) CardArchive.NoteUnder(v, 0, null);
         }
     }
 

@@ -32,6 +32,7 @@ internal static partial class ClubOverview
         "Club.Nation.Name", "Club.ReputationScope.DisplayString", "Club.Division.Name", "Club.Division.UniqueId",
         "Club.MainTeam.LeaguePositionString", "Club.MainTeam.Manager.Name", "Club.MainTeam.Manager.UniqueId",
         "Club.MainTeam.Manager.TotalGamesPlayed", "game.GameCurrentManager.Club.UniqueId", "game.GameName",
+        "game.GameCurrentManager.Club.Name",
         "Club.MainTeam.NextFixture.FixtureNameWithOpponentPosition",
         "Club.MainTeam.LastFixture.FixtureNameWithOpponentPosition",
         "game.GameCurrentManager.TotalGamesWon", "game.GameCurrentManager.TotalGamesDrawn",

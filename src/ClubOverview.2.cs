@@ -106,9 +106,9 @@ internal static partial class ClubOverview
 
         d.HasNext = d.NextOpp.Length > 0;
         // A club only counts as yours with a positive ID that matches either the career club or
-        // the game's current manager club.
+        // the game's current manager club (which the career learns here).
         _mine = d.Id > 0 && (Int(Career.ManagerClubId) == d.Id
-            || Int(V("game.GameCurrentManager.Club.UniqueId")) == d.Id);
+            || Int(PortalPage.OwnClub(V).Id) == d.Id);
         // This packs two counters into one number, e.g. MatchCount 3 and CareerGames 250 give
         // 300250. The two parts stay apart only while CareerGames is below 100000.
         d.Games = MatchCount() * 100000 + CareerGames();

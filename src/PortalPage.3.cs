@@ -369,11 +369,13 @@ internal static partial class PortalPage
         League(box, d, de);
     }
 
-    /// The managed club's name and id, remembered in the career once known.
-    internal static (string Name, string Id) OwnClub()
+    /// The managed club's name and id, remembered in the career once known; read through the
+    /// portal's probes, or a page's own.
+    internal static (string Name, string Id) OwnClub(Func<string, string> read = null)
     {
-        string name = Bind.Plain(V("game.GameCurrentManager.Club.Name")) ?? "";
-        string id = V("game.GameCurrentManager.Club.UniqueId");
+        read ??= V;
+        string name = Bind.Plain(read("game.GameCurrentManager.Club.Name")) ?? "";
+        string id = read("game.GameCurrentManager.Club.UniqueId");
         // The first name seen is kept in the career and never overwritten here.
         if (name.Length > 0 && string.IsNullOrEmpty(Career.ManagerClubName)) Career.ManagerClubName = name;
         if (Int(id) > 0 && string.IsNullOrEmpty(Career.ManagerClubId)) Career.ManagerClubId = id;

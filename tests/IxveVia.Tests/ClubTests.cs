@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Reflection;
 using SI.Bindable;
 using UnityEngine;
@@ -119,23 +120,35 @@ public class ClubTests(GameFixture game) : IDisposable
         Assert.DoesNotContain(All(game.Find("jm-co")), e => e.ClassListContains("jm-co__staffpop"));
     }
 
-    // Careers read in the background go to the card archive of the save; a player without a career list is given up.
+    // Your club's page as a save's first screen: the careers read in the background go to the save's card archive (a
+    // player without a career list is given up). After a restart of the game, his profile, shown before any other
+    // page, counts his seasons under you again. Both runs start the game afresh (stubs/Game) in a game folder of their own.
     [Fact]
-    public void OwnSquadGoesToTheCardArchive()
+    public void OwnSquadGoesToTheCardArchiveAndARestartKeepsYourClub()
     {
-        // A career of its own: no save read yet (the page reads it from FM), Redport FC your club.
-        foreach (var f in new[] { "_save", "_club", "_under" }) career.GetField(f, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, "");
-        career.GetProperty("ManagerClubName").SetValue(null, "Redport FC");
-        game.Show("club/first", 23);
-        Assert.Contains("Club page: save 'Club Career' read – page memory loading.", game.Log);
-        Assert.Contains("Club page: career Jon Rook read – 2 seasons, 1 milestones (all years)", game.Log);
-        Assert.Contains("Club page: career Al Penn read – 1 seasons, 0 milestones (all years)", game.Log);
-        Assert.Contains("Club page: career Ben Hale not read (after 20 s)", game.Log);
-        Assert.Contains("Card archive: squad Redport FC – 2 cards kept, 0 careers still being read.", game.Log);
-        var text = File.ReadAllText(Path.Combine(game.Dir, "home", "Documents", "Syralin", "Kartenarchiv", "Club Career", "archiv.json"));
-        Assert.Contains("Jon Rook", text);
+        var dir = Path.Combine(game.Dir, "restart");
+        string Run(string screen)
+        {
+            using var run = Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "Game.dll"), GameFixture.Screen(screen), dir]) { RedirectStandardOutput = true });
+            var output = run.StandardOutput.ReadToEnd();
+            run.WaitForExit();
+            return output;
+        }
+        var log = Run("club/first");
+        Assert.Contains("Club page: save 'Club Career' read – page memory loading.", log);
+        Assert.Contains("Club page: career Jon Rook read – 2 seasons, 1 milestones (all years)", log);
+        Assert.Contains("Club page: career Al Penn read – 1 seasons, 0 milestones (all years)", log);
+        Assert.Contains("Club page: career Ben Hale not read (after 20 s)", log);
+        Assert.Contains("Card archive: Jon Rook added (verein, tier 0, 2 seasons / 62 games under you, in the squad", log);
+        Assert.Contains("Card archive: squad Redport FC – 2 cards kept, 0 careers still being read.", log);
+        var text = File.ReadAllText(Path.Combine(dir, "home", "Documents", "Syralin", "Kartenarchiv", "Club Career", "archiv.json"));
+        Assert.Contains("\"Club\": \"Redport FC\"", text);
         Assert.Contains("Al Penn", text);
         Assert.DoesNotContain("Ben Hale", text);
+        log = Run("club/profile");
+        Assert.Contains("Career: stint at Redport FC restored (since 0, 0 players).", log);
+        var dump = new DirectoryInfo(Path.Combine(dir, "BepInEx", "IxveVia", "dumps")).GetFiles("screen-*").OrderBy(f => f.LastWriteTimeUtc).Last();
+        Assert.Contains("tip=\"Redport FC · under you\"", File.ReadAllText(dump.FullName));
     }
 
     // "NurAkzent": the club's bars go anthracite with the club colour as their bottom line; switched off they stay.
