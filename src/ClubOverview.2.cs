@@ -105,10 +105,10 @@ internal static partial class ClubOverview
                 string.Join(", ", d.Facilities.Select(f => f.Item1 + "=" + f.Item2)) + ".");
 
         d.HasNext = d.NextOpp.Length > 0;
-        // A club only counts as yours with a positive ID that matches either the career club or
-        // the game's current manager club (which the career learns here).
-        _mine = d.Id > 0 && (Int(Career.ManagerClubId) == d.Id
-            || Int(PortalPage.OwnClub(V).Id) == d.Id);
+        // A club only counts as yours with a positive ID that matches either the game's current
+        // manager club (which the career learns here, so it is asked first) or the career club.
+        _mine = d.Id > 0 && (Int(PortalPage.OwnClub(V).Id) == d.Id
+            || Int(Career.ManagerClubId) == d.Id);
         // This packs two counters into one number, e.g. MatchCount 3 and CareerGames 250 give
         // 300250. The two parts stay apart only while CareerGames is below 100000.
         d.Games = MatchCount() * 100000 + CareerGames();
