@@ -476,18 +476,35 @@ internal static class CardAdvanced
         tx.SetPixels32(px);
         // Releasing the CPU copy; the pixels are never read back.
         tx.Apply(false, true);
-        // Only the last 24 bakes are kept; older textures are destroyed.
+        // Only the last 24 bakes are kept, besides textures a card still shows; older ones are destroyed.
         Baked[key] = tx;
         BakedOrder.Add(key);
-        // Oldest first: keys leave BakedOrder in insertion order.
-        while (BakedOrder.Count > 24)
+        // Oldest first, skipping textures still shown and the one just baked.
+        for (int i = 0; BakedOrder.Count > 24 && i < BakedOrder.Count - 1;)
         {
-            string old = BakedOrder[0];
-            BakedOrder.RemoveAt(0);
-            if (Baked.TryGetValue(old, out Texture2D? o) && o != null) UnityEngine.Object.Destroy(o);
+            string old = BakedOrder[i];
+            if (Baked.TryGetValue(old, out Texture2D? o) && o != null)
+            {
+                if (Shown(o)) { i++; continue; }
+                UnityEngine.Object.Destroy(o);
+            }
+            BakedOrder.RemoveAt(i);
             Baked.Remove(old);
         }
         return tx;
+    }
+
+    /// <summary>True when a zoned card's pane still draws this texture.</summary>
+    private static bool Shown(Texture2D tex)
+    {
+        foreach (VisualElement card in Zoned)
+        {
+            VisualElement? pane = card is null ? null : Tree.ByName(card, "jm-zones");
+            if (pane is null) continue;
+            for (int i = 0; i < pane.hierarchy.childCount; i++)
+                if (pane.hierarchy[i].style.backgroundImage.value.texture == tex) return true;
+        }
+        return false;
     }
 
     /// <summary>Coverage of a rounded rectangle at a pixel: full inside, zero outside,
