@@ -21,6 +21,7 @@ internal static class CardDesigns
     private static FileData _data;
     private static DateTime _stamp;
     private static float _nextCheck;
+    private static bool _unreadable;
 
     // A canonical fingerprint of a parts dictionary (cleaned, sorted by key).
     public static string PartsKey(Dictionary<string, bool> parts) =>
@@ -89,6 +90,7 @@ internal static class CardDesigns
             {
                 // OwnFirst is set in memory only. It reaches the file with the first save.
                 _data ??= new FileData { OwnFirst = Now };
+                _unreadable = false;
                 return;
             }
             var stamp = File.GetLastWriteTimeUtc(FilePath);
@@ -106,6 +108,7 @@ internal static class CardDesigns
             // null.
             data.Teams ??= new();
             _data = data;
+            _unreadable = false;
             // Version rises on every accepted read and every save, even a failed one, because the
             // in-memory data has changed either way.
             Version++;
@@ -115,7 +118,8 @@ internal static class CardDesigns
         }
         catch (Exception e)
         {
-            _data ??= new FileData();
+            // With nothing read yet, the file on disk is kept as it is until it can be read.
+            if (_data == null) { _data = new FileData(); _unreadable = true; }
             // The broken file's stamp is kept so it is not retried until it changes. The previous
             // data stays in use.
             _stamp = File.Exists(FilePath) ? File.GetLastWriteTimeUtc(FilePath) : default;
@@ -129,6 +133,7 @@ internal static class CardDesigns
         // leaves the previous file intact.
         try
         {
+            if (_unreadable) throw new IOException("the file on disk could not be read and is kept as it is");
             Directory.CreateDirectory(CardRules.Folder);
             // A failed write leaves the previous file and its timestamp untouched.
             File.WriteAllText(FilePath + ".tmp", JsonSerializer.Serialize(_data ?? new FileData(), Options));
