@@ -227,7 +227,7 @@ namespace IxveVia
         {
             // This commits Last, the value the latest Poll saw. Exceptions are swallowed so one
             // failing field does not stop the rest.
-            foreach (var f in Fields)
+            foreach (var f in Fields.ToList())
                 if (f.Pending) { f.Pending = false; try { f.Commit(f.Last); } catch (Exception) { } }
         }
 
