@@ -77,7 +77,7 @@ internal static class CardParts
         get
         {
             // Once set, the parts are never reloaded.
-            if (_metal != null) return true; // parsed once; a failed parse leaves it empty
+            if (_metal != null) return _metal.Count > 0; // parsed once; a failed parse leaves it empty
             // After a failure the empty set stays, so Ready returns false with no retry.
             try { Load(); } catch (Exception e) { Plugin.Logger.LogWarning("Card parts missing: " + e.Message); _metal = new(); }
             return _metal.Count > 0;
