@@ -286,7 +286,7 @@ namespace IxveVia
             // Runs are measured between two x's and "xx" is subtracted, so the x's and any edge
             // spacing cancel out.
             float basic = Wide(l, "xx");
-            if (basic <= 0f) return null;                        // not drawn yet, or not right now — try again next time
+            if (basic <= 0f) { m.RoomSig = null; return null; }  // not drawn yet, or not right now — try again next time
             List<string> log = new List<string>();
             List<string> candidates = new List<string>();
             // invisible runs of zeros, then of M's, about the wanted width
@@ -477,6 +477,7 @@ namespace IxveVia
                 Quiet(t, true);
                 t.style.opacity = 0f;
             }
+            else Unspace(m);
             string fatal = "";
             try { Sync(m); } catch (Exception e) { fatal = " – Sync failed: " + e.GetType().Name + ": " + e.Message; }
             ok = RoomIn(t, m.Given);
@@ -504,10 +505,11 @@ namespace IxveVia
         private static void Drop(M m)
         {
             Unspace(m);
+            bool wasHot = m == _hot;
             if (m == _hot) { _hot = null; m.Hot = false; }
             try { m.L?.RemoveFromHierarchy(); } catch (Exception) { }
-            // Given back only while still 0, so an opacity set on theirs since is kept.
-            try { if (m.Fm != null && m.Fm.style.opacity.value == 0) m.Fm.style.opacity = m.OldOpacity; } catch (Exception) { }
+            // Given back only while still 0 or hovered, so an opacity set on theirs since is kept.
+            try { if (m.Fm != null && (wasHot || m.Fm.style.opacity.value == 0)) m.Fm.style.opacity = m.OldOpacity; } catch (Exception) { }
         }
 
         // every frame: copies follow their text; a text gone from its panel takes its copy with it, or

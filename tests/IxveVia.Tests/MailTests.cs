@@ -86,6 +86,13 @@ public class MailTests(GameFixture game)
         ScreenValues.Set(JsonNode.Parse("""{ "message": { "Body": { "text": "Now <link=0>Jan Example</link> has signed.", "links": [ { "$type": "PersonReference", "UniqueId": 1001 } ] } } }"""));
         game.Host.Wait(0.5f);
         Assert.Equal("Now <link=0>Jan Example</link> has signed.", ((Label)game.Find("jm-ink")).text);
+        // With the mouse on its link FM's text is drawn under ours; taking ours down gives it back whole.
+        var body = game.Find("BodyText").worldBound;
+        game.Host.Move(body.x + 40, body.center.y);
+        game.Host.Frames(3);
+        game.Host.Key(KeyCode.F10);
+        try { Assert.Equal(1f, game.Find("BodyText").resolvedStyle.opacity); }
+        finally { game.Host.Key(KeyCode.F10); game.Host.Move(900, 600); game.Host.Wait(1f); }
     }
 
     [Fact]
