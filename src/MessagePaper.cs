@@ -77,6 +77,8 @@ namespace IxveVia {
         internal static readonly Color Kraft = new Color(0.74f, 0.6f, 0.42f, 1f);
         private static readonly Dictionary<string, (Texture2D Paper, Texture2D Shadow)> SheetCache =
             new Dictionary<string, (Texture2D, Texture2D)>();
+        // Sheets dropped from the cache may still be shown, so they are destroyed only in GiveBack.
+        private static readonly List<Texture2D> Retired = new List<Texture2D>();
         private static readonly Color32 LetterPlain = new Color32(241, 237, 228, 255);
         private const int ShadowPad = 32;
         private static readonly Color32 CardPlain = new Color32(241, 231, 206, 255);
@@ -286,11 +288,13 @@ namespace IxveVia {
             if (cache && SheetCache.TryGetValue(key, out var hit) &&
                 hit.Paper != null && hit.Shadow != null) return hit;
             // Above 60 entries the whole cache is dropped. Textures still serving as placeholders
-            // for a running job are left alive, because the job still swaps them out.
+            // for a running job are left alive, because the job still swaps them out. The others
+            // are destroyed once the window's additions are removed.
             if (cache && SheetCache.Count > 60) {
                 foreach (var stale in SheetCache.Values) {
                     if (stale.Paper == null || Pending.ContainsKey(stale.Paper.Pointer)) continue;
-                    try { UnityEngine.Object.Destroy(stale.Paper); UnityEngine.Object.Destroy(stale.Shadow); } catch (Exception) { }
+                    Retired.Add(stale.Paper);
+                    Retired.Add(stale.Shadow);
                 }
                 SheetCache.Clear();
             }
@@ -1407,6 +1411,10 @@ namespace IxveVia {
             try { _board.Item2?.RemoveFromHierarchy(); } catch (Exception) { }
             _board = default;
             Pitches.Clear();
+            foreach (var t in Retired) {
+                try { if (t != null) UnityEngine.Object.Destroy(t); } catch (Exception) { }
+            }
+            Retired.Clear();
             try { _root?.RemoveFromClassList("jm-msg"); } catch (Exception) { }
             // A value is put back only if it still equals exactly what this class wrote. A style
             // the game changed meanwhile is left as the game set it.
