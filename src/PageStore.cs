@@ -53,6 +53,13 @@ internal sealed class PageStore
         // counts as written, so loading alone never causes a write.
         if (save != _save)
         {
+            // Changes still waiting for the quiet timer go to the previous save's file first.
+            if (_save.Length > 0 && PageMemory.Version != _written)
+            {
+                Write();
+            }
+
+            _dirtyAt = 0;
             _save = save;
             Load();
             _written = PageMemory.Version;
