@@ -154,7 +154,7 @@ internal static class TrainingLive
     // text cannot be null here: a null input was matched as "", which fails the match and returns
     // -1 above.
     if (text!.Contains('%') || v > 10) v /= 10.0;
-    else if (v <= 1.0 && m.Value.Contains('.')) v *= 10.0; // a 0..1 ratio only when it has decimals
+    else if (v <= 1.0 && (m.Value.Contains('.') || m.Value.Contains(','))) v *= 10.0; // a 0..1 ratio only when it has decimals
     return (int)Math.Round(Math.Clamp(v, 0, 10));
   }
 
