@@ -44,6 +44,7 @@ internal static class CardRules
     private static Dictionary<string, Rule> _rules;
     private static DateTime _stamp;
     private static float _nextCheck;
+    private static bool _unreadable;
 
     public static string Folder => Platform.Syralin;
     public static string FilePath => Path.Combine(Folder, "card-rules.json");
@@ -59,6 +60,7 @@ internal static class CardRules
                 // A missing file keeps any rules already read, so deleting it doesn't clear them
                 // this session.
                 _rules ??= new Dictionary<string, Rule>();
+                _unreadable = false;
                 return;
             }
             var stamp = File.GetLastWriteTimeUtc(FilePath);
@@ -69,12 +71,14 @@ internal static class CardRules
             _stamp = stamp;
             // A JSON "null" yields an empty set rather than null.
             _rules = JsonSerializer.Deserialize<Dictionary<string, Rule>>(File.ReadAllText(FilePath), Options) ?? new Dictionary<string, Rule>();
+            _unreadable = false;
             Plugin.Logger.LogInfo($"Card rules read: {_rules.Count} kinds from {FilePath}.");
             PlayerCard.Refresh();
         }
         catch (Exception e)
         {
-            _rules ??= new Dictionary<string, Rule>();
+            // With nothing read yet, the file on disk is kept as it is until it can be read.
+            if (_rules == null) { _rules = new Dictionary<string, Rule>(); _unreadable = true; }
             Plugin.Logger.LogWarning($"Card rules not readable ({FilePath}): {e.Message}");
         }
     }
@@ -126,6 +130,7 @@ internal static class CardRules
     {
         try
         {
+            if (_unreadable) throw new IOException("the file on disk could not be read and is kept as it is");
             Directory.CreateDirectory(Folder);
             // Rules with nothing set are dropped before writing. An empty string for Icon or empty
             // step arrays still count as set.
