@@ -1,6 +1,0 @@
-namespace IxveVia
-{
-    internal static partial class ClubOverview
-    {
-    }
-}
