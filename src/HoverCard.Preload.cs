@@ -20,9 +20,9 @@ internal static partial class HoverCard
     {
         // Without the attributes block the whole grid is searched.
         VisualElement scope = Part(grid, "PlayerAttributesBlock") ?? grid;
-        foreach (string cls in new[] { "attributes_row", "non-clickable-attributes_row",
-                                       "clickable-attributes_row" })
-            foreach (VisualElement row in scope.Query(cls).Build().ToList())
+        foreach (string rowName in new[] { "attributes_row", "non-clickable-attributes_row",
+                                           "clickable-attributes_row" })
+            foreach (VisualElement row in scope.Query(rowName).Build().ToList())
             {
                 VisualElement nm = Tree.Find(row, x => (Bind.PathOf(x) ?? "")
                     .EndsWith("AttributeTypeInfo.Name", StringComparison.OrdinalIgnoreCase));
