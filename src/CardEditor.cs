@@ -410,7 +410,7 @@ internal static partial class CardEditor
             // The flip to the front reverses the flip to the back: the back narrows and stays
             // visible for the first leg, then the front widens. It runs 0.34 s in all, after which
             // the back is removed.
-            if (_back != null && t < Half + 0.17f)
+            if (_back != null && t < Half + Half)
             {
                 float backS = 1f - EaseIn(t / Half);
                 _back.style.scale = new StyleScale(new Scale(new Vector3(Math.Max(0.01f, backS), 1f, 1f)));
