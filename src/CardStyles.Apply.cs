@@ -65,7 +65,7 @@ internal static partial class CardStyles
             if (orn2 != null && st.OrnColor != null)
                 orn2.style.backgroundColor = CardParts.Col(st.OrnColor);
         }
-        // This path only hides the crown and never shows it again.
+        // Only hidden here: PlayerCard.Look shows the crown at tier 4 before every paint.
         if (!st.Crown || !PartOn(look.Parts, "crown"))
         {
             Show(Tree.ByName(card, "jm-crown"), false);
@@ -222,7 +222,7 @@ internal static partial class CardStyles
             Layer(pat, pal is { Overlay: true } ? CardParts.Tex("pat-" + bgImg + "-" + tone) : null, Color.white);
         // Passing null still clears the glints left from an earlier paint.
         Twinkle(pat, pal is { Overlay: true, Twinkle: true } ? bgImg : null, tone);
-        // This only hides the guilloche; nothing here shows it again.
+        // Only hidden here: PlayerCard.Look shows the guilloche from tier 2 before every paint.
         if (bgImg != Guilloche)
             Show(Tree.ByName(card, "jm-guil"), false);
         // A plain background texture replaces the paper art and drops the club layers, so the two
