@@ -506,7 +506,7 @@ namespace IxveVia
         {
             Unspace(m);
             bool wasHot = m == _hot;
-            if (m == _hot) { _hot = null; m.Hot = false; }
+            if (wasHot) { _hot = null; m.Hot = false; }
             try { m.L?.RemoveFromHierarchy(); } catch (Exception) { }
             // Given back only while still 0 or hovered, so an opacity set on theirs since is kept.
             try { if (m.Fm != null && (wasHot || m.Fm.style.opacity.value == 0)) m.Fm.style.opacity = m.OldOpacity; } catch (Exception) { }
