@@ -2,6 +2,7 @@ using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
+using static IxveVia.Tests.Elements;
 
 namespace IxveVia.Tests;
 
@@ -11,14 +12,6 @@ namespace IxveVia.Tests;
 public class CoreTests(GameFixture game)
 {
     int Count(string text) => Regex.Matches(game.Log, Regex.Escape(text)).Count;
-
-    static VisualElement Find(VisualElement e, Func<VisualElement, bool> test)
-    {
-        if (test(e)) return e;
-        for (int i = 0; i < e.hierarchy.childCount; i++)
-            if (Find(e.hierarchy[i], test) is { } hit) return hit;
-        return null;
-    }
 
     VisualElement Label(string text) =>
         Find(game.Find("GridSafeArea").panel.visualTree, e => e is TextElement t && t.text == text);
@@ -132,18 +125,13 @@ public class CoreTests(GameFixture game)
     {
         game.Show("core/back");
         if (arrowHidden) game.Find("BackButton").style.display = DisplayStyle.None;
-        var console = Console.Out;
-        var output = new StringWriter();
-        Console.SetOut(output);
-        try
+        var presses = Fm(() =>
         {
             game.Host.Key(button);
             game.Host.Wait(0.3f);
             if (fmReacts) ((TextElement)game.Find("SecondaryTabsList").hierarchy[0]).text = "General";
             game.Host.Wait(1.2f);
-        }
-        finally { Console.SetOut(console); }
-        var presses = output.ToString().Split('\n').Where(l => l.StartsWith("FM button pressed")).Select(l => l.Trim()).ToList();
+        }).Where(l => l.StartsWith("FM button pressed")).ToList();
         Assert.Equal(pressed == null ? [] : new[] { "FM button pressed: " + pressed }, presses);
     }
 

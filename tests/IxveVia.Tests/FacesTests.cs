@@ -1,6 +1,7 @@
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
+using static IxveVia.Tests.Elements;
 
 namespace IxveVia.Tests;
 
@@ -10,13 +11,7 @@ namespace IxveVia.Tests;
 [Collection("game")]
 public class FacesTests(GameFixture game)
 {
-    static VisualElement In(VisualElement e, string name)
-    {
-        if (e.name == name) return e;
-        for (int i = 0; i < e.hierarchy.childCount; i++)
-            if (In(e.hierarchy[i], name) is { } hit) return hit;
-        return null;
-    }
+    static VisualElement In(VisualElement e, string name) => Find(e, x => x.name == name);
 
     static Texture Picture(VisualElement e) => e.style.backgroundImage.value.texture;
 

@@ -71,4 +71,18 @@ public static class Elements
         for (int i = 0; i < e.hierarchy.childCount; i++)
             foreach (var c in All(e.hierarchy[i])) yield return c;
     }
+
+    // The first of them that passes the test, or null.
+    public static VisualElement Find(VisualElement e, Func<VisualElement, bool> test) => All(e).FirstOrDefault(test);
+
+    // FM's side of a step: the buttons pressed and the links run, as the game prints them.
+    public static List<string> Fm(Action step)
+    {
+        var console = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(output);
+        try { step(); }
+        finally { Console.SetOut(console); }
+        return output.ToString().Split('\n').Where(l => l.StartsWith("FM ")).Select(l => l.Trim()).ToList();
+    }
 }

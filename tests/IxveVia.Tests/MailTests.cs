@@ -21,17 +21,6 @@ public class MailTests(GameFixture game)
 
     void Click(VisualElement e) => game.Host.Click(e.worldBound.center.x, e.worldBound.center.y);
 
-    // FM's side of a step: the buttons pressed and the links run, as the game prints them.
-    static List<string> Fm(Action step)
-    {
-        var console = Console.Out;
-        var output = new StringWriter();
-        Console.SetOut(output);
-        try { step(); }
-        finally { Console.SetOut(console); }
-        return output.ToString().Split('\n').Where(l => l.StartsWith("FM ")).Select(l => l.Trim()).ToList();
-    }
-
     [Fact]
     public void MessageLiesOnPaperWithItsTextsInInkAndCrestsBeforeClubAndNation()
     {

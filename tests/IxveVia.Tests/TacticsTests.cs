@@ -1,6 +1,7 @@
 using System.Text.RegularExpressions;
 using UnityEngine.UIElements;
 using Xunit;
+using static IxveVia.Tests.Elements;
 
 namespace IxveVia.Tests;
 
@@ -10,14 +11,6 @@ namespace IxveVia.Tests;
 [Collection("game")]
 public class TacticsTests(GameFixture game)
 {
-    static VisualElement Find(VisualElement e, Func<VisualElement, bool> test)
-    {
-        if (test(e)) return e;
-        for (int i = 0; i < e.hierarchy.childCount; i++)
-            if (Find(e.hierarchy[i], test) is { } hit) return hit;
-        return null;
-    }
-
     void Click(VisualElement e) { var c = e.worldBound.center; game.Host.Click(c.x, c.y); game.Host.Wait(0.45f); }
 
     // An option of the Cards menu (opened first when it is shut), by its text.

@@ -17,17 +17,6 @@ public class TrainingTests(GameFixture game)
 
     static int Count(string dump, string pattern) => Regex.Matches(dump, pattern).Count;
 
-    // FM's side of a step: the buttons pressed and the links run, as the game prints them.
-    static List<string> Fm(Action step)
-    {
-        var console = Console.Out;
-        var output = new StringWriter();
-        Console.SetOut(output);
-        try { step(); }
-        finally { Console.SetOut(console); }
-        return output.ToString().Split('\n').Where(l => l.StartsWith("FM ")).Select(l => l.Trim()).ToList();
-    }
-
     [Fact]
     public void TrainingPageHeaderIsRedrawnAndTheBoardCoversFmsAttributes()
     {
