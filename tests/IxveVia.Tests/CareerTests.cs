@@ -13,20 +13,20 @@ namespace IxveVia.Tests;
 // counts); leaving it gives back the save, the club and the start screen's last save as they were.
 static class OwnCareer
 {
-    static void Set(GameFixture game, string property, string value) =>
+    public static void Set(GameFixture game, string property, string value) =>
         game.Host.Plugin.GetType().Assembly.GetType("IxveVia.Career").GetProperty(property, BindingFlags.Public | BindingFlags.Static).SetValue(null, value);
 
     static string Get(GameFixture game, string property) =>
         (string)game.Host.Plugin.GetType().Assembly.GetType("IxveVia.Career").GetProperty(property, BindingFlags.Public | BindingFlags.Static).GetValue(null);
 
-    public static void Run(GameFixture game, string club, Action act)
+    public static void Run(GameFixture game, string club, Action act, string save = null)
     {
         var last = Path.Combine(game.Dir, "BepInEx", "IxveVia", "showcase", "last.json");
         var kept = File.Exists(last) ? File.ReadAllText(last) : null;
         var was = new[] { "SaveName", "ManagerClubName", "ManagerClubId" }.Select(p => Get(game, p)).ToArray();
         // Another save after a save: the career state starts afresh.
         Set(game, "SaveName", "Test Save");
-        Set(game, "SaveName", "Test Save " + club);
+        Set(game, "SaveName", save ?? "Test Save " + club);
         Set(game, "ManagerClubName", club ?? "");
         try { act(); }
         finally

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.Json;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -209,5 +210,28 @@ public class EditorTests(GameFixture game)
         var piet = cards.Single(c => c.GetProperty("Name").GetString() == "Piet Second");
         Assert.Equal(165, jan.GetProperty("Data").GetProperty("Apps").GetInt32());
         Assert.Equal(40, piet.GetProperty("Data").GetProperty("Apps").GetInt32());
+    }
+
+    // A save FM has numbered again takes over the copies of its earlier number, and keeps a card that is
+    // taken while the club, learned meanwhile, has just been written.
+    [Fact]
+    public void TheShowcaseTakesOverAnEarlierNumberOfTheSaveAndKeepsWhatComesAfter()
+    {
+        var dir = Path.Combine(game.Dir, "BepInEx", "IxveVia", "showcase");
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "\"Cup\" (1).json"), "{\"Cards\": []}");
+        // The keeper may have been copied in another test's save within the last 120 s: copied again here.
+        var copied = game.Host.Plugin.GetType().Assembly.GetType("IxveVia.Showcase").GetField("Copied", BindingFlags.NonPublic | BindingFlags.Static);
+        ((System.Collections.IDictionary)copied.GetValue(null)).Clear();
+        OwnCareer.Run(game, null, () =>
+        {
+            game.Show("empty", 3f);
+            game.Show("profile/keeper");                 // noted; copied 2.5 s later
+            OwnCareer.Set(game, "ManagerClubName", "Club E");
+            game.Host.Wait(4.5f);
+        }, "\"Cup\" (2)");
+        var file = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "\"Cup\".json"))).RootElement;
+        Assert.Equal("Club E", file.GetProperty("Club").GetString());
+        Assert.Contains(file.GetProperty("Cards").EnumerateArray(), c => c.GetProperty("Name").GetString() == "Karl Keeper");
     }
 }

@@ -255,6 +255,15 @@ public class ProfileTests(GameFixture game)
         Assert.True(game.Find("jm-sp-wage").worldBound.Contains(game.Find("RenewButton").worldBound.center));
     }
 
+    // The personal sub-page takes the mood's tone from the class on FM's label: unhappy is bad.
+    [Fact]
+    public void SubPageTilesOverFmsPersonalPage()
+    {
+        game.Show("profile/personal");
+        var mood = Find(game.Find("jm-sp-happy"), e => e is TextElement t && t.text == "Unhappy");
+        Assert.True(mood.ClassListContains("jm-sp__tone--bad"));
+    }
+
     // A role's key attributes learned in FM's role window mark a profile where FM marks none.
     [Fact]
     public void RoleMarksLearnedInFmsRoleWindow()
